@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics.Eventing.Reader;
+using BelraLia.Looging.Extended;
+using MagicEvtFrx.Config;
+using System.Threading.Tasks;
+using CYRINO.Common;
+using CYRINO.Common.Utils;
+using System.Threading;
+using System.IO;
+
+namespace MagicEvtFrx
+{
+/// <summary>
+/// Runs one background thread that polls every configured machine in parallel until Stop signals
+/// the shared wait event.
+/// </summary>
+public class ControllerX
+{
+    #region Instacne
+    private static readonly ControllerX _controller = new ControllerX();
+    public static ControllerX Instance
+    {
+        get  {  return _controller; }
+    }
+    #endregion
+
+    private static List<MachineItem> _machines = new List<MachineItem>();
+    private static int _maxDegreeOfParallelism = 20;
+    private static int _pollingInterval = 10;
+    private static string _file = string.Empty;
+    private static string _ipadress = "127.0.0.1";
+    private static int _port = 10010;
+    private static string _senderTag = "";
+    private static Boolean _machinesListFileEncrypted = true;
+    private static Boolean _exit = false;
+    private static bool bResult = true;
+    /// <summary>
+    /// Shared by the polling loop and every EventLogTask; once set, readers stop after their
+    /// current record and the loop exits.
+    /// </summary>
+    private static ManualResetEvent _waitEvent = new ManualResetEvent(false);
+    private Thread _t;
+
+    private ControllerX()
+    {
+    }
+
+    public Boolean Start()
+    {
+        StartSettings();
+
+        // Polling runs on its own thread so Start returns at once.
+        _t = new Thread(DoWork1);
+        _t.Start();
+
+        return true;
+    }
+
+    static private void DoWork1()
+    {
+        // Configuration is read once per thread start, so settings changed afterwards take effect
+        // only on a restart.
+        LoadConfig();
+        if (!File.Exists(_file))
+        {
+            ExtendedLogger.Write(String.Format("File {0} doesn't exists", _file), System.Diagnostics.EventLogEntryType.Information);
+            Console.WriteLine("File {0} doesn't exists", _file);
+            bResult = false;
+        }
+
+        MachinesFileManager mfm;
+        try
+        {
+            mfm = new MachinesFileManager(_file, _machinesListFileEncrypted);
+            // If loading throws, the machine list stays as it was (empty on first start) and the
+            // loop below polls nothing.
+            _machines = mfm.GetMachines();
+            Console.WriteLine("file {0} loaded ok", _file);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("The file could not be read: {0}", _file);
+            ExtendedLogger.Write(String.Format("The file could not be read: {0}", _file), System.Diagnostics.EventLogEntryType.Error);
+            ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+            ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
+            Console.WriteLine(ex.Message);
+        }
+        ParallelOptions po;
+
+        while (!_exit)
+        {
+            var generation = 0;
+            
+            po = new ParallelOptions();
+            // Comes from MaxDegreeOfParallelism; a value of 0 makes ParallelOptions throw, while
+            // -1 removes the limit.
+            po.MaxDegreeOfParallelism = _maxDegreeOfParallelism;
+            System.Threading.Tasks.Parallel.ForEach(_machines, po, currentItem =>
+            {
+                DoWork(currentItem, generation, _ipadress, _port, _senderTag, _waitEvent);
+            });
+
+            Console.WriteLine("Waiting...");
+
+            // Waits PollingInterval seconds, for example 10 gives a 10 s pause; returning true
+            // means Stop was called, so the loop ends after this pass.
+            if (_waitEvent.WaitOne(TimeSpan.FromSeconds(_pollingInterval)))
+            {
+                _exit = true;
+            }
+            // Reset clears the signal before the next pass; once _exit is set the loop does not
+            // run again.
+            _waitEvent.Reset();
+        }
+    }
+
+    public Boolean Stop()
+    {
+        Boolean result = true;
+        // Only signals; it does not wait for the worker thread or the running reads to finish.
+        _waitEvent.Set();
+        return result;
+    }
+
+    void StartSettings()
+    {
+        String startMode;
+
+        startMode = Settings.Instance.StartOptions;
+        ProcessStartHelper.SetPriority(startMode);
+    }
+
+    static void DoWork(MachineItem m, int i, string ipAddress, int port, string tag, ManualResetEvent waitEvent)
+    {
+        Console.WriteLine("Generation: {1} Machine: {0}", m.ServerName, i);
+        // Each machine pass starts with a fixed one-second pause that takes up a parallel slot.
+        System.Threading.Thread.Sleep(1000);
+
+        EventLogTask eventLogTask;
+        try
+        {
+            eventLogTask = new EventLogTask(m.IsLocalMachine, m.ServerName, m.Domain, m.UserName, m.Password, m.EventPaths, ipAddress, port, tag, waitEvent);
+            eventLogTask.QueryRemoteComputer();
+        }
+        catch (EventLogException ex)
+        {
+            ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+            ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
+        }
+        catch (Exception ex) {
+            ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+            ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
+        }
+    }
+
+    /// <summary>
+    /// A missing key keeps the previous value, but Port and MachinesListFileEncrypted are reset to
+    /// their defaults first.
+    /// </summary>
+    static void LoadConfig()
+    {
+        //conf parameters
+        if (ConfigurationManager.AppSettings["PollingInterval"] != null)
+        {
+            // TryParse writes 0 into the field when parsing fails, so an invalid value sets the
+            // interval to 0 rather than keeping the default.
+            Int32.TryParse(ConfigurationManager.AppSettings["PollingInterval"], out _pollingInterval);
+        }
+
+        if (ConfigurationManager.AppSettings["MaxDegreeOfParallelism"] != null)
+        {
+            Int32.TryParse(ConfigurationManager.AppSettings["MaxDegreeOfParallelism"], out _maxDegreeOfParallelism);
+        }
+
+        if (ConfigurationManager.AppSettings["BelraLiaServer"] != null)
+        {
+            _ipadress = ConfigurationManager.AppSettings["BelraLiaServer"];
+        }
+
+        _file = "";
+        if (ConfigurationManager.AppSettings["MachinesListFile"] != null)
+        {
+            _file = ConfigurationManager.AppSettings["MachinesListFile"];
+        }
+
+        if (ConfigurationManager.AppSettings["SenderTag"] != null)
+        {
+            _senderTag = ConfigurationManager.AppSettings["SenderTag"];
+        }
+
+        _port = 10010;
+        if (ConfigurationManager.AppSettings["Port"] != null)
+        {
+            // Invalid text sets the port to 0 rather than keeping 10010.
+            Int32.TryParse(ConfigurationManager.AppSettings["Port"], out  _port);
+        }
+
+        _machinesListFileEncrypted = true;
+        if (ConfigurationManager.AppSettings["MachinesListFileEncrypted"] != null)
+        {
+            // Invalid text sets the flag to false, not to the default of true.
+            Boolean.TryParse(ConfigurationManager.AppSettings["MachinesListFileEncrypted"], out _machinesListFileEncrypted);
+        }
+
+    }
+
+
+}
+}

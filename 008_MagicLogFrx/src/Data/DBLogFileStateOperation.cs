@@ -1,0 +1,88 @@
+using System;
+
+namespace MagicLogFrx.Data
+{
+    /// <summary>
+    /// Static facade with no state. Each call builds a new DataOperationsDb, so the connection
+    /// string is set again on every operation.
+    /// </summary>
+    public class DBLogFileStateOperations
+    {
+        public DBLogFileStateOperations()
+        {
+        }
+
+        public static void Insert(string fileId, string fileName, long position, bool fileContinue)
+        {
+            var dbo = new DataOperationsDb();
+
+            dbo.Insert(fileId, fileName, position, fileContinue);
+        }
+
+        public static void UpdateByFileId(string fileId, string fileName, long position, bool fileContinue)
+        {
+            var dbo = new DataOperationsDb();
+
+            dbo.UpdateByFileId(fileId, fileName, position, fileContinue);
+        }
+
+        public static void UpdateByFileId(LogFileStateItem logFileStateItem)
+        {
+            var dbo = new DataOperationsDb();
+
+            dbo.UpdateByFileId(logFileStateItem.FileId, logFileStateItem.FileName, logFileStateItem.Position, logFileStateItem.Continue);
+        }
+
+        public static int DeleteAll()
+        {
+            var dbo = new DataOperationsDb();
+            return dbo.DeleteAll();
+        }
+
+        public static int DeleteByFileId(string fileId)
+        {
+            var dbo = new DataOperationsDb();
+            return dbo.DeleteByFileId(fileId);
+        }
+
+        public static int DeleteByFileName(string fileName)
+        {
+            var dbo = new DataOperationsDb();
+            return dbo.DeleteByFileName(fileName);
+        }
+
+        public static LogFileStateItem GetDataByFileId(string fileId)
+        {
+            var dbo = new DataOperationsDb();
+            return dbo.GetDataByFileId(fileId);
+        }
+
+        public static LogFileStateItem GetDataByFileName(string fileName)
+        {
+            var dbo = new DataOperationsDb();
+            return dbo.GetDataByFileName(fileName);
+        }
+    }
+
+    /// <summary>
+    /// One row of the files table. The defaults describe a file not yet read: empty id and name,
+    /// position 0, flag false, and LastTimeProcessed of DateTime.MinValue.
+    /// </summary>
+    public class LogFileStateItem
+    {
+        public string FileId = string.Empty;
+        public string FileName = string.Empty;
+        /// <summary>
+        /// Offset in the file up to which it has been processed. It is stored as text in the
+        /// database.
+        /// </summary>
+        public long Position = 0;
+        public bool Continue;
+        public DateTime LastTimeProcessed = DateTime.MinValue;
+
+        public string ToString()
+        {
+            return string.Format("FileId: {0} | FileName: {1} | Position: {2} | Continue: {3} | LastTimeProcessed: {4}", FileId, FileName, Position, Continue, LastTimeProcessed);
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using LogProxyServer.Connections;
+using BelraLia.Looging.Extended;
+using CYRINO.Common.Net;
+using ProxyServerCommon.Config;
+
+namespace LogProxyServer.Threads
+{
+    public class MyWorkerThreadBunch
+    {
+        /// <summary>
+        /// Shared by all instances because it is static.
+        /// </summary>
+        private static int _serialThread = 0;
+        private ManualResetEvent _event;
+        private List<Thread> _myThreads = new List<Thread>();
+        /// <summary>
+        /// Static, so CloseAll on one bunch stops the workers of every bunch.
+        /// </summary>
+        public static bool _exit;
+        private int _maxConnections = 5;
+        private int _maxThreads = 2;
+        private bool _isCacheEnabled = Settings.Instance.EnableCache;
+
+        /// <summary>
+        /// Only the event and the two limits are kept; the address, port, security, certificate and
+        /// proxy arguments are not stored.
+        /// </summary>
+        public MyWorkerThreadBunch(string ipAddress, int port, bool isSecure,
+                                               X509Certificate cert, ProxySettings proxySettings,
+                                               int maxConnections, int maxThreads,
+                                               ManualResetEvent ev)
+        {
+            _event = ev;
+            _maxConnections = maxConnections;
+            _maxThreads = maxThreads;
+        }
+
+        public void StartNewThread(string name)
+        {
+            if (_myThreads.Count < _maxThreads)
+            {
+                Thread t = new Thread(() => Worker());
+                _myThreads.Add(t);
+                t.Name = name;
+                t.Start();
+            }
+            else
+            {
+                ExtendedLogger.Write(String.Format("Information: Thread Limit reached. Threads: {0}", _myThreads.Count.ToString()), EventLogEntryType.Information);
+            }
+        }
+
+        public void CloseAll()
+        {
+            _exit = true;
+        }
+
+        private void Worker()
+        {
+            // Each worker owns its own connection pool, and the using block closes it when the
+            // worker ends.
+            Thread.Sleep(1);
+            using (ThreadClientConnectionPool connectionPool = new ThreadClientConnectionPool())
+            {
+                try
+                {
+                    string key = System.Guid.NewGuid().ToString();
+                    QueueMessage qm = null;
+                    bool isOK = false;
+                    string message = "";
+
+                    while (!_exit)
+                    {
+                        connectionPool.CreateConnections();
+
+                        // Without a connection, wait one second and retry rather than drain the
+                        // queue into failed sends.
+                        if (connectionPool.Count == 0)
+                        {
+                            Thread.Sleep(1000);
+                            continue;
+                        }
+
+                        qm = ProxyQueue.GetData();
+
+                        while (qm != null)
+                        {
+                            // Tops the pool back up by at most one connection per message,
+                            // replacing ones that Send removed.
+                            connectionPool.CreateConnections();
+                            try
+                            {
+                                // Send appends another line break, so each message goes out
+                                // followed by two.
+                                message = qm.Message + Environment.NewLine;
+                                isOK = connectionPool.Send(message);
+                                // Undelivered lines are cached to file only when persistible and
+                                // caching is enabled; otherwise they are lost.
+                                if (!isOK && qm.IsPersistible && _isCacheEnabled)
+                                {
+                                    DAL.FileStore.WriteData(qm.Message);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                isOK = false;
+                                BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                            }
+                            qm = ProxyQueue.GetData();
+
+                            if (_exit)
+                            {
+                                break;
+                            }
+                        }
+                        ExtendedLogger.Write(string.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
+                        // Waits for the shared event after the queue is drained; _exit is only
+                        // checked again once the event is signalled.
+                        _event.WaitOne();
+                    }
+                }
+                catch (ThreadAbortException) { }
+                catch (Exception ex)
+                {
+                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                }
+                finally
+                {
+                    connectionPool.FreeConnections();
+                }
+            }
+        }
+    }
+}
