@@ -150,12 +150,11 @@ namespace BelraLia.Logging.Extended
 			// logging code that called it.
 			try
 			{
-				// "hh" is a 12-hour clock, so one file covers an hour slot. Writes at 02:xx and at
-				// 14:xx on the same day both append to Emergency_<yyyyMMdd>02.log.
-				string filename = string.Format(CultureInfo.CurrentCulture, @"{0}\{1}_{2}.log", logPath, prefix, DateTime.Now.ToString("yyyyMMddhh"));
+				// One file per hour of the 24-hour clock, e.g. Emergency_<yyyyMMdd>14.log.
+				string filename = string.Format(CultureInfo.CurrentCulture, @"{0}\{1}_{2}.log", logPath, prefix, DateTime.Now.ToString("yyyyMMddHH"));
 				using (var SW = new StreamWriter(filename, true))
 				{
-					SW.WriteLine(DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToString("hh:mm:ss.fff") + @" : " + LogString);
+					SW.WriteLine(DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToString("HH:mm:ss.fff") + @" : " + LogString);
 				}
 			}
 			catch (Exception)
@@ -234,7 +233,7 @@ namespace BelraLia.Logging.Extended
 		/// <param name="Message">The message to send to the logging system.</param>
 		public static void Write(string Message)
 		{
-			Write(Message, EventLogEntryType.Information);
+			Write(Message, EventLogEntryType.Information, GetCallingMethodBase(2));
 		}
 
 		/// <summary>
@@ -242,13 +241,9 @@ namespace BelraLia.Logging.Extended
 		/// </summary>
 		public static void Write(string Message, System.Diagnostics.EventLogEntryType MessageEventLogEntryType)
 		{
-			// Need to increase callindex by 1  
+			// Frame 0 is GetCallingMethodBase, frame 1 is this overload, frame 2 is its caller.
+			MethodBase methodBase = GetCallingMethodBase(2);
 
-			MethodBase methodBase = GetCallingMethodBase(3);
-
-			// The method is taken from stack frame 3. Frame 0 is GetCallingMethodBase, frame 1 is
-			// this overload and frame 2 is Write(string), so frame 3 is the user code only when
-			// the call came through Write(string).
 			Write(Message, MessageEventLogEntryType, methodBase);
 		}
 
@@ -263,7 +258,7 @@ namespace BelraLia.Logging.Extended
             var logEntry = new LogEntry { Message = string.Format(CultureInfo.CurrentCulture, @"[{0}] : [{1}]", MessageEventLogEntryType, Message ) };
             logEntry.Categories.Add(category);
             // Severity is not set on this path, so the entry keeps the LogEntry default.
-            Write(logEntry);
+            Write(logEntry, GetCallingMethodBase(2));
         }
 
 		/// <summary>
@@ -291,11 +286,9 @@ namespace BelraLia.Logging.Extended
 
 		public static void Write(LogEntry LoggedLogEntry)
 		{
-			// Need to increase callindex by 1
-			System.Reflection.MethodBase methodBase = GetCallingMethodBase(3);
+			// Frame 0 is GetCallingMethodBase, frame 1 is this overload, frame 2 is its caller.
+			System.Reflection.MethodBase methodBase = GetCallingMethodBase(2);
 
-			// Frame 3 here counts GetCallingMethodBase, this overload and its direct caller. When
-			// the caller is Write(category, ...), frame 3 is the code that called that overload.
 			Write(LoggedLogEntry, methodBase);
 		}
 

@@ -109,20 +109,19 @@ namespace BelraLia.Looging.Extended
         }
 
         /// <summary>
-        /// Files are split per hour of a 12-hour clock ("hh"), so 9 AM and 9 PM share one file,
-        /// e.g. Emergency_2024011509.log. Every exception is swallowed, so this method never throws
+        /// Files are split per hour of the 24-hour clock ("HH"), e.g. Emergency_2024011521.log. Every exception is swallowed, so this method never throws
         /// and can be called from any catch block.
         /// </summary>
         public static void EmergencyWrite(string LogString, string prefix = "Emergency", string logPath = @"C:\Temp__")
 		{
 			try
 			{
-				string LogFileName = String.Format(@"{0}\{1}_{2}.log", logPath, prefix, System.DateTime.Now.ToString("yyyyMMddhh"));
+				string LogFileName = String.Format(@"{0}\{1}_{2}.log", logPath, prefix, System.DateTime.Now.ToString("yyyyMMddHH"));
 				using (StreamWriter LogStreamWriter = new StreamWriter(LogFileName, true))
 				{
 					// The line carries its own timestamp, since the hour-based file name does not
 					// give minutes or seconds.
-					String FinalLogString = string.Concat((object)System.DateTime.Now.ToShortDateString(), " ", (object)System.DateTime.Now.ToString("hh:mm:ss.fff"), " : ", LogString);
+					String FinalLogString = string.Concat((object)System.DateTime.Now.ToShortDateString(), " ", (object)System.DateTime.Now.ToString("HH:mm:ss.fff"), " : ", LogString);
 
 					LogStreamWriter.WriteLine(FinalLogString);
 				}
@@ -178,13 +177,13 @@ namespace BelraLia.Looging.Extended
 
 		public static void Write(string Message)
 		{
-			Write(Message, EventLogEntryType.Information);
+			Write(Message, EventLogEntryType.Information, GetCallingMethodBase(2));
 		}
 
 		public static void Write(string Message, EventLogEntryType MessageEventLogEntryType)
 		{
 			// get the calling method name...
-			MethodBase callingMethodBase = GetCallingMethodBase(3);  // caller nesting level is deeper if called myMethod.Write(..) category overload below!
+			MethodBase callingMethodBase = GetCallingMethodBase(2);
 			Write(Message, MessageEventLogEntryType, callingMethodBase);
         }
 
@@ -194,7 +193,7 @@ namespace BelraLia.Looging.Extended
 			LogEntryToWrite.Message = string.Format("[{0}] : [{1}]", MessageEventLogEntryType, Message);
 			LogEntryToWrite.Categories.Add(category);
 
-			Write(LogEntryToWrite);
+			Write(LogEntryToWrite, GetCallingMethodBase(2));
 		}
 
 		internal static void Write(string Message, EventLogEntryType MessageEventLogEntryType, MethodBase methodBase)
@@ -216,7 +215,7 @@ namespace BelraLia.Looging.Extended
 		public static void Write(LogEntry LoggedLogEntry)
 		{
 			// get the calling method name...
-			MethodBase callingMethodBase = GetCallingMethodBase(3); // caller nesting level is deeper if called myMethod.Write(..) category overload!
+			MethodBase callingMethodBase = GetCallingMethodBase(2);
 			Write(LoggedLogEntry, callingMethodBase);
         }
 

@@ -140,9 +140,7 @@ namespace MagicConfigCore.Utils
                         ms.Seek(0, SeekOrigin.Begin);
                         ms.Seek(0, SeekOrigin.Begin);
 
-                        // GetBuffer returns the whole internal array, which can be longer than the
-                        // bytes written, so trailing zero bytes may follow the certificate data.
-                        buffer = ms.GetBuffer();
+                        buffer = ms.ToArray();
                     }
 
                     CertificateHelper.InstallCertificate(buffer, password);

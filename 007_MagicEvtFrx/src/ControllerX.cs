@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics.Eventing.Reader;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using MagicEvtFrx.Config;
 using System.Threading.Tasks;
 using CYRINO.Common;

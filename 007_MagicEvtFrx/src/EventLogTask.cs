@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics.Eventing.Reader;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using MagicEvtFrx.Config;
 using System.IO;
 using System.Net;

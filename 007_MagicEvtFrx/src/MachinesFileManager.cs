@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Ini;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using System.Diagnostics;
 using System.IO;
 using System.Xml.Serialization;

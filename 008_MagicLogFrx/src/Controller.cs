@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using MagicLogFrx.Config;
 using MagicLogFrx.Utils.Disk;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using System.Diagnostics;
 using CYRINO.Common.Utils;
 
@@ -61,6 +61,14 @@ namespace MagicLogFrx
                 // passes none.
                 _fileWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_folders.DoFolders2));
                 _fileWorkerThread.Start();
+            }
+
+            if (_enableEventLogs)
+            {
+                ExtendedLogger.Write("EnableEventLogs: True", EventLogEntryType.Information);
+                _ev = new EventLogs();
+                _eventLogsWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_ev.DoEventLogs));
+                _eventLogsWorkerThread.Start();
             }
 
             return true;

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Configuration;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using CYRINO.Common.Formatter;
 using CYRINO.Common.Net;
 
@@ -224,7 +224,7 @@ namespace MagicLogFrx
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            sb.Append("Test_Host"); sb.Append(separator);                                       //	<HOSTNAME>
+            sb.Append(ev.MachineName); sb.Append(separator);                                      //	<HOSTNAME>
             sb.Append("MSWinEventLog"); sb.Append(separator);                                   //	#<SOURCE>
             sb.Append(0); sb.Append(separator);                                                 //  #<SomeData>0
             // The log name is resolved from the source at send time, so it reflects the current
@@ -241,8 +241,7 @@ namespace MagicLogFrx
             sb.Append(ev.Category); sb.Append(separator);
             sb.Append(ev.Message); sb.Append(separator);
 
-            // Appending a string array writes its type name, not its elements.
-            sb.Append(ev.ReplacementStrings); sb.Append(separator);
+            sb.Append(string.Join(",", ev.ReplacementStrings)); sb.Append(separator);
             sb.Append("MD5"); sb.Append(separator);
             return sb.ToString();
 

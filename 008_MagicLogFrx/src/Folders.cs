@@ -1,4 +1,4 @@
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using MagicLogFrx.ContextReaders;
 using MagicLogFrx.Data;
 using CYRINO.Common.Net;
@@ -83,7 +83,7 @@ namespace MagicLogFrx
             // Wakes the polling loop out of its wait. Workers already reading a file see bExit
             // before their next line.
             waitEvent.Set();
-            BelraLia.Looging.Extended.ExtendedLogger.Write("Folders: Exit method run", System.Diagnostics.EventLogEntryType.Information);
+            BelraLia.Logging.Extended.ExtendedLogger.Write("Folders: Exit method run", System.Diagnostics.EventLogEntryType.Information);
             return true;
         }
 
@@ -296,7 +296,7 @@ namespace MagicLogFrx
                 {
                     if (bExit)
                     {
-                        BelraLia.Looging.Extended.ExtendedLogger.Write("Folders: ProcessGeneralFile: Exit", System.Diagnostics.EventLogEntryType.Information);
+                        BelraLia.Logging.Extended.ExtendedLogger.Write("Folders: ProcessGeneralFile: Exit", System.Diagnostics.EventLogEntryType.Information);
                         break;
                     }   
                     
@@ -319,7 +319,9 @@ namespace MagicLogFrx
                                                             workingFile.ConfigFolderLog.Separator, 
                                                             workingFile.ConfigFolderLog.SelectParserGroups,
                                                             eventPrefix);
-                        // The newline is appended only to non-empty results.
+                        // The line's own line break is replaced by one line feed, appended only to
+                        // non-empty results.
+                        formattedLine = formattedLine.TrimEnd('\r', '\n');
                         if (formattedLine.Length > 0)
                         {
                             formattedLine = formattedLine + '\n';
@@ -479,7 +481,7 @@ namespace MagicLogFrx
         {
             string info = senderTag;
 
-            string[] tmp = fullFilePath.Split('\\');
+            string[] tmp = fullFilePath.Split('\\', '/');
             if (pos > tmp.Length)
                 pos = 0;
 
@@ -493,7 +495,7 @@ namespace MagicLogFrx
         }
 
         /// <summary>
-        /// posList holds comma-separated indexes into the path split on '\\'. Example:
+        /// posList holds comma-separated indexes into the path split on its separators. Example:
         /// "C:\logs\web\app.log" with posList "2,3" and senderTag "{0}.{1}" gives "web.app.log". An
         /// empty posList returns senderTag without formatting.
         /// </summary>
@@ -501,7 +503,7 @@ namespace MagicLogFrx
         {
             string info = senderTag;
 
-            string[] tmp = fullFilePath.Split('\\');
+            string[] tmp = fullFilePath.Split('\\', '/');
             if (!string.IsNullOrEmpty(posList))
             {
                 string[] tmpPosList = posList.Split(',');
@@ -547,7 +549,7 @@ namespace MagicLogFrx
 
             if (!string.IsNullOrEmpty(evenPrefix))
             {
-                string[] tmp = fullFilePath.Split('\\');
+                string[] tmp = fullFilePath.Split('\\', '/');
                 List<string> aux = new List<string>();
                 if (tmp.Length > 0)
                 {

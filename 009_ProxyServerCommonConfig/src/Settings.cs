@@ -287,7 +287,7 @@ namespace ProxyServerCommon.Config
                 _config.Save(ConfigurationSaveMode.Modified);
 
                 // The log line is written only after the file save returns without throwing.
-                BelraLia.Looging.Extended.ExtendedLogger.Write("ProxyServerContainer: Config settings saved", EventLogEntryType.Information);
+                BelraLia.Logging.Extended.ExtendedLogger.Write("ProxyServerContainer: Config settings saved", EventLogEntryType.Information);
             }
         }
 
@@ -542,11 +542,11 @@ namespace ProxyServerCommon.Config
                 }
                 catch (InvalidCastException ex)
                 {
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, value), EventLogEntryType.Error);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, value), EventLogEntryType.Error);
 
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
 
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
 
                     // Only an InvalidCastException sends the key back to its default. The key, the
                     // raw value and the exception are logged first so the bad entry can be found

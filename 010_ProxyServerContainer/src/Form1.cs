@@ -1,4 +1,4 @@
-using LogProxyServer.ProxyServer;
+using static LogProxyServer.ProxyServer;
 using System;
 using System.Windows.Forms;
 

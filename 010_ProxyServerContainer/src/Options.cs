@@ -1,5 +1,4 @@
 using CommandLine;
-using CommandLine.Text;
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;

@@ -1,6 +1,6 @@
 using CommandLine;
 using ProxyServerContainer.Install;
-using LogProxyServer.ProxyServer;
+using static LogProxyServer.ProxyServer;
 using System;
 using System.ServiceProcess;
 using System.Threading;
@@ -18,7 +18,7 @@ namespace ProxyServerContainer
             // Named, manual-reset event shared across processes: a --quit run sets it and an
             // --apps run waits on it. Manual reset keeps it signalled, so every waiting instance
             // wakes.
-            EventWaitHandle ExitApp = new EventWaitHandle(false, EventResetMode.ManualReset, "ProxyServerContainerAppExit");
+            EventWaitHandle ExitApp = new EventWaitHandle(false, EventResetMode.ManualReset, "ProxyServerContainerAppExit", out createNew);
             var options = new Options();
             // With no arguments, or when parsing fails, execution falls through to running as a
             // service.

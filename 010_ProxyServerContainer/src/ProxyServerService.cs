@@ -1,4 +1,4 @@
-using LogProxyServer.ProxyServer;
+using static LogProxyServer.ProxyServer;
 using System.ServiceProcess;
 using BelraLia.Logging.Extended;
 

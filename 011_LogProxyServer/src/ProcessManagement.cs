@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace LogProxyServer
 {

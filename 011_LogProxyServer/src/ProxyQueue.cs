@@ -10,14 +10,13 @@ using LogProxyServer.DAL;
 
 using ProxyServerCommon.Config;
 
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using CYRINO.Common.Formatter;
 using CYRINO.Common.Net;
 using CYRINO.Common.Utils;
 using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics.Contracts;
-using CYRINO.Common.Exceptions;
 using System.Security.Cryptography.X509Certificates;
 using LogProxyServer.Threads;
 using System.Collections.Concurrent;
@@ -261,8 +260,8 @@ namespace LogProxyServer
                             isOk = false;
 
                             // Fatal Error!
-                            BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                            BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                            BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                            BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                         }
 
                         string strData = "";
@@ -285,8 +284,8 @@ namespace LogProxyServer
                                     {
                                         isOk = false;
                                         // Fatal Error!
-                                        BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                        BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                                     }
                                 }
 
@@ -298,8 +297,8 @@ namespace LogProxyServer
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                         }
@@ -307,7 +306,7 @@ namespace LogProxyServer
 
                     Monitor.Exit(_statsLockObj);
 
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
 
                 }
             }
@@ -316,8 +315,8 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
         }
 
@@ -513,8 +512,8 @@ namespace LogProxyServer
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                             data = GetData();
@@ -531,8 +530,8 @@ namespace LogProxyServer
                                     {
                                         isOk = false;
                                         // Fatal Error!
-                                        BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                        BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                                     }
                                 }
 
@@ -547,8 +546,8 @@ namespace LogProxyServer
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                         }
@@ -556,7 +555,7 @@ namespace LogProxyServer
 
                     Monitor.Exit(_statsLockObj);
 
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
 
                 }
             }
@@ -565,8 +564,8 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
             finally
             {
@@ -656,8 +655,8 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Looging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
             finally
             {

@@ -13,7 +13,7 @@ using System.Configuration;
 using System.Text;
 using System.Diagnostics;
 using CYRINO.Common.Net;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace LogProxyServer
 {
@@ -163,7 +163,7 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
                 return false;
             }
             _listenerThread = new Thread(Listen);
@@ -177,7 +177,7 @@ namespace LogProxyServer
             {
                 // The file cache is only resent when caching is enabled; Stop checks the same
                 // setting before aborting this thread.
-                _fileCacheMaintenanceThread = new Thread(SysLogSendFilesFrx.Worker.DoFolders);
+                _fileCacheMaintenanceThread = new Thread(SysLogSendFilesDortalix.Worker.DoFolders);
                 _fileCacheMaintenanceThread.Start();
             }            
             return true;
@@ -229,11 +229,11 @@ namespace LogProxyServer
             }
             catch (ThreadAbortException tex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
             catch (SocketException ex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
         }
 
@@ -254,11 +254,11 @@ namespace LogProxyServer
             }
             catch (ThreadAbortException tex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
             catch (SocketException ex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
         }
 
@@ -271,7 +271,7 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
             finally
             {
@@ -310,7 +310,7 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-                BelraLia.Looging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
             finally
             {

@@ -77,7 +77,7 @@ namespace LogProxyServer
             // _listener from it.
             _listenerThread = new Thread(Listen);
             _cacheMaintenanceThread = new Thread(ProxyQueue.CacheMaintenance);
-            _fileCacheMaintenanceThread = new Thread(SysLogSendFilesFrx.Worker.DoFolders);
+            _fileCacheMaintenanceThread = new Thread(SysLogSendFilesDortalix.Worker.DoFolders);
             _listenerThread.Start(this);
             _cacheMaintenanceThread.Start();
             _fileCacheMaintenanceThread.Start();

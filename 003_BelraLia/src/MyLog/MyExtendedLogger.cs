@@ -22,9 +22,8 @@ namespace MyLog
         public static void EmergencyWrite(string LogString, string prefix = "Emergency", string logPath = @"C:\Temp")
         {
 
-            // The "hh" format is 12-hour, so 02:00 and 14:00 on the same day both map to the same
-            // "_..02.log" file, and their lines are appended together.
-            string logOutput = string.Format(@"{0}\{1}_{2}.log", logPath, prefix, DateTime.Now.ToString("yyyyMMddhh"));
+            // One file per hour of the 24-hour clock.
+            string logOutput = string.Format(@"{0}\{1}_{2}.log", logPath, prefix, DateTime.Now.ToString("yyyyMMddHH"));
 
             // Any failure is swallowed so that emergency logging never throws.
             try
@@ -35,8 +34,7 @@ namespace MyLog
                 using (System.IO.FileStream fs = new System.IO.FileStream(logOutput, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
                 using (System.IO.StreamWriter w = new System.IO.StreamWriter(fs))
                 {
-                    // This time is also 12-hour with no AM/PM marker.
-                    String FullLine = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToString("hh:mm:ss.fff") + " : " + LogString;
+                    String FullLine = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToString("HH:mm:ss.fff") + " : " + LogString;
                     w.WriteLine(FullLine);
                 }
             }

@@ -1,7 +1,7 @@
 using System;
 using System.Configuration;
 using System.Reflection;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using System.Xml.Serialization;
 
 namespace MagicEvtFrx.Config

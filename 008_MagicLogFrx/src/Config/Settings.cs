@@ -1,7 +1,7 @@
 using System.Configuration;
 using System.Diagnostics;
 using System.Reflection;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 namespace MagicLogFrx.Config
 {
     public class Settings

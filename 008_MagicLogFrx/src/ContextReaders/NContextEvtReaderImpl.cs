@@ -1,5 +1,5 @@
 using System;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using MagicLogFrx.Configuration;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using MagicLogFrx.Data;
 using System.Diagnostics;
 using MagicLogFrx.Configuration;

@@ -229,7 +229,7 @@ namespace MagicLogFrx.Data
                     using (BinaryWriter bw = new BinaryWriter(File.Open(dataBasePath, FileMode.Create)))
                     {
                         bw.Write(datab);
-                        BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("DataOperationsDB: Database restored to {0}", dataBasePath), System.Diagnostics.EventLogEntryType.Information);
+                        BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("DataOperationsDB: Database restored to {0}", dataBasePath), System.Diagnostics.EventLogEntryType.Information);
                     }
 
                 }

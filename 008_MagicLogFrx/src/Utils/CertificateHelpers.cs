@@ -1,6 +1,6 @@
 using System.Configuration;
 using System.Security.Cryptography.X509Certificates;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace MagicLogFrx.Utils
 {

@@ -9,10 +9,12 @@ using CYRINO.Common.Utils;
 
 using ProxyServerCommon.Config;
 
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace LogProxyServer.Connections
 {
+    using Settings = ProxyServerCommon.Config.Settings;
+
     /// <summary>
     /// Manages a pool of connections for sending messages.
     /// </summary>
@@ -156,8 +158,7 @@ namespace LogProxyServer.Connections
                         {
                             if (connections[index].IsOk)
                             {
-                                // The pool appends its own line break, so a caller that already
-                                // added one sends a blank line after each message.
+                                // The pool appends the line break that ends each message.
                                 messageToSend = message + Environment.NewLine;
 
                                 // One retry on IOException: the first failure is swallowed and the

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace LogProxyServer.Queue
 {

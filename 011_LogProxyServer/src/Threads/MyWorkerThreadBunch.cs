@@ -4,12 +4,14 @@ using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using LogProxyServer.Connections;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using CYRINO.Common.Net;
 using ProxyServerCommon.Config;
 
 namespace LogProxyServer.Threads
 {
+    using Settings = ProxyServerCommon.Config.Settings;
+
     public class MyWorkerThreadBunch
     {
         /// <summary>
@@ -95,9 +97,8 @@ namespace LogProxyServer.Threads
                             connectionPool.CreateConnections();
                             try
                             {
-                                // Send appends another line break, so each message goes out
-                                // followed by two.
-                                message = qm.Message + Environment.NewLine;
+                                // Send appends the line break.
+                                message = qm.Message;
                                 isOK = connectionPool.Send(message);
                                 // Undelivered lines are cached to file only when persistible and
                                 // caching is enabled; otherwise they are lost.
@@ -109,8 +110,8 @@ namespace LogProxyServer.Threads
                             catch (Exception ex)
                             {
                                 isOK = false;
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
                             qm = ProxyQueue.GetData();
 
@@ -128,8 +129,8 @@ namespace LogProxyServer.Threads
                 catch (ThreadAbortException) { }
                 catch (Exception ex)
                 {
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                    BelraLia.Looging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                 }
                 finally
                 {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace LogProxyServer.Utils
 {

@@ -57,4 +57,11 @@ namespace FileWatcher
 		{
 		}
 	}
+
+	/// <summary>
+	/// An extended FileSystemWatcher, the watcher that WatcherExEventArgs and WatchersExList hold.
+	/// </summary>
+	public class FileSystemWatcherEx : FileSystemWatcher
+	{
+	}
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using SysLogSendFilesDortalix.Context;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using System.Configuration;

@@ -8,7 +8,7 @@ using System.IO;
 using System.Configuration;
 using System.Net.Sockets;
 using FileWatcher;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 using SysLogSendFilesDortalix.Configuration;
 using SysLogSendFilesDortalix.Utils;

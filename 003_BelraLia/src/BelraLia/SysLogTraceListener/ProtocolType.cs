@@ -3,7 +3,6 @@ using Microsoft.Practices.EnterpriseLibrary.Logging;
 using MyLog;
 using CYRINO.Common;
 using System.Security.Permissions;
-using Microsoft.Practices.EnterpriseLibrary.Logging.TraceListeners;
 
 namespace BelraLia.SysLogTraceListener
 {

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 using UniqueFileIdMagicLogFrx.WinAPI;
 using NativeMethods = UniqueFileIdMagicLogFrx.WinAPI.NativeMethods;
 

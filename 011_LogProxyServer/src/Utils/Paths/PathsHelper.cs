@@ -1,6 +1,5 @@
 using System;
 
-using LogProxyServer.Utils.Paths.Exceptions;
 using System.IO;
 
 namespace LogProxyServer.Utils.Paths

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 
-using BelraLia.Looging.Extended;
+using BelraLia.Logging.Extended;
 
 namespace SysLogSendFilesDortalix.Utils
 {
