@@ -18,7 +18,7 @@ namespace MagicLogFrx.Configuration
     /// </summary>
     public class FolderElement : ConfigurationElement
     {
-        [ConfigurationProperty("name", IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("name", IsKey = true)]
         public string Name
         {
             get { return (string)this["name"]; }

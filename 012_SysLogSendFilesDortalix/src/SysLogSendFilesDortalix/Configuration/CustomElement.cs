@@ -7,7 +7,7 @@ namespace SysLogSendFilesDortalix.Configuration
     /// </summary>
     public class CustomElement : ConfigurationElement
     {
-        [ConfigurationProperty("name", IsRequired = true, IsKey = true)]
+        [ConfigurationProperty("name", IsKey = true)]
         public string Name
         {
             get { return (string)this["name"]; }
