@@ -336,13 +336,15 @@ namespace MagicLogFrx
                         if (array.Length > 0)
                         {
                             // Reconnects when the connection is not usable. If that also fails,
-                            // reading of this file stops and the remaining lines are not sent.
+                            // reading of this file stops and its stored place is kept (nothing is
+                            // saved), so the file is retried from there.
                             if (!mytcpClient.IsOk)
                             {
                                 mytcpClient.Connect(workingFile.ConfigFolderLog.SendingSecure);
                                 if (!mytcpClient.IsOk)
                                 {
-                                    break;
+                                    contextReader = null;
+                                    return;
                                 }
                             }
 
@@ -374,8 +376,6 @@ namespace MagicLogFrx
                 if (deleteFile)
                 {
                     ExtendedLogger.Write(string.Format("Deleting file: {0}", workingFile.FileName), System.Diagnostics.EventLogEntryType.Information);
-
-                    File.Delete(workingFile.FileName);
                 }
             }
             catch (System.Data.SQLite.SQLiteException ex)
@@ -413,7 +413,8 @@ namespace MagicLogFrx
                     }
                 }
 
-                // A deleted file has its state record removed instead of saved.
+                // A deleted file has its state record removed instead of saved; the record is
+                // found by the file's id, so it is removed before the file.
                 if (deleteFile)
                 {
                     // _syncDb is static, so database writes are serialised across all parallel
@@ -422,6 +423,7 @@ namespace MagicLogFrx
                     {
                         DBLogFileStateOperations.DeleteByFileName(workingFile.FileName);
                     }
+                    File.Delete(workingFile.FileName);
                 }
                 else
                 {
