@@ -641,7 +641,7 @@ namespace LogProxyServer
                     }
 
                     // Because this thread resets the shared event, a worker waiting on the same
-                    // event may miss a signal.
+                    // event may miss a signal; the workers wait at most a second.
                     _dataAddedEvent.Reset();
 
                     SendOriginTags();

@@ -209,7 +209,9 @@ namespace Tests
                 {
                     while (true)
                     {
-                        listener.AcceptTcpClient().Close();
+                        var client = listener.AcceptTcpClient();
+                        client.Client.LingerState = new LingerOption(true, 0);
+                        client.Close();
                         Interlocked.Increment(ref accepted);
                     }
                 }
@@ -272,7 +274,7 @@ namespace Tests
                             record();
                             using (var client = new TcpClient("127.0.0.1", (int)AppDomain.CurrentDomain.GetData("port")))
                                 client.GetStream().Write(Encoding.UTF8.GetBytes("from the window\n"), 0, 16);
-                            Thread.Sleep(1000);
+                            Thread.Sleep(3000);
                             if ((bool)AppDomain.CurrentDomain.GetData("close"))
                                 call("Form1_FormClosed", new FormClosedEventArgs(CloseReason.UserClosing));
                             else

@@ -121,9 +121,9 @@ namespace LogProxyServer.Threads
                             }
                         }
                         ExtendedLogger.Write(string.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
-                        // Waits for the shared event after the queue is drained; _exit is only
-                        // checked again once the event is signalled.
-                        _event.WaitOne();
+                        // Waits for the shared event after the queue is drained, at most a second:
+                        // CacheMaintenance3 resets the same event, so a signal can be missed.
+                        _event.WaitOne(1000);
                     }
                 }
                 catch (ThreadAbortException) { }
