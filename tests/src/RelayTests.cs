@@ -289,5 +289,68 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void Service_StartsTheRelayOnStartAndStopsItOnStop()
+        {
+            using (var collector = new Collector())
+            {
+                var relay = new Relay(collector.Port);
+                using (var run = new ProgramRun("ProxyServerContainer.exe", relay.Config(), "", null, "mono-service -l:{folder}/service.lock"))
+                {
+                    string lockFile = Path.Combine(run.Folder, "service.lock");
+                    Assert.True(TestPaths.WaitUntil(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20), run.Output);
+                    string pid = File.ReadAllText(lockFile).Trim();
+                    try
+                    {
+                        relay.WaitUntilListening();
+                        relay.Send("through the service\n");
+                        Assert.True(collector.WaitFor(l => l == "through the service"));
+                    }
+                    finally
+                    {
+                        System.Diagnostics.Process.Start("kill", "-TERM " + pid).WaitForExit();
+                    }
+                    string log = Path.Combine(relay.Folder, "relay.log");
+                    Assert.True(TestPaths.WaitUntil(() => File.ReadAllText(log).Contains("Service Stopped..."), 20));
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", relay.TcpPort).Close());
+                }
+            }
+        }
+
+        [Fact]
+        public void CommandLine_InstallWritesTheProgramsPathUnderItsPort_AndTheOtherOptionsEnd()
+        {
+            var relay = new Relay(1);
+            string portFile = "/usr/share/belralia/ProxyServerContainer/" + relay.TcpPort;
+            foreach (var expected in new Dictionary<string, string> { { "-i", "Installing..." }, { "-u", "Uninstalling..." }, { "--help", "-a --apps" }, { "-q", "" } })
+            {
+                using (var run = new ProgramRun("ProxyServerContainer.exe", relay.Config(), expected.Key))
+                {
+                    Assert.True(run.WaitForExit(30), expected.Key);
+                    Assert.Contains(expected.Value, run.Output);
+                    if (expected.Key == "-i")
+                        Assert.Equal(Path.Combine(run.Folder, "ProxyServerContainer.exe"), File.ReadAllText(portFile).Trim());
+                }
+            }
+            File.Delete(portFile);
+        }
+
+        [Fact]
+        public void AppHelper_StartsTheContainerWithAppsAndQuit()
+        {
+            string folder = TestPaths.NewFolder();
+            using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { "ProxyServerContainerPath", FileSenderTests.Recorder(folder) } }, null)))
+            {
+                sandbox.Run(() =>
+                {
+                    LogProxyServer.Utils.AppHelper.Start();
+                    Thread.Sleep(500);
+                    LogProxyServer.Utils.AppHelper.Stop();
+                });
+            }
+            Assert.True(TestPaths.WaitUntil(() => File.Exists(Path.Combine(folder, "arguments.txt")) && File.ReadAllLines(Path.Combine(folder, "arguments.txt")).Length == 2, 10));
+            Assert.Equal(new[] { "-apps", "-quit" }, File.ReadAllLines(Path.Combine(folder, "arguments.txt")));
+        }
     }
 }
