@@ -352,5 +352,35 @@ namespace Tests
             Assert.True(TestPaths.WaitUntil(() => File.Exists(Path.Combine(folder, "arguments.txt")) && File.ReadAllLines(Path.Combine(folder, "arguments.txt")).Length == 2, 10));
             Assert.Equal(new[] { "-apps", "-quit" }, File.ReadAllLines(Path.Combine(folder, "arguments.txt")));
         }
+
+        [Fact]
+        public void ProxySettings_LoadEachKeyOrItsDefault_AndSaveChangesBack()
+        {
+            var relay = new Relay(1514);
+            relay.Settings["StoreName"] = "Root";
+            relay.Settings["StoreLocation"] = "LocalMachine";
+            using (var sandbox = new Sandbox(relay.Config()))
+            {
+                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe"), "");
+                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe.config"), ConfigFile.Xml(new Dictionary<string, string> { { "StoreName", "" }, { "StoreLocation", "" } }, null));
+                sandbox.Run(() =>
+                {
+                    var settings = ProxyServerCommon.Config.Settings.Instance;
+                    string loaded = string.Join(";", settings.SendingPort, settings.MyStoreName, settings.MyStoreLocation, settings.OriginTagTagList, settings.AddTag);
+                    settings.SendingPort = 2514;
+                    settings.MyStoreName = StoreName.CertificateAuthority;
+                    settings.Save();
+                    settings.LoadSettings(ProxyServerCommon.Config.Settings.Path);
+                    string reloaded = string.Join(";", settings.SendingPort, settings.MyStoreName);
+                    settings.LoadSettings(Path.Combine(Path.GetDirectoryName(ProxyServerCommon.Config.Settings.Path), "empty.exe"));
+                    string defaults = string.Join(";", settings.StartOptions, settings.ListeningPort, settings.UdpEncoding, settings.AddTag, settings.MaxConnections, settings.MaxThreads,
+                        settings.BufferLimit, settings.DelayLimit, settings.MyStoreName, settings.MyStoreLocation, settings.EnableCache, settings.PrivateFolder, settings.DaysRemain,
+                        settings.HeartBeatTag, settings.TokenSeparator);
+                    AppDomain.CurrentDomain.SetData("result", loaded + "/" + reloaded + "/" + defaults);
+                });
+                Assert.Equal("1514;Root;LocalMachine;relay,test;True/2514;CertificateAuthority/B;0;WINDOWS-1252;False;5;1;100000;5000;My;CurrentUser;False;.\\;7;box.stat.win.heartbeat;|", sandbox["result"]);
+                Assert.Contains("value=\"2514\"", File.ReadAllText(sandbox.ConfigPath));
+            }
+        }
     }
 }
