@@ -227,27 +227,25 @@ namespace Tests
             {
                 sandbox.Run(() =>
                 {
-                    var ev = new ManualResetEvent(false);
-                    var bunch = new LogProxyServer.Threads.MyWorkerThreadBunch("127.0.0.1", 0, false, null, null, 3, 1, ev);
-                    Thread.Sleep(300);
-                    for (int i = 0; i < 6; i++)
-                    {
-                        ProxyQueue.AddData(new QueueMessage { Message = "persistible " + i, IsPersistible = true });
-                        ProxyQueue.AddData(new QueueMessage { Message = "heartbeat " + i, IsPersistible = false });
-                    }
+                    var dataAdded = (ManualResetEvent)typeof(ProxyQueue).GetField("_dataAddedEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    var bunch = new LogProxyServer.Threads.MyWorkerThreadBunch("127.0.0.1", 0, false, null, null, 3, 1, dataAdded);
                     bunch.StartNewThread("worker");
-                    for (int i = 0; i < 100 && !ProxyQueue.IsEmpty(); i++)
-                        Thread.Sleep(100);
                     Thread.Sleep(500);
+                    for (int i = 0; i < 3; i++)
+                    {
+                        ProxyQueue.AddData(new QueueMessage { Message = "heartbeat " + i, IsPersistible = false });
+                        Thread.Sleep(300);
+                        ProxyQueue.AddData(new QueueMessage { Message = "persistible " + i, IsPersistible = true });
+                        Thread.Sleep(300);
+                    }
                     bunch.CloseAll();
-                    ev.Set();
+                    dataAdded.Set();
                 });
             }
             listener.Stop();
             string cached = string.Concat(Directory.GetFiles(cache).Select(File.ReadAllText));
-            Assert.Contains("persistible 5", cached);
-            Assert.DoesNotContain("heartbeat", cached);
-            Assert.True(accepted >= 2);
+            Assert.Equal(new[] { "persistible 0", "persistible 1", "persistible 2" }, cached.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.True(accepted >= 4);
         }
 
         [Fact]
