@@ -201,6 +201,8 @@ namespace LogProxyServer
             }
             _listenerThread.Join();
             _reciverThread.Join();
+            // A new UDP socket, bound as in the constructor, for the next Start.
+            _receiver = new UdpClient(UdpListeningPort);
         }
 
         private void StartSettings()

@@ -251,39 +251,35 @@ namespace Tests
         [Fact]
         public void Window_StartsAndStopsTheRelay_AndClosingStopsARunningOne()
         {
-            foreach (bool closeWhileRunning in new[] { false, true })
+            using (var collector = new Collector())
             {
-                using (var collector = new Collector())
+                var relay = new Relay(collector.Port);
+                using (var sandbox = new Sandbox(relay.Config()))
                 {
-                    var relay = new Relay(collector.Port);
-                    using (var sandbox = new Sandbox(relay.Config()))
+                    sandbox["port"] = relay.TcpPort;
+                    sandbox.Run(() =>
                     {
-                        sandbox["close"] = closeWhileRunning;
-                        sandbox["port"] = relay.TcpPort;
-                        sandbox.Run(() =>
-                        {
-                            var form = new ProxyServerContainer.Form1();
-                            Func<string, object> field = name => typeof(ProxyServerContainer.Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                            Action<string, EventArgs> call = (name, args) => typeof(ProxyServerContainer.Form1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, args });
-                            string states = "";
-                            Action record = () => states += ((Button)field("btnStart")).Enabled + "|" + ((Button)field("btnStop")).Enabled + ";";
-                            record();
-                            call("btnStart_Click", EventArgs.Empty);
-                            record();
-                            using (var client = new TcpClient("127.0.0.1", (int)AppDomain.CurrentDomain.GetData("port")))
-                                client.GetStream().Write(Encoding.UTF8.GetBytes("from the window\n"), 0, 16);
-                            Thread.Sleep(3000);
-                            if ((bool)AppDomain.CurrentDomain.GetData("close"))
-                                call("Form1_FormClosed", new FormClosedEventArgs(CloseReason.UserClosing));
-                            else
-                                call("btnStop_Click", EventArgs.Empty);
-                            record();
-                            AppDomain.CurrentDomain.SetData("result", states + string.Join(";", ((ListBox)field("listBox1")).Items.Cast<object>()));
-                        });
-                        Assert.Equal("True|False;False|True;" + (closeWhileRunning ? "False|True;" : "True|False;") + "Server Started...;Server Stopped...", sandbox["result"]);
-                        Assert.True(collector.WaitFor(l => l == "from the window"));
-                        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", relay.TcpPort).Close());
-                    }
+                        var form = new ProxyServerContainer.Form1();
+                        Func<string, object> field = name => typeof(ProxyServerContainer.Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                        Action<string, EventArgs> call = (name, args) => typeof(ProxyServerContainer.Form1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, args });
+                        string states = "";
+                        Action record = () => states += ((Button)field("btnStart")).Enabled + "|" + ((Button)field("btnStop")).Enabled + ";";
+                        record();
+                        call("btnStart_Click", EventArgs.Empty);
+                        record();
+                        call("btnStop_Click", EventArgs.Empty);
+                        record();
+                        call("btnStart_Click", EventArgs.Empty);
+                        using (var client = new TcpClient("127.0.0.1", (int)AppDomain.CurrentDomain.GetData("port")))
+                            client.GetStream().Write(Encoding.UTF8.GetBytes("from the window\n"), 0, 16);
+                        Thread.Sleep(3000);
+                        call("Form1_FormClosed", new FormClosedEventArgs(CloseReason.UserClosing));
+                        record();
+                        AppDomain.CurrentDomain.SetData("result", states + string.Join(";", ((ListBox)field("listBox1")).Items.Cast<object>()));
+                    });
+                    Assert.Equal("True|False;False|True;True|False;False|True;Server Started...;Server Stopped...;Server Started...;Server Stopped...", sandbox["result"]);
+                    Assert.True(collector.WaitFor(l => l == "from the window"));
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", relay.TcpPort).Close());
                 }
             }
         }

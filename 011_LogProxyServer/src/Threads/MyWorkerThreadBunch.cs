@@ -37,6 +37,8 @@ namespace LogProxyServer.Threads
                                                int maxConnections, int maxThreads,
                                                ManualResetEvent ev)
         {
+            // A new bunch runs again after CloseAll stopped an earlier one.
+            _exit = false;
             _event = ev;
             _maxConnections = maxConnections;
             _maxThreads = maxThreads;
