@@ -401,8 +401,8 @@ namespace LogProxyServer
             }
         
             // Fields are HeartBeat, session id, process list, machine name and IPv4 address. Each
-            // field is followed by the separator, and the message ends with a newline.
-            string dataReceived = String.Format("HeartBeat{0}{1}{2}{3}{4}{5}{6}{7}{8}{9}", tokenSeparator, sessionId, tokenSeparator, processList, tokenSeparator, Environment.MachineName, tokenSeparator, LocalIPAddress(), tokenSeparator, Environment.NewLine);
+            // field is followed by the separator; the sender adds the line break.
+            string dataReceived = String.Format("HeartBeat{0}{1}{2}{3}{4}{5}{6}{7}{8}", tokenSeparator, sessionId, tokenSeparator, processList, tokenSeparator, Environment.MachineName, tokenSeparator, LocalIPAddress(), tokenSeparator);
 
             byte[] syslogData = BelraLiaLogMessageFormater.PrepareSyslogMessage((int)SyslogMessageSeverity.Information, dataReceived, DateTime.Now.ToUniversalTime(), heartBeatTag);
             string strData = EncodingHelper.GetEncoding().GetString(syslogData);

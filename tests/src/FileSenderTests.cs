@@ -154,29 +154,31 @@ namespace Tests
             Assert.False(File.Exists(file + ".cfx"));
         }
 
-        internal static string Recorder(string folder)
+        /// <summary>Runs startStop with the setting naming a script that records its arguments.</summary>
+        internal static void AssertStartsWithAppsThenQuit(string setting, CrossAppDomainDelegate startStop)
         {
+            string folder = TestPaths.NewFolder();
             string script = Path.Combine(folder, "program.sh");
-            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" >> " + Path.Combine(folder, "arguments.txt") + "\n");
+            string arguments = Path.Combine(folder, "arguments.txt");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" >> " + arguments + "\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
-            return script;
+            using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { setting, script } }, null)))
+            {
+                sandbox.Run(startStop);
+            }
+            Assert.True(TestPaths.WaitUntil(() => File.Exists(arguments) && File.ReadAllLines(arguments).Length == 2, 10));
+            Assert.Equal(new[] { "-apps", "-quit" }, File.ReadAllLines(arguments));
         }
 
         [Fact]
         public void AppHelper_StartsTheSenderProgramWithAppsAndQuit()
         {
-            string folder = TestPaths.NewFolder();
-            using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { "SysLogSendFilePath", Recorder(folder) } }, null)))
+            AssertStartsWithAppsThenQuit("SysLogSendFilePath", () =>
             {
-                sandbox.Run(() =>
-                {
-                    SysLogSendFilesDortalix.Utils.AppHelper.Start();
-                    Thread.Sleep(500);
-                    SysLogSendFilesDortalix.Utils.AppHelper.Stop();
-                });
-            }
-            Assert.True(TestPaths.WaitUntil(() => File.Exists(Path.Combine(folder, "arguments.txt")) && File.ReadAllLines(Path.Combine(folder, "arguments.txt")).Length == 2, 10));
-            Assert.Equal(new[] { "-apps", "-quit" }, File.ReadAllLines(Path.Combine(folder, "arguments.txt")));
+                SysLogSendFilesDortalix.Utils.AppHelper.Start();
+                Thread.Sleep(500);
+                SysLogSendFilesDortalix.Utils.AppHelper.Stop();
+            });
         }
     }
 }

@@ -140,6 +140,7 @@ namespace Tests
                     Assert.Equal(Environment.MachineName, fields[3]);
                     Assert.True(IPAddress.TryParse(fields[4], out IPAddress address) && address.AddressFamily == AddressFamily.InterNetwork);
                     Assert.True(collector.WaitFor(l => l.EndsWith(" box.origin: relay,test")));
+                    Assert.DoesNotContain("", collector.Lines);
                 }
             }
         }
@@ -333,18 +334,12 @@ namespace Tests
         [Fact]
         public void AppHelper_StartsTheContainerWithAppsAndQuit()
         {
-            string folder = TestPaths.NewFolder();
-            using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { "ProxyServerContainerPath", FileSenderTests.Recorder(folder) } }, null)))
+            FileSenderTests.AssertStartsWithAppsThenQuit("ProxyServerContainerPath", () =>
             {
-                sandbox.Run(() =>
-                {
-                    LogProxyServer.Utils.AppHelper.Start();
-                    Thread.Sleep(500);
-                    LogProxyServer.Utils.AppHelper.Stop();
-                });
-            }
-            Assert.True(TestPaths.WaitUntil(() => File.Exists(Path.Combine(folder, "arguments.txt")) && File.ReadAllLines(Path.Combine(folder, "arguments.txt")).Length == 2, 10));
-            Assert.Equal(new[] { "-apps", "-quit" }, File.ReadAllLines(Path.Combine(folder, "arguments.txt")));
+                LogProxyServer.Utils.AppHelper.Start();
+                Thread.Sleep(500);
+                LogProxyServer.Utils.AppHelper.Stop();
+            });
         }
 
         [Fact]
