@@ -269,10 +269,15 @@ namespace MagicLogFrx
             NContextReader contextReader = null;
             try
             {
-                contextReader = NContextReader.Create(workingFile.FileName, workingFile.FileName,
-                                                     workingFile.ConfigFolderLog.LineEndsWith, workingFile.ConfigFolderLog.FileFormat
-                                                     , null
-                                                     );
+                // The reader loads the file's stored state, so it is made under the same lock as
+                // the writes: a read beside a write fails with "database is locked".
+                lock (_syncDb)
+                {
+                    contextReader = NContextReader.Create(workingFile.FileName, workingFile.FileName,
+                                                         workingFile.ConfigFolderLog.LineEndsWith, workingFile.ConfigFolderLog.FileFormat
+                                                         , null
+                                                         );
+                }
 
                 // Null lines from the reader are dropped.
                 var log = from line in contextReader

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xunit;
 
@@ -18,7 +19,8 @@ namespace Tests
         {
             var settings = new Dictionary<string, string>
             {
-                { "StartOptions", "N" }, { "EnableFolders", enableFolders.ToString() }, { "PollingInterval", "1" }, { "MaxDegreeOfParallelism", "2" }
+                { "StartOptions", "N" }, { "EnableFolders", enableFolders.ToString() }, { "PollingInterval", "1" }, { "MaxDegreeOfParallelism", "2" },
+                { "CertiticateSubjectDistinguishedName", TestPaths.TestCertificate().Subject }
             };
             foreach (var setting in more ?? new Dictionary<string, string>())
                 settings[setting.Key] = setting.Value;
@@ -59,9 +61,18 @@ namespace Tests
             File.WriteAllText(Path.Combine(plain, "skipped.txt"), "not matched\n");
             File.WriteAllText(Path.Combine(multi, "m.log"), "start of\nrecord;\n");
             int folderPosition = Array.IndexOf(plain.Split('/'), "plain");
+            string secure = Path.Combine(root, "secure");
+            Directory.CreateDirectory(secure);
+            File.WriteAllText(Path.Combine(secure, "s.log"), "over tls\n");
+            var machineStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            machineStore.Open(OpenFlags.ReadWrite);
+            machineStore.Add(TestPaths.TestCertificate());
+            machineStore.Close();
 
+            using (var tlsCollector = new Collector(secure: true))
             using (var collector = new Collector())
             using (var run = Start(Config(Path.Combine(root, "MagicLog.log"),
+                Folder("secure", secure, tlsCollector.Port, "sendingSecure=\"true\" senderTag=\"tag.tls\"") +
                 Folder("plain", plain, collector.Port, string.Format("filePattern=\"*.log\" ignoreLineStartsWith=\"#\" senderTag=\"tag.{{0}}.{{1}}\" senderTagPathPosList=\"{0},{1}\"", folderPosition, folderPosition + 1)) +
                 Folder("multi", multi, collector.Port, "lineEndsWith=\";\" parser0=\"^(.*);\" selectParserGroup0=\"1\" parser=\"(\\w+) of\\s+(\\w+)\" selectParserGroups=\"2,1\" separator=\"|\" eventPrefix=\"@file\" senderTag=\"tag.multi\""))))
             {
@@ -73,6 +84,7 @@ namespace Tests
                     "tag.multi: m.log|record|start", "tag.plain.a.log: first", "tag.plain.a.log: second", "tag.plain.b.log: b1"
                 }, collector.Lines.Select(l => l.Substring(l.IndexOf(" tag.") + 1)).OrderBy(l => l));
                 Assert.All(collector.Lines, l => Assert.StartsWith("<46>", l));
+                Assert.True(tlsCollector.WaitFor(l => l.EndsWith(" tag.tls: over tls")), run.Output);
 
                 File.AppendAllText(Path.Combine(plain, "a.log"), "third\n");
                 File.WriteAllText(Path.Combine(plain, "b.log"), "x\n");

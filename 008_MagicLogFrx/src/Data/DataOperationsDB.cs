@@ -162,18 +162,21 @@ namespace MagicLogFrx.Data
                 cmd.CommandText = selectQuery;
                 cmd.Parameters.AddWithValue("@fileId", fileId ?? string.Empty);
 
-                SQLiteDataReader r = cmd.ExecuteReader();
-
-                if (r.Read())
+                // The reader is closed here: left open, it keeps the database locked, so that
+                // every later write fails.
+                using (SQLiteDataReader r = cmd.ExecuteReader())
                 {
-                    fileStateItem = new LogFileStateItem();
-                    fileStateItem.FileId = r.GetString(0);
-                    fileStateItem.FileName = r.GetString(1);
-                    long position = 0;
-                    long.TryParse(r.GetString(2), out position);
-                    fileStateItem.Position = position;
-                    fileStateItem.Continue = bool.Parse(r.GetString(3));
-                    fileStateItem.LastTimeProcessed = r.GetDateTime(4);
+                    if (r.Read())
+                    {
+                        fileStateItem = new LogFileStateItem();
+                        fileStateItem.FileId = r.GetString(0);
+                        fileStateItem.FileName = r.GetString(1);
+                        long position = 0;
+                        long.TryParse(r.GetString(2), out position);
+                        fileStateItem.Position = position;
+                        fileStateItem.Continue = bool.Parse(r.GetString(3));
+                        fileStateItem.LastTimeProcessed = r.GetDateTime(4);
+                    }
                 }
             }
             return fileStateItem;
