@@ -237,6 +237,10 @@ namespace LogProxyServer
             {
                 BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
             }
+            catch (InvalidOperationException)
+            {
+                // Stop closed the socket while this thread was not blocked on it.
+            }
         }
 
         private static void Receive(object obj)
@@ -261,6 +265,10 @@ namespace LogProxyServer
             catch (SocketException ex)
             {
                 BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
+            catch (InvalidOperationException)
+            {
+                // Stop closed the socket while this thread was not blocked on it.
             }
         }
 
