@@ -76,10 +76,7 @@ namespace Tests
         [Fact]
         public void Crusher_RetriesARefusedCollector_AndSendsOverTlsWithTheStoreCertificate()
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(TestPaths.TestCertificate());
-            store.Close();
+            TestPaths.AddTestCertificate(StoreLocation.CurrentUser);
             string logs = TestPaths.NewFolder();
             string log = Path.Combine(logs, Environment.MachineName + ".log");
             File.WriteAllLines(log, new[] { "secure line" });

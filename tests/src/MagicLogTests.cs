@@ -64,10 +64,7 @@ namespace Tests
             string secure = Path.Combine(root, "secure");
             Directory.CreateDirectory(secure);
             File.WriteAllText(Path.Combine(secure, "s.log"), "over tls\n");
-            var machineStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            machineStore.Open(OpenFlags.ReadWrite);
-            machineStore.Add(TestPaths.TestCertificate());
-            machineStore.Close();
+            TestPaths.AddTestCertificate(StoreLocation.LocalMachine);
 
             using (var tlsCollector = new Collector(secure: true))
             using (var collector = new Collector())

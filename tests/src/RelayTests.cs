@@ -102,10 +102,7 @@ namespace Tests
         [Fact]
         public void Relay_SendsCompressedOverTlsWithTheStoreCertificate()
         {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(TestPaths.TestCertificate());
-            store.Close();
+            TestPaths.AddTestCertificate(StoreLocation.CurrentUser);
             using (var collector = new Collector(secure: true, gzip: true))
             {
                 var relay = new Relay(collector.Port);
