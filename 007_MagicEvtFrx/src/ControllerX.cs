@@ -74,9 +74,9 @@ public class ControllerX
         try
         {
             mfm = new MachinesFileManager(_file, _machinesListFileEncrypted);
-            // If loading throws, the machine list stays as it was (empty on first start) and the
+            // If loading fails, the machine list stays as it was (empty on first start) and the
             // loop below polls nothing.
-            _machines = mfm.GetMachines();
+            _machines = mfm.GetMachines() ?? _machines;
             Console.WriteLine("file {0} loaded ok", _file);
         }
         catch (Exception ex)

@@ -366,7 +366,7 @@ namespace MagicEvtFrx
                     try
                     {
                         // Records that failed to format are skipped but still advance the saved ID
-                        // in the finally below.
+                        // below.
                         if (!continueProcess)
                         {
                             server.SendMessage(byteMessage);
@@ -381,15 +381,13 @@ namespace MagicEvtFrx
                             ExtendedLogger.Write(string.Format("RecordId: {0}, RecordMachine: {1}, RemoteMachine: {2}", eventLogRecord.RecordId, eventLogRecord.MachineName, _serverName), System.Diagnostics.EventLogEntryType.Error);
                         }
                         catch (Exception) { }
-                        // A send failure stops this log; the finally still records this record's
-                        // ID, so the unsent record is not sent again.
+                        // A send failure stops this log before this record's ID is recorded, so
+                        // the unsent record is sent again on the next poll.
                         break;
                     }
-                    finally
-                    {
-                        // Runs for sent, skipped and failed records alike.
-                        eventRecordID = (long)eventdetail.RecordId;
-                    }
+
+                    // Sent and skipped records alike advance the saved ID.
+                    eventRecordID = (long)eventdetail.RecordId;
 
                     Console.WriteLine("Record ID: {0}", eventRecordID);        
 

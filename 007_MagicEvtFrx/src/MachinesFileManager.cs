@@ -34,26 +34,27 @@ namespace MagicEvtFrx
             var machines = LoadMachines(true);
 
             // Output goes to a side file named after the source with ".enc" appended, for example
-            // "machines.xml.enc", with one MachineItem.ToString() line per machine; an existing
-            // side file is overwritten.
-            using (StreamWriter sw = new StreamWriter(_file + ".enc"))
-            {
-                string str = "";
-                for (int i = 0; i < machines.Count; i++)
-                {
-                    str = machines[i].ToString();
-                    sw.WriteLine(str);
-                }
-
-            }
-        
-
-        
+            // "machines.xml.enc": the same machines list with every password encrypted, which
+            // can be used as MachinesListFile. An existing side file is overwritten.
+            SaveToFile(machines, _file + ".enc", true);
         }
 
 
+       /// <summary>
+       /// With encrypt, each machine whose password is still plain is marked Encrypted and gets
+       /// its password set again, which the setter stores encrypted; encrypted ones stay as they are.
+       /// </summary>
        public static void SaveToFile(List<Config.MachineItem> machines, string file, bool encrypt)
        {
+           foreach (var machine in machines)
+           {
+               if (encrypt && !machine.Encrypted)
+               {
+                   string password = machine.Password;
+                   machine.Encrypted = true;
+                   machine.Password = password;
+               }
+           }
            ObjectXMLSerializer<List<Config.MachineItem>>.Save(machines, file);
        }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using MagicEvtFrx;
 using Xunit;
 
@@ -25,12 +26,12 @@ namespace Tests
             File.Copy(file + ".tmp", file, true);
         }
 
-        private static string Config(string folder, int port)
+        private static string Config(string folder, int port, string machinesFile = "machines.xml")
         {
             return ConfigFile.Xml(new Dictionary<string, string>
             {
                 { "StartOptions", "N" }, { "PollingInterval", "1" }, { "MaxDegreeOfParallelism", "4" },
-                { "MachinesListFile", Path.Combine(folder, "machines.xml") }, { "MachinesListFileEncrypted", "true" },
+                { "MachinesListFile", Path.Combine(folder, machinesFile) }, { "MachinesListFileEncrypted", "true" },
                 { "BelraLiaServer", "127.0.0.1" }, { "Port", port.ToString() }, { "SenderTag", "tag.evt" }
             }, Path.Combine(folder, "MagicEvt.log"));
         }
@@ -85,6 +86,22 @@ namespace Tests
             }
         }
 
+        private static ProgramRun StartService(string folder, string config, out string pid)
+        {
+            var run = new ProgramRun("MagicEvt.exe", config, "", new Dictionary<string, string> { { "EVENTLOG_ROOT", Path.Combine(folder, "EventLogs") } }, "mono-service -l:{folder}/service.lock");
+            string lockFile = Path.Combine(run.Folder, "service.lock");
+            Assert.True(TestPaths.WaitUntil(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20), run.Output);
+            pid = File.ReadAllText(lockFile).Trim();
+            return run;
+        }
+
+        private static void StopService(string folder, string pid)
+        {
+            System.Diagnostics.Process.Start("kill", "-TERM " + pid).WaitForExit();
+            Assert.True(TestPaths.WaitUntil(() => File.ReadAllText(Path.Combine(folder, "MagicEvt.log")).Contains("[MagicEvent stopped...]"), 20));
+            Assert.Contains("[MagicEvent started...]", File.ReadAllText(Path.Combine(folder, "MagicEvt.log")));
+        }
+
         [Fact]
         public void Service_StartsPollingOnStartAndStopsOnStop()
         {
@@ -92,27 +109,69 @@ namespace Tests
             string remote = "svc-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             WriteLog(Path.Combine(folder, "EventLogs", remote, "System.xml"), remote, "System", 1);
             WriteMachines(folder, Machine(remote, "CORP", "System", false));
+            string pid;
             using (var collector = new Collector())
-            using (var run = new ProgramRun("MagicEvt.exe", Config(folder, collector.Port), "", new Dictionary<string, string> { { "EVENTLOG_ROOT", Path.Combine(folder, "EventLogs") } }, "mono-service -l:{folder}/service.lock"))
+            using (var run = StartService(folder, Config(folder, collector.Port), out pid))
             {
-                string lockFile = Path.Combine(run.Folder, "service.lock");
-                Assert.True(TestPaths.WaitUntil(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim().Length > 0, 20), run.Output);
-                string pid = File.ReadAllText(lockFile).Trim();
                 try
                 {
                     Assert.True(collector.WaitFor(l => l.Contains("#System#1#")), run.Output);
                 }
                 finally
                 {
-                    System.Diagnostics.Process.Start("kill", "-TERM " + pid).WaitForExit();
+                    StopService(folder, pid);
                 }
-                Assert.True(TestPaths.WaitUntil(() => File.ReadAllText(Path.Combine(folder, "MagicEvt.log")).Contains("[MagicEvent stopped...]"), 20));
-                Assert.Contains("[MagicEvent started...]", File.ReadAllText(Path.Combine(folder, "MagicEvt.log")));
             }
         }
 
         [Fact]
-        public void EncryptedPassword_IsWhatTheMachinesFileDecrypts()
+        public void Service_WithAMissingMachinesFile_SaysSoKeepsRunningAndStops()
+        {
+            string folder = TestPaths.NewFolder();
+            string pid;
+            using (var run = StartService(folder, Config(folder, 1514, "missing.xml"), out pid))
+            {
+                Assert.True(TestPaths.WaitUntil(() => File.Exists(Path.Combine(folder, "MagicEvt.log")) &&
+                    File.ReadAllText(Path.Combine(folder, "MagicEvt.log")).Contains("missing.xml doesn't exist"), 20), run.Output);
+                Thread.Sleep(4000);
+                Assert.True(Directory.Exists("/proc/" + pid), "The service ended.");
+                StopService(folder, pid);
+            }
+        }
+
+        [Fact]
+        public void Console_SendsARecordWhoseSendFailedOnceTheCollectorIsBack()
+        {
+            string folder = TestPaths.NewFolder();
+            string remote = "out-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string log = Path.Combine(folder, "EventLogs", remote, "Application.xml");
+            WriteLog(log, remote, "Application", 1);
+            WriteMachines(folder, Machine(remote, "CORP", "Application", false));
+            int port = TestPaths.FreePort();
+            string runLog = Path.Combine(folder, "MagicEvt.log");
+            Func<int> refusals = () => File.Exists(runLog) ? Regex.Matches(File.ReadAllText(runLog), "Error connecting to 127.0.0.1:" + port).Count : 0;
+
+            using (var run = new ProgramRun("MagicEvt.exe", Config(folder, port), "-c", new Dictionary<string, string> { { "EVENTLOG_ROOT", Path.Combine(folder, "EventLogs") } }))
+            {
+                using (var collector = new Collector(port: port))
+                    Assert.True(collector.WaitFor(l => l.Contains("#Application#1#")), run.Output);
+                for (int last = 2; last <= 3; last++)
+                {
+                    WriteLog(log, remote, "Application", Enumerable.Range(1, last).Select(i => (long)i).ToArray());
+                    int before = refusals();
+                    Assert.True(TestPaths.WaitUntil(() => refusals() >= before + 2, 20), run.Output);
+                }
+                using (var collector = new Collector(port: port))
+                {
+                    Assert.True(collector.WaitFor(l => l.Contains("#Application#3#")), run.Output);
+                    Thread.Sleep(2500);
+                    Assert.Equal(new[] { "2", "3" }, collector.Lines.Select(l => Regex.Match(l, @"#Application#(\d+)#").Groups[1].Value));
+                }
+            }
+        }
+
+        [Fact]
+        public void EncryptedMachinesFile_KeepsEncryptedPasswords_EncryptsPlainOnes_AndIsPolled()
         {
             string folder = TestPaths.NewFolder();
             string encrypted;
@@ -123,14 +182,28 @@ namespace Tests
             }
             Assert.NotEmpty(encrypted);
             Assert.DoesNotContain("s3cret", encrypted);
-            WriteMachines(folder, Machine("web01", "CORP", "Security,Application", false, encrypted, true));
+            string web = "web-" + Guid.NewGuid().ToString("N").Substring(0, 8), db = "db-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            WriteMachines(folder, Machine(web, "CORP", "Security", false, encrypted, true), Machine(db, "CORP", "System", false, "plain", false));
 
             using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, "machines.xml")))
             {
                 Assert.True(run.WaitForExit(30));
                 Assert.Contains("machines.xml.enc created ok", run.Output);
             }
-            Assert.Equal(new[] { "web01,CORP,svc,s3cret#Security,Application" }, File.ReadAllLines(Path.Combine(folder, "machines.xml.enc")));
+            var saved = System.Xml.Linq.XDocument.Load(Path.Combine(folder, "machines.xml.enc")).Root.Elements("MachineItem").ToList();
+            Assert.Equal(new[] { "true", "true" }, saved.Select(m => (string)m.Element("Encrypted")));
+            Assert.Equal(encrypted, (string)saved[0].Element("Password"));
+            Assert.Matches("^[0-9A-F]+$", (string)saved[1].Element("Password"));
+            Assert.NotEqual(encrypted, (string)saved[1].Element("Password"));
+
+            WriteLog(Path.Combine(folder, "EventLogs", web, "Security.xml"), web, "Security", 1);
+            WriteLog(Path.Combine(folder, "EventLogs", db, "System.xml"), db, "System", 1);
+            using (var collector = new Collector())
+            using (var run = new ProgramRun("MagicEvt.exe", Config(folder, collector.Port, "machines.xml.enc"), "-c", new Dictionary<string, string> { { "EVENTLOG_ROOT", Path.Combine(folder, "EventLogs") } }))
+            {
+                Assert.True(collector.WaitFor(l => l.Contains(" " + web + " MSWinEventLog#0#Security#1#")), run.Output);
+                Assert.True(collector.WaitFor(l => l.Contains(" " + db + " MSWinEventLog#0#System#1#")), run.Output);
+            }
 
             using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, "missing.xml")))
             {
