@@ -341,8 +341,8 @@ namespace MagicLogFrx
                         if (array.Length > 0)
                         {
                             // Reconnects when the connection is not usable. If that also fails,
-                            // reading of this file stops and its stored place is kept (nothing is
-                            // saved), so the file is retried from there.
+                            // or the send fails, reading of this file stops and its stored place
+                            // is kept (nothing is saved), so the file is retried from there.
                             if (!mytcpClient.IsOk)
                             {
                                 mytcpClient.Connect(workingFile.ConfigFolderLog.SendingSecure);
@@ -353,7 +353,16 @@ namespace MagicLogFrx
                                 }
                             }
 
-                            mytcpClient.SendMessage(array);
+                            try
+                            {
+                                mytcpClient.SendMessage(array);
+                            }
+                            catch (IOException ex)
+                            {
+                                ExtendedLogger.Write(string.Format("Message: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+                                contextReader = null;
+                                return;
+                            }
                         }
                     }
                 }
@@ -445,8 +454,22 @@ namespace MagicLogFrx
 
         private static object _syncDb = new object();
         
+        /// <summary>
+        /// Removes the stored state of every file that no longer exists.
+        /// </summary>
         private void PurgeDb()
         {
+            lock (_syncDb)
+            {
+                IDataOperations data = new DataOperationsDb();
+                foreach (var item in data.GetAll())
+                {
+                    if (!File.Exists(item.FileName))
+                    {
+                        data.DeleteByFileId(item.FileId);
+                    }
+                }
+            }
         }
 
         /// <summary>

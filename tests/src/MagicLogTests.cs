@@ -127,6 +127,91 @@ namespace Tests
             }
         }
 
+        private static string Inode(string file)
+        {
+            var stat = Process.Start(new ProcessStartInfo("stat", "-c %i \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string inode = stat.StandardOutput.ReadToEnd().Trim();
+            stat.WaitForExit();
+            return inode;
+        }
+
+        private static ProgramRun StartOn(string root, Collector collector)
+        {
+            Directory.CreateDirectory(Path.Combine(root, "in"));
+            return Start(Config(Path.Combine(root, "MagicLog.log"), Folder("in", Path.Combine(root, "in"), collector.Port, "senderTag=\"tag\"")));
+        }
+
+        private static IEnumerable<string> Messages(Collector collector)
+        {
+            return collector.Lines.Select(l => l.Substring(l.IndexOf(" tag: ") + 6));
+        }
+
+        [Fact]
+        public void TheStateOfADeletedFile_IsPurgedAfterTheNextCycle_WhileTheOthersStay()
+        {
+            string root = TestPaths.NewFolder();
+            string gone = Path.Combine(root, "in", "gone.log"), kept = Path.Combine(root, "in", "kept.log");
+            using (var collector = new Collector())
+            using (var run = StartOn(root, collector))
+            {
+                File.WriteAllText(gone, "g1\n");
+                File.WriteAllText(kept, "k1\n");
+                Assert.True(collector.WaitForLines(2), run.Output);
+                Assert.True(TestPaths.WaitUntil(() => StateRows(gone) == 1 && StateRows(kept) == 1, 10), run.Output);
+                File.Delete(gone);
+                Assert.True(TestPaths.WaitUntil(() => StateRows(gone) == 0, 10), run.Output);
+                Thread.Sleep(1500);
+                Assert.Equal(1, StateRows(kept));
+            }
+        }
+
+        [Fact]
+        public void ANewFileOnTheInodeOfADeletedOne_IsSentFromItsStart()
+        {
+            string root = TestPaths.NewFolder();
+            string a = Path.Combine(root, "in", "a.log"), b = Path.Combine(root, "in", "b.log");
+            using (var collector = new Collector())
+            using (var run = StartOn(root, collector))
+            {
+                File.WriteAllText(a, "a1\n");
+                Assert.True(collector.WaitFor(l => l.EndsWith(" tag: a1")), run.Output);
+                Assert.True(TestPaths.WaitUntil(() => StateRows(a) == 1, 10), run.Output);
+                string inode = Inode(a);
+                File.Delete(a);
+                File.WriteAllText(b, "b1\nb2\n");
+                Assert.Equal(inode, Inode(b));
+                Assert.True(collector.WaitFor(l => l.EndsWith(" tag: b2")), run.Output);
+                Assert.Equal(new[] { "a1", "b1", "b2" }, Messages(collector));
+            }
+        }
+
+        [Fact]
+        public void EmptyLines_AreNotSent()
+        {
+            string root = TestPaths.NewFolder();
+            using (var collector = new Collector())
+            using (var run = StartOn(root, collector))
+            {
+                File.WriteAllText(Path.Combine(root, "in", "e.log"), "one\n\ntwo\r\n\r\n\nthree\n");
+                Assert.True(collector.WaitFor(l => l.EndsWith(" tag: three")), run.Output);
+                Thread.Sleep(1500);
+                Assert.Equal(new[] { "one", "two", "three" }, Messages(collector));
+            }
+        }
+
+        [Fact]
+        public void AConnectionCutInTheMiddleOfAFile_LosesNoLine()
+        {
+            string root = TestPaths.NewFolder();
+            string[] lines = Enumerable.Range(1, 20000).Select(i => "line " + i).ToArray();
+            using (var collector = new Collector(cutAfter: 100))
+            using (var run = StartOn(root, collector))
+            {
+                File.WriteAllLines(Path.Combine(root, "in", "long.log"), lines);
+                Assert.True(TestPaths.WaitUntil(() => Messages(collector).Distinct().Count() == lines.Length, 60), run.Output);
+            }
+        }
+
         [Fact]
         public void EvtxAndXelFiles_SendTheRecordsAfterTheStoredOne()
         {

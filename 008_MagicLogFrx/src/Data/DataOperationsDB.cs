@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
@@ -29,6 +30,7 @@ namespace MagicLogFrx.Data
         private static string deleteQuery = "DELETE FROM files WHERE fileid = @fileId;";
         private static string deleteAllQuery = "DELETE FROM files;";
         private static string selectQuery = "SELECT * FROM files WHERE fileid = @fileId;";
+        private static string selectAllQuery = "SELECT * FROM files;";
 
         public DataOperationsDb()
         {
@@ -168,18 +170,36 @@ namespace MagicLogFrx.Data
                 {
                     if (r.Read())
                     {
-                        fileStateItem = new LogFileStateItem();
-                        fileStateItem.FileId = r.GetString(0);
-                        fileStateItem.FileName = r.GetString(1);
-                        long position = 0;
-                        long.TryParse(r.GetString(2), out position);
-                        fileStateItem.Position = position;
-                        fileStateItem.Continue = bool.Parse(r.GetString(3));
-                        fileStateItem.LastTimeProcessed = r.GetDateTime(4);
+                        fileStateItem = ReadItem(r);
                     }
                 }
             }
             return fileStateItem;
+        }
+
+        /// <summary>
+        /// Every row of the files table, for example to find the rows of files that are gone.
+        /// </summary>
+        public List<LogFileStateItem> GetAll()
+        {
+            var fileStateItems = new List<LogFileStateItem>();
+            using (SQLiteConnection conn = new SQLiteConnection(_connectionString))
+            {
+                conn.Open();
+
+                SQLiteCommand cmd = new SQLiteCommand(conn);
+                cmd.CommandType = CommandType.Text;
+                cmd.CommandText = selectAllQuery;
+
+                using (SQLiteDataReader r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        fileStateItems.Add(ReadItem(r));
+                    }
+                }
+            }
+            return fileStateItems;
         }
 
         /// <summary>
@@ -241,6 +261,19 @@ namespace MagicLogFrx.Data
         #endregion
 
         #region Private methods
+        private static LogFileStateItem ReadItem(SQLiteDataReader r)
+        {
+            var fileStateItem = new LogFileStateItem();
+            fileStateItem.FileId = r.GetString(0);
+            fileStateItem.FileName = r.GetString(1);
+            long position = 0;
+            long.TryParse(r.GetString(2), out position);
+            fileStateItem.Position = position;
+            fileStateItem.Continue = bool.Parse(r.GetString(3));
+            fileStateItem.LastTimeProcessed = r.GetDateTime(4);
+            return fileStateItem;
+        }
+
         /// <summary>
         /// The path is under CommonApplicationData, so every user and the service on the machine
         /// share one database file.

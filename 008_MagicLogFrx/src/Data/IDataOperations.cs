@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MagicLogFrx.Data
 {
     /// <summary>
@@ -13,6 +15,7 @@ namespace MagicLogFrx.Data
         int DeleteByFileName(string fileName);
         LogFileStateItem GetDataByFileId(string fileId);
         LogFileStateItem GetDataByFileName(string fileName);
+        List<LogFileStateItem> GetAll();
         void RestoreDatabaseFromResource(bool overwrite);
     }
 }

@@ -32,10 +32,15 @@ namespace CYRINO.Common.Formatter
         }
 
         /// <summary>
-        /// An empty host name (the local machine) is sent as this machine's name.
+        /// An empty host name (the local machine) is sent as this machine's name. An empty message
+        /// gives an empty array: there is nothing to send.
         /// </summary>
         public static byte[] PrepareSyslogMessage2(int facility, string message, DateTime time, string tag, string hostName)
         {
+            if (string.IsNullOrEmpty(message))
+            {
+                return new byte[0];
+            }
             int priority = facility * 8 + (int)SyslogMessageSeverity.Information;
             string host = string.IsNullOrEmpty(hostName) ? Environment.MachineName : hostName;
             string line = string.Format(CultureInfo.InvariantCulture, "<{0}>{1} {2} {3}: {4}",
