@@ -257,7 +257,7 @@ namespace BelraLia.Logging.Extended
         {
             var logEntry = new LogEntry { Message = string.Format(CultureInfo.CurrentCulture, @"[{0}] : [{1}]", MessageEventLogEntryType, Message ) };
             logEntry.Categories.Add(category);
-            // Severity is not set on this path, so the entry keeps the LogEntry default.
+            logEntry.Severity = MessageEventLogEntryType == EventLogEntryType.Error ? TraceEventType.Error : MessageEventLogEntryType == EventLogEntryType.Warning ? TraceEventType.Warning : TraceEventType.Information;
             Write(logEntry, GetCallingMethodBase(2));
         }
 
@@ -308,14 +308,12 @@ namespace BelraLia.Logging.Extended
 					className = methodBase.ReflectedType.ToString();
 				}
 
-				// ExtendedProperties.Add throws on a duplicate key, so an entry written a second
-				// time fails and goes to the emergency file.
-				LoggedLogEntry.ExtendedProperties.Add(KeyDateTime, DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToShortTimeString());
-				LoggedLogEntry.ExtendedProperties.Add(KeyModuleName, moduleName);
-				LoggedLogEntry.ExtendedProperties.Add(KeyClassName, className);
-				LoggedLogEntry.ExtendedProperties.Add(KeyMethodName, methodName);
-				LoggedLogEntry.ExtendedProperties.Add(KeyParametersName, @"None");
-				LoggedLogEntry.ExtendedProperties.Add(KeyResult, string.Empty); 
+				LoggedLogEntry.ExtendedProperties[KeyDateTime] = DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToShortTimeString();
+				LoggedLogEntry.ExtendedProperties[KeyModuleName] = moduleName;
+				LoggedLogEntry.ExtendedProperties[KeyClassName] = className;
+				LoggedLogEntry.ExtendedProperties[KeyMethodName] = methodName;
+				LoggedLogEntry.ExtendedProperties[KeyParametersName] = @"None";
+				LoggedLogEntry.ExtendedProperties[KeyResult] = string.Empty; 
 
 				// The writer is created lazily on the first write that finds no configuration.
 				if (ActiveLogWriter == null)

@@ -192,6 +192,7 @@ namespace BelraLia.Looging.Extended
 			LogEntry LogEntryToWrite = new LogEntry();
 			LogEntryToWrite.Message = string.Format("[{0}] : [{1}]", MessageEventLogEntryType, Message);
 			LogEntryToWrite.Categories.Add(category);
+			LogEntryToWrite.Severity = MessageEventLogEntryType == EventLogEntryType.Error ? TraceEventType.Error : MessageEventLogEntryType == EventLogEntryType.Warning ? TraceEventType.Warning : TraceEventType.Information;
 
 			Write(LogEntryToWrite, GetCallingMethodBase(2));
 		}
@@ -235,12 +236,12 @@ namespace BelraLia.Looging.Extended
 				}
 
 				// we now amend the extended properties supported in the required format...
-				LoggedLogEntry.ExtendedProperties.Add(KeyDateTime, System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToShortTimeString());
-				LoggedLogEntry.ExtendedProperties.Add(KeyModuleName, CallingModuleName);
-				LoggedLogEntry.ExtendedProperties.Add(KeyClassName, CallingClassName);
-				LoggedLogEntry.ExtendedProperties.Add(KeyMethodName, CallingMethodName);
-				LoggedLogEntry.ExtendedProperties.Add(KeyParametersName, "None");
-				LoggedLogEntry.ExtendedProperties.Add(KeyResult, string.Empty);
+				LoggedLogEntry.ExtendedProperties[KeyDateTime] = System.DateTime.Now.ToShortDateString() + " " + System.DateTime.Now.ToShortTimeString();
+				LoggedLogEntry.ExtendedProperties[KeyModuleName] = CallingModuleName;
+				LoggedLogEntry.ExtendedProperties[KeyClassName] = CallingClassName;
+				LoggedLogEntry.ExtendedProperties[KeyMethodName] = CallingMethodName;
+				LoggedLogEntry.ExtendedProperties[KeyParametersName] = "None";
+				LoggedLogEntry.ExtendedProperties[KeyResult] = string.Empty;
 
                 // A writer is created on first use, so callers need not configure anything. If
                 // UseDefaultConfiguration fails, ActiveLogWriter stays null and the next line

@@ -22,8 +22,8 @@ namespace CYRINO.Common.Config
         }
 
         /// <summary>
-        /// A missing key returns defaultValue without logging. Only InvalidCastException is caught
-        /// and logged; any other exception from parsing reaches the caller.
+        /// A missing key returns defaultValue without logging. A value that cannot be converted is
+        /// logged and gives defaultValue.
         /// </summary>
         protected T TryConvertTo<T>(string key, T defaultValue)
         {
@@ -51,7 +51,7 @@ namespace CYRINO.Common.Config
                         returnValue = (T)Convert.ChangeType(value, typeof(T));
                     }
                 }
-                catch (InvalidCastException ice)
+                catch (Exception ice)
                 {
                     ExtendedLogger.Write(String.Format("Error: Parameter: {0} Value: {1}", key, value),
                         System.Diagnostics.EventLogEntryType.Error);

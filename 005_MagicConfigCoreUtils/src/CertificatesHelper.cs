@@ -119,8 +119,7 @@ namespace MagicConfigCore.Utils
                     requestStream.Write(bytes, 0, bytes.Length);
                 }
 
-                HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse();
-
+                using (HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse())
                 // Any other success status skips installation silently; error statuses raise a
                 // WebException from GetResponse and reach the catch.
                 if (httpResponse.StatusCode == HttpStatusCode.OK)

@@ -13,8 +13,7 @@ namespace MagicConfigCore.Utils
         /// </summary>
         public static void StartService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
-
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 #region V1.4.4
@@ -34,8 +33,7 @@ namespace MagicConfigCore.Utils
 
         public static void StopService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
-
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 #region V1.4.4
@@ -113,6 +111,8 @@ namespace MagicConfigCore.Utils
             catch
             {
             }
+
+            service.Dispose();
         }
 
         /// <summary>
@@ -123,8 +123,7 @@ namespace MagicConfigCore.Utils
         {
             try
             {
-                ServiceController service = new ServiceController(serviceName);
-
+                using (ServiceController service = new ServiceController(serviceName))
                 switch (service.Status)
                 {
                     case ServiceControllerStatus.Running:
@@ -169,7 +168,7 @@ namespace MagicConfigCore.Utils
                 {
                     FileName = serviceExe,
                     Arguments = "-i",
-                });
+                })?.Dispose();
         }
     }
 }

@@ -9,6 +9,6 @@ namespace MagicConfigCore.Utils
         /// midnight 1970 UTC.
         /// </summary>
         public static DateTime UnixEpoch = new DateTime(1970, 1, 1);
-        public static TimeSpan UnixEpochUtcNow = DateTime.UtcNow - UnixEpoch;
+        public static TimeSpan UnixEpochUtcNow { get { return DateTime.UtcNow - UnixEpoch; } }
     }
 }

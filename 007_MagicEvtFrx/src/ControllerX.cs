@@ -50,6 +50,8 @@ public class ControllerX
     public Boolean Start()
     {
         StartSettings();
+        _exit = false;
+        _waitEvent.Reset();
 
         // Polling runs on its own thread so Start returns at once.
         _t = new Thread(DoWork1);
@@ -110,8 +112,8 @@ public class ControllerX
             {
                 _exit = true;
             }
-            // Reset clears the signal before the next pass; once _exit is set the loop does not
-            // run again.
+            // Reset clears the signal before the next pass; Stop also sets _exit, so a signal
+            // cleared here still ends the loop.
             _waitEvent.Reset();
         }
     }
@@ -120,6 +122,7 @@ public class ControllerX
     {
         Boolean result = true;
         // Only signals; it does not wait for the worker thread or the running reads to finish.
+        _exit = true;
         _waitEvent.Set();
         return result;
     }
@@ -164,14 +167,13 @@ public class ControllerX
         //conf parameters
         if (ConfigurationManager.AppSettings["PollingInterval"] != null)
         {
-            // TryParse writes 0 into the field when parsing fails, so an invalid value sets the
-            // interval to 0 rather than keeping the default.
-            Int32.TryParse(ConfigurationManager.AppSettings["PollingInterval"], out _pollingInterval);
+            // An invalid value keeps the previous interval.
+            _pollingInterval = Int32.TryParse(ConfigurationManager.AppSettings["PollingInterval"], out int value) ? value : _pollingInterval;
         }
 
         if (ConfigurationManager.AppSettings["MaxDegreeOfParallelism"] != null)
         {
-            Int32.TryParse(ConfigurationManager.AppSettings["MaxDegreeOfParallelism"], out _maxDegreeOfParallelism);
+            _maxDegreeOfParallelism = Int32.TryParse(ConfigurationManager.AppSettings["MaxDegreeOfParallelism"], out int value) ? value : _maxDegreeOfParallelism;
         }
 
         if (ConfigurationManager.AppSettings["BelraLiaServer"] != null)
@@ -193,15 +195,15 @@ public class ControllerX
         _port = 10010;
         if (ConfigurationManager.AppSettings["Port"] != null)
         {
-            // Invalid text sets the port to 0 rather than keeping 10010.
-            Int32.TryParse(ConfigurationManager.AppSettings["Port"], out  _port);
+            // Invalid text keeps 10010.
+            _port = Int32.TryParse(ConfigurationManager.AppSettings["Port"], out int value) ? value : _port;
         }
 
         _machinesListFileEncrypted = true;
         if (ConfigurationManager.AppSettings["MachinesListFileEncrypted"] != null)
         {
-            // Invalid text sets the flag to false, not to the default of true.
-            Boolean.TryParse(ConfigurationManager.AppSettings["MachinesListFileEncrypted"], out _machinesListFileEncrypted);
+            // Invalid text keeps the default of true.
+            _machinesListFileEncrypted = Boolean.TryParse(ConfigurationManager.AppSettings["MachinesListFileEncrypted"], out bool value) ? value : _machinesListFileEncrypted;
         }
 
     }

@@ -180,12 +180,9 @@ namespace MagicEvtFrx
                 try
                 {
                     currentId = _taskContexts.Contexts[i].EventRecordId;
-                    EventLogReader logReader = new EventLogReader(query);
-
+                    using (EventLogReader logReader = new EventLogReader(query))
                     SendEventAndLogInformation(logReader, ref currentId);
 
-                    // Stored only when the reader completes without throwing; an EventLogException
-                    // returns before the save below, so progress in that log is lost.
                     _taskContexts.Contexts[i].EventRecordId = currentId;
 
                 }
@@ -194,7 +191,9 @@ namespace MagicEvtFrx
                     ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
                     ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
                     Console.WriteLine("Could not query the remote computer! " + ex.Message);
-                    return;
+                    // What was sent before the reader failed is kept; the other logs are still read.
+                    _taskContexts.Contexts[i].EventRecordId = currentId;
+                    continue;
                 }
 
                 //Save the checklist of what has been processed before starting with the next element
@@ -208,6 +207,7 @@ namespace MagicEvtFrx
             }
             //Save the checklist of what has been processed before exit
             ObjectXMLSerializer<EventLogTaskContexts>.Save(_taskContexts, _dataPath + _domain + "_" + _hostName + ".txt");
+            session?.Dispose();
 
         }
 

@@ -56,9 +56,8 @@ namespace MagicEvtFrx
                 return;
             }
 
-            // Entries are not trimmed, so "Security, Application" gives a path " Application" with
-            // a leading space.
-            var pathsArr = paths.Split(',');
+            // Entries are trimmed, so "Security, Application" gives the path "Application".
+            var pathsArr = paths.Split(',').Select(p => p.Trim()).ToArray();
 
             var contexts = new List<EventLogQueryContext>();
 

@@ -106,8 +106,7 @@ namespace MagicEvtFrx
 
             try
             {
-                EventLogReader logReader = new EventLogReader(query);
-
+                using (EventLogReader logReader = new EventLogReader(query))
                 DisplayEventAndLogInformation(logReader);
             }
             catch (EventLogException ex)
@@ -124,6 +123,7 @@ namespace MagicEvtFrx
             {
                 Console.WriteLine("-----------------------------------------------------");
                 Console.WriteLine("EventRecordID: {0}", eventdetail.RecordId);
+                currentContext.EventRecorId = eventdetail.RecordId.Value;
                 Console.WriteLine("Event ID: {0}", eventdetail.Id);
                 Console.WriteLine("Publisher: {0}", eventdetail.ProviderName);
                 try { Console.WriteLine("Description: {0}", eventdetail.FormatDescription()); }

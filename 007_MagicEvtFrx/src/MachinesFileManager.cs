@@ -29,14 +29,17 @@ namespace MagicEvtFrx
             return LoadMachines(false);
         }
 
-       public void EncryptMachines()
+       public bool EncryptMachines()
         {
             var machines = LoadMachines(true);
+            if (machines == null)
+                return false;
 
             // Output goes to a side file named after the source with ".enc" appended, for example
             // "machines.xml.enc": the same machines list with every password encrypted, which
             // can be used as MachinesListFile. An existing side file is overwritten.
             SaveToFile(machines, _file + ".enc", true);
+            return true;
         }
 
 

@@ -57,20 +57,19 @@ namespace MagicLogFrx
                     _senderTag = ConfigurationManager.AppSettings["SenderTag"];
 
 
-                // 1468 is used only when the key is absent; a present but unparsable value makes
-                // TryParse set the port to 0.
+                // 1468 is used when the key is absent or its value cannot be parsed.
                 _port = 1468;
                 if (ConfigurationManager.AppSettings["Port"] != null)
-                    Int32.TryParse(ConfigurationManager.AppSettings["Port"], out _port);
+                    _port = Int32.TryParse(ConfigurationManager.AppSettings["Port"], out int port) ? port : _port;
 
                 _protocol = "TCP";
                 if (ConfigurationManager.AppSettings["Protocol"] != null)
                     _protocol = ConfigurationManager.AppSettings["Protocol"];
 
-                // Same pattern: absent key keeps 10, an unparsable value gives 0.
+                // Same pattern: an absent or unparsable value keeps 10.
                 _facility = 10;
                 if (ConfigurationManager.AppSettings["Facility"] != null)
-                    Int32.TryParse(ConfigurationManager.AppSettings["Facility"], out _facility);
+                    _facility = Int32.TryParse(ConfigurationManager.AppSettings["Facility"], out int facility) ? facility : _facility;
 
                 // Starts unsignalled so DoEventLogs blocks until Stop sets it.
                 _signal = new AutoResetEvent(false);
@@ -120,7 +119,7 @@ namespace MagicLogFrx
                 EventLog eLog;
                 // Log names come from splitting on ',' with no trimming, so " System" with a
                 // leading space is a different name.
-                foreach (string reglogs in _eventLogs)
+                foreach (string reglogs in _eventLogs ?? new string[0])
                 {
                     eLog = new EventLog();
                     eLog.Log = reglogs;
@@ -134,6 +133,8 @@ namespace MagicLogFrx
                 ExtendedLogger.Write("Waiting for eventlogs");
                 // Blocks here; every message is sent from ev_EntryWritten on event threads.
                 _signal.WaitOne();
+                foreach (EventLog log in events)
+                    log.Dispose();
 
 
             }

@@ -287,7 +287,7 @@ namespace MagicLogFrx
                 // The connection is created without connecting. It only connects when the first
                 // message needs sending, so a file that yields no messages opens no connection.
                 int port = 1468;
-                int.TryParse(workingFile.ConfigFolderLog.Port, out port);
+                port = int.TryParse(workingFile.ConfigFolderLog.Port, out int value) ? value : port;
                 mytcpClient = new MyTcpServer(workingFile.ConfigFolderLog.BelraLiaServer, port);
                 if (workingFile.ConfigFolderLog.SendingSecure)
                 {
@@ -307,7 +307,7 @@ namespace MagicLogFrx
                     
                     if (!line.Line.StartsWith(workingFile.ConfigFolderLog.IgnoreLineStartsWith))
                     {
-                        if (!string.IsNullOrEmpty(workingFile.ConfigFolderLog.Parser))
+                        if (!string.IsNullOrEmpty(workingFile.ConfigFolderLog.Parser0))
                         {
                             int parserGroup = 0;
                             int.TryParse(workingFile.ConfigFolderLog.SelectParserGroup0, out parserGroup);
@@ -367,7 +367,8 @@ namespace MagicLogFrx
                     }
                 }
 
-                if (workingFile.ConfigFolderLog.DeleteWhenFinished)
+                // A file left early because the program is stopping is not finished.
+                if (workingFile.ConfigFolderLog.DeleteWhenFinished && !bExit)
                 {
                     // 0 means delete as soon as the file has been read. Otherwise the value is in
                     // hours since the last write. For example, 24 deletes only files untouched for
@@ -592,7 +593,7 @@ namespace MagicLogFrx
                     }
                     else
                     {
-                        aux.Add(tmp.Last<string>());
+                        aux.Add(evenPrefix);
                     }
                     info = string.Join(separator, aux);
                 }

@@ -187,18 +187,18 @@ namespace ProxyServerCommon.Config
                 // An empty or blank StoreName keeps StoreName.My. A filled value goes through
                 // Enum.Parse, which accepts a member name such as "Root" (matched with case) or a
                 // numeric string.
-                if (!string.IsNullOrEmpty(_appSettings.Settings["StoreName"].Value))
+                if (!string.IsNullOrEmpty(TryConvertTo<string>("StoreName", "")))
                 {
-                    _MyStoreName = (StoreName)Enum.Parse(typeof(StoreName), _appSettings.Settings["StoreName"].Value);
+                    _MyStoreName = (StoreName)Enum.Parse(typeof(StoreName), TryConvertTo<string>("StoreName", ""));
                 }
 
                 _MyStoreLocation = StoreLocation.CurrentUser;
 
                 // An empty StoreLocation keeps CurrentUser. Otherwise the value is parsed the same
                 // way as StoreName, so "LocalMachine" selects the machine store.
-                if (!string.IsNullOrEmpty(_appSettings.Settings["StoreLocation"].Value))
+                if (!string.IsNullOrEmpty(TryConvertTo<string>("StoreLocation", "")))
                 {
-                    _MyStoreLocation = (StoreLocation)Enum.Parse(typeof(StoreLocation), _appSettings.Settings["StoreLocation"].Value);
+                    _MyStoreLocation = (StoreLocation)Enum.Parse(typeof(StoreLocation), TryConvertTo<string>("StoreLocation", ""));
                 }
 
                 _EnableCache = TryConvertTo<bool>("EnableCache", false);
@@ -234,6 +234,8 @@ namespace ProxyServerCommon.Config
                 _appSettings.Settings["ListeningPort"].Value = ListeningPort.ToString();
 
                 _appSettings.Settings["UdpListeningPort"].Value = UdpListeningPort.ToString();
+
+                _appSettings.Settings["UdpEncoding"].Value = UdpEncoding;
 
                 // Converting a bool to a string gives "True" or "False", which TryConvertTo<bool>
                 // reads back unchanged on the next load.
@@ -524,8 +526,7 @@ namespace ProxyServerCommon.Config
             // Every branch below assigns returnValue, so this initial value is never returned.
             T returnValue = default(T);
 
-            // The caller's default is used only when the key is absent or the conversion throws
-            // InvalidCastException.
+            // The caller's default is used only when the key is absent or the conversion throws.
             if (_appSettings.Settings[key] != null)
             {
                 string value = string.Empty;
@@ -540,7 +541,7 @@ namespace ProxyServerCommon.Config
                     // but empty gives "" rather than the default.
                     returnValue = (T)Convert.ChangeType(value, typeof(T));
                 }
-                catch (InvalidCastException ex)
+                catch (Exception ex)
                 {
                     BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, value), EventLogEntryType.Error);
 
@@ -548,16 +549,18 @@ namespace ProxyServerCommon.Config
 
                     BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
 
-                    // Only an InvalidCastException sends the key back to its default. The key, the
-                    // raw value and the exception are logged first so the bad entry can be found
-                    // in the event log.
+                    // A failed conversion sends the key back to its default. The key, the raw value
+                    // and the exception are logged first so the bad entry can be found in the event
+                    // log.
                     returnValue = defaultValue;
                 }
             }
             else
             {
-                // A missing key quietly returns the default and logs nothing.
+                // A missing key quietly returns the default and logs nothing; the key is added
+                // with it, so Save can write it.
                 returnValue = defaultValue;
+                _appSettings.Settings.Add(key, Convert.ToString(defaultValue));
             }
 
             return returnValue;

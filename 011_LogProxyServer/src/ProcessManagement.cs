@@ -47,6 +47,7 @@ namespace LogProxyServer
             {
                 Process[] allProcesses = Process.GetProcesses();
                 foreach (Process process in allProcesses)
+                using (process)
                 {
                     if (_processTokens.Contains(process.ProcessName.ToLower()))
                     {

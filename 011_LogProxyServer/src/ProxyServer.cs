@@ -48,7 +48,7 @@ namespace LogProxyServer
                 IPAddress listeningIPAddress = IPAddress.Loopback;
                 if (ConfigurationManager.AppSettings["ListeningIPInterface"] != null)
                 {
-                    IPAddress.TryParse(ConfigurationManager.AppSettings["ListeningIPInterface"], out listeningIPAddress);
+                    listeningIPAddress = IPAddress.TryParse(ConfigurationManager.AppSettings["ListeningIPInterface"], out IPAddress parsed) ? parsed : listeningIPAddress;
                 }
                 return listeningIPAddress;
             }
@@ -61,7 +61,7 @@ namespace LogProxyServer
                 int listeningPort = 10000;
                 if (ConfigurationManager.AppSettings["ListeningPort"] != null)
                 {
-                    int.TryParse(ConfigurationManager.AppSettings["ListeningPort"], out listeningPort);
+                    listeningPort = int.TryParse(ConfigurationManager.AppSettings["ListeningPort"], out int parsed) ? parsed : listeningPort;
                 }
                 return listeningPort;
             }
@@ -76,7 +76,7 @@ namespace LogProxyServer
                 int listeningPort = 10000;
                 if (ConfigurationManager.AppSettings["UdpListeningPort"] != null)
                 {
-                    int.TryParse(ConfigurationManager.AppSettings["UdpListeningPort"], out listeningPort);
+                    listeningPort = int.TryParse(ConfigurationManager.AppSettings["UdpListeningPort"], out int parsed) ? parsed : listeningPort;
                 }
                 return listeningPort;
             }

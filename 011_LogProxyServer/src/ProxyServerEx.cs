@@ -29,12 +29,11 @@ namespace LogProxyServer
         {
             get
             {
-                // Defaults to loopback. A value that is present but fails to parse leaves
-                // IPAddress.None, because TryParse overwrites the out value.
+                // Defaults to loopback, also for a value that is present but fails to parse.
                 IPAddress listeningIPAddress = IPAddress.Loopback;
                 if (ConfigurationManager.AppSettings["ListeningIPInterface"] != null)
                 {
-                    IPAddress.TryParse(ConfigurationManager.AppSettings["ListeningIPInterface"], out listeningIPAddress);
+                    listeningIPAddress = IPAddress.TryParse(ConfigurationManager.AppSettings["ListeningIPInterface"], out IPAddress parsed) ? parsed : listeningIPAddress;
                 }
                 return listeningIPAddress;
             }
@@ -44,12 +43,11 @@ namespace LogProxyServer
         {
             get
             {
-                // Defaults to 10000. A value that is present but not an integer yields 0 rather
-                // than the default.
+                // Defaults to 10000, also for a value that is present but not an integer.
                 int listeningPort = 10000;
                 if (ConfigurationManager.AppSettings["ListeningPort"] != null)
                 {
-                    int.TryParse(ConfigurationManager.AppSettings["ListeningPort"], out listeningPort);
+                    listeningPort = int.TryParse(ConfigurationManager.AppSettings["ListeningPort"], out int parsed) ? parsed : listeningPort;
                 }
                 return listeningPort;
             }
@@ -96,7 +94,8 @@ namespace LogProxyServer
             _cacheMaintenanceThread.Abort();
             _fileCacheMaintenanceThread.Abort();
             _listenerThread.Join();
-            _listenerThread.Join();
+            _cacheMaintenanceThread.Join();
+            _fileCacheMaintenanceThread.Join();
         }
 
         /// <summary>
@@ -116,11 +115,13 @@ namespace LogProxyServer
                 };
             try
             {
-                // Exceptions are swallowed, so a failed bind ends the listener thread silently.
+                // A failed bind is logged and ends the listener thread.
                 proxyServer._listener.StartListening();
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
         } 
     }
 }

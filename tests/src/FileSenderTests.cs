@@ -49,7 +49,7 @@ namespace Tests
             string logs = TestPaths.NewFolder(), cache = TestPaths.NewFolder();
             string log = Path.Combine(logs, Environment.MachineName + "_app.log");
             string cached = Path.Combine(cache, Environment.MachineName + "_cache.log");
-            File.WriteAllLines(log, new[] { "one", "two" });
+            File.WriteAllText(log, "one\r\n\r\ntw\u00e9\n");
             File.WriteAllLines(Path.Combine(logs, "otherhost_app.log"), new[] { "not mine" });
             File.WriteAllLines(cached, new[] { "<14>Dec 01 10:00:00 host tag: cached line" });
 
@@ -58,16 +58,19 @@ namespace Tests
                 Folder("logs", logs, "_app.log", collector.Port) + Folder("cache", cache, "_cache.log", collector.Port, "isCache=\"true\""))))
             {
                 StartCrusher(sandbox);
-                Assert.True(collector.WaitForLines(3));
+                Assert.True(collector.WaitForLines(4));
                 Thread.Sleep(500);
-                Assert.Equal(3, collector.Lines.Count);
+                Assert.Equal(4, collector.Lines.Count);
                 Assert.Contains(collector.Lines, l => l == "<30>" + l.Substring(4, 16) + Environment.MachineName + " tag.files: one");
                 Assert.Contains("<14>Dec 01 10:00:00 host tag: cached line", collector.Lines);
                 Assert.True(TestPaths.WaitUntil(() => !File.Exists(cached) && !File.Exists(cached + ".cfx"), 10));
-                Assert.Contains("Position=\"8\"", File.ReadAllText(log + ".cfx"));
+                Assert.Contains("Position=\"12\"", File.ReadAllText(log + ".cfx"));
 
                 File.AppendAllText(log, "three\n");
                 Assert.True(collector.WaitFor(l => l.EndsWith(": three"), 15));
+                File.WriteAllText(log, "new\n");
+                Assert.True(collector.WaitFor(l => l.EndsWith(": new"), 15));
+                Assert.Equal(new[] { "cached line", "new", "one", "three", "tw\u00e9" }, collector.Lines.Where(l => l.Length > 0).Select(l => l.Substring(l.IndexOf(": ") + 2)).OrderBy(l => l, StringComparer.Ordinal));
                 StopCrusher(sandbox);
                 Assert.True((bool)sandbox["stopped"]);
             }
@@ -127,6 +130,11 @@ namespace Tests
             File.SetLastWriteTime(Path.Combine(store, "old.log"), DateTime.Now.AddDays(-10));
             File.WriteAllText(Path.Combine(store, "new.log"), "new");
             using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { "PrivateFolder", store }, { "DaysRemain", "5" } }, null)))
+            {
+                sandbox.Run(SysLogSendFilesDortalix.Utils.MaintenanceStoreHelper.PurgeFilesFromStore);
+            }
+            Assert.Equal(new[] { "new.log" }, Directory.GetFiles(store).Select(Path.GetFileName));
+            using (var sandbox = new Sandbox(ConfigFile.Xml(new Dictionary<string, string> { { "PrivateFolder", store }, { "DaysRemain", "many" } }, null)))
             {
                 sandbox.Run(SysLogSendFilesDortalix.Utils.MaintenanceStoreHelper.PurgeFilesFromStore);
             }

@@ -56,6 +56,7 @@ namespace Tests
             Assert.Contains("Severity: Information", Entry(log, "plain"));
             Assert.Contains("Severity: Error", Entry(log, "typed"));
             Assert.Contains("Category: Debug", Entry(log, "categorized"));
+            Assert.Contains("Severity: Warning", Entry(log, "categorized"));
             Assert.Contains("Severity: Information", Entry(log, "audit"));
             Assert.Contains("Severity: Warning", Entry(log, "after a missing configuration"));
         }
@@ -87,11 +88,12 @@ namespace Tests
             BelraLia.Looging.Extended.ExtendedLogger.UseFileConfiguration(Path.Combine(folder, "logging.config"));
 
             BelraLia.Looging.Extended.ExtendedLogger.Write("copy", EventLogEntryType.Warning);
-            BelraLia.Looging.Extended.ExtendedLogger.Write("Debug", "copy category", EventLogEntryType.Information);
+            BelraLia.Looging.Extended.ExtendedLogger.Write("Debug", "copy category", EventLogEntryType.Error);
 
             Assert.Contains("Method - " + nameof(LooggingCopy_RecordsTheCallerOfWrite), Entry(log, "copy"));
             Assert.Contains("Severity: Warning", Entry(log, "copy"));
             Assert.Contains("Method - " + nameof(LooggingCopy_RecordsTheCallerOfWrite), Entry(log, "copy category"));
+            Assert.Contains("Severity: Error", Entry(log, "copy category"));
         }
 
         [Fact]
@@ -141,10 +143,11 @@ namespace Tests
         {
             string log = UseNewLogFile();
             string file = Path.Combine(TestPaths.NewFolder(), "settings.config");
-            File.WriteAllText(file, ConfigFile.Xml(new Dictionary<string, string> { { "Port", "514" }, { "Location", "LocalMachine" }, { "Id", "not a guid" } }, null));
+            File.WriteAllText(file, ConfigFile.Xml(new Dictionary<string, string> { { "Port", "514" }, { "Location", "LocalMachine" }, { "Id", "not a guid" }, { "Count", "many" } }, null));
             var settings = new CommonSettings(file);
 
             Assert.Equal(514, settings.Get("Port", 1));
+            Assert.Equal(3, settings.Get("Count", 3));
             Assert.Equal(StoreLocation.LocalMachine, settings.Get("Location", StoreLocation.CurrentUser));
             Assert.Equal("fallback", settings.Get("Missing", "fallback"));
             Guid fallback = Guid.NewGuid();

@@ -57,7 +57,7 @@ namespace Tests
             File.Delete(Path.Combine(StateFolder, "_.txt"));
             WriteLog(Path.Combine(root, "localhost", "Application.xml"), "localhost", "Application", 1, 2);
             WriteLog(Path.Combine(root, remote, "Security.xml"), remote, "Security", 5);
-            WriteMachines(folder, Machine("localhost", "", "Application", true), Machine("down-" + remote, "CORP", "Security", false, "pw"), Machine(remote, "CORP", "Security", false, "pw"));
+            WriteMachines(folder, Machine("localhost", "", "Setup, Application", true), Machine("down-" + remote, "CORP", "Security", false, "pw"), Machine(remote, "CORP", "Security", false, "pw"));
             var environment = new Dictionary<string, string> { { "EVENTLOG_ROOT", root } };
 
             using (var collector = new Collector())
@@ -210,6 +210,42 @@ namespace Tests
                 Assert.True(run.WaitForExit(30));
                 Assert.Contains("missing.xml doesn't exist", run.Output);
             }
+            File.WriteAllText(Path.Combine(folder, "broken.xml"), "<ArrayOfMachineItem>");
+            using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, "broken.xml")))
+            {
+                Assert.True(run.WaitForExit(30));
+                Assert.Contains("broken.xml could not be read", run.Output);
+            }
+        }
+
+        [Fact]
+        public void Controller_PollsAgainWhenStartedAfterAStop()
+        {
+            string folder = TestPaths.NewFolder();
+            string remote = "re-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string log = Path.Combine(folder, "EventLogs", remote, "System.xml");
+            WriteLog(log, remote, "System", 1);
+            WriteMachines(folder, Machine(remote, "CORP", "System", false));
+            Environment.SetEnvironmentVariable("EVENTLOG_ROOT", Path.Combine(folder, "EventLogs"));
+            try
+            {
+                using (var collector = new Collector())
+                using (var sandbox = new Sandbox(Config(folder, collector.Port)))
+                {
+                    sandbox.Run(() => ControllerX.Instance.Start());
+                    Assert.True(collector.WaitFor(l => l.Contains("#System#1#")));
+                    sandbox.Run(() => ControllerX.Instance.Stop());
+                    Thread.Sleep(3000);
+                    WriteLog(log, remote, "System", 1, 2);
+                    sandbox.Run(() => ControllerX.Instance.Start());
+                    Assert.True(collector.WaitFor(l => l.Contains("#System#2#")));
+                    sandbox.Run(() => ControllerX.Instance.Stop());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EVENTLOG_ROOT", null);
+            }
         }
 
         [Fact]
@@ -232,7 +268,7 @@ namespace Tests
             var contexts = new EventLogTaskContexts();
             contexts.ParsePaths("Security,Application");
             contexts.Contexts[0].EventRecordId = 40;
-            contexts.ParsePaths("Application,Security,System");
+            contexts.ParsePaths("Application, Security, System");
             Assert.Equal(new[] { "Application:0", "Security:40", "System:0" }, contexts.Contexts.Select(c => c.Path + ":" + c.EventRecordId));
             contexts.ParsePaths("");
             Assert.Equal(3, contexts.Contexts.Count);
@@ -245,7 +281,7 @@ namespace Tests
             using (var sandbox = new Sandbox(Config(folder, 1514)))
             {
                 File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe"), "");
-                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe.config"), ConfigFile.Xml(new Dictionary<string, string>(), null));
+                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe.config"), ConfigFile.Xml(new Dictionary<string, string> { { "Port", "not a number" } }, null));
                 sandbox.Run(() =>
                 {
                     var settings = MagicEvtFrx.Config.Settings.Instance;
@@ -257,10 +293,12 @@ namespace Tests
                     string reloaded = string.Join("|", settings.Port, settings.SenderTag);
                     settings.LoadSettings(Path.Combine(Path.GetDirectoryName(MagicEvtFrx.Config.Settings.Path), "empty.exe"));
                     string defaults = string.Join("|", settings.StartOptions, settings.PollingInterval, settings.MaxDegreeOfParallelism, settings.MachinesListFile, settings.Port, settings.BelraLiaServer, settings.SenderTag, settings.MachinesListFileEncrypted);
+                    settings.Save();
                     AppDomain.CurrentDomain.SetData("result", loaded + "/" + reloaded + "/" + defaults);
                 });
                 Assert.Equal("N|1|1514|tag.evt|True/2514|changed/B|100|1||10010|127.0.0.1|box.win|True", sandbox["result"]);
                 Assert.Contains("value=\"2514\"", File.ReadAllText(sandbox.ConfigPath));
+                Assert.Contains("key=\"StartOptions\" value=\"B\"", File.ReadAllText(Path.Combine(sandbox.Folder, "empty.exe.config")));
             }
         }
     }

@@ -60,6 +60,9 @@ namespace Tests
             File.WriteAllText(Path.Combine(plain, "b.log"), "b1\n");
             File.WriteAllText(Path.Combine(plain, "skipped.txt"), "not matched\n");
             File.WriteAllText(Path.Combine(multi, "m.log"), "start of\nrecord;\n");
+            string literal = Path.Combine(root, "literal");
+            Directory.CreateDirectory(literal);
+            File.WriteAllText(Path.Combine(literal, "l.log"), "GET /index\n");
             int folderPosition = Array.IndexOf(plain.Split('/'), "plain");
             string secure = Path.Combine(root, "secure");
             Directory.CreateDirectory(secure);
@@ -71,14 +74,15 @@ namespace Tests
             using (var run = Start(Config(Path.Combine(root, "MagicLog.log"),
                 Folder("secure", secure, tlsCollector.Port, "sendingSecure=\"true\" senderTag=\"tag.tls\"") +
                 Folder("plain", plain, collector.Port, string.Format("filePattern=\"*.log\" ignoreLineStartsWith=\"#\" senderTag=\"tag.{{0}}.{{1}}\" senderTagPathPosList=\"{0},{1}\"", folderPosition, folderPosition + 1)) +
-                Folder("multi", multi, collector.Port, "lineEndsWith=\";\" parser0=\"^(.*);\" selectParserGroup0=\"1\" parser=\"(\\w+) of\\s+(\\w+)\" selectParserGroups=\"2,1\" separator=\"|\" eventPrefix=\"@file\" senderTag=\"tag.multi\""))))
+                Folder("multi", multi, collector.Port, "lineEndsWith=\";\" parser0=\"^(.*);\" selectParserGroup0=\"1\" parser=\"(\\w+) of\\s+(\\w+)\" selectParserGroups=\"2,1\" separator=\"|\" eventPrefix=\"@file\" senderTag=\"tag.multi\"") +
+                Folder("literal", literal, collector.Port, "parser=\"(\\w+) (\\S+)\" selectParserGroups=\"1,2\" separator=\" \" eventPrefix=\"web\" senderTag=\"tag.literal\""))))
             {
-                Assert.True(collector.WaitForLines(4), run.Output);
+                Assert.True(collector.WaitForLines(5), run.Output);
                 string header = "<46>" + collector.Lines[0].Substring(4, 16) + Environment.MachineName + " ";
                 Thread.Sleep(1500);
                 Assert.Equal(new[]
                 {
-                    "tag.multi: m.log|record|start", "tag.plain.a.log: first", "tag.plain.a.log: second", "tag.plain.b.log: b1"
+                    "tag.literal: web GET /index", "tag.multi: m.log|record|start", "tag.plain.a.log: first", "tag.plain.a.log: second", "tag.plain.b.log: b1"
                 }, collector.Lines.Select(l => l.Substring(l.IndexOf(" tag.") + 1)).OrderBy(l => l));
                 Assert.All(collector.Lines, l => Assert.StartsWith("<46>", l));
                 Assert.True(tlsCollector.WaitFor(l => l.EndsWith(" tag.tls: over tls")), run.Output);
@@ -88,7 +92,7 @@ namespace Tests
                 Assert.True(collector.WaitFor(l => l.EndsWith("tag.plain.a.log: third")), run.Output);
                 Assert.True(collector.WaitFor(l => l.EndsWith("tag.plain.b.log: x")), run.Output);
                 Thread.Sleep(1500);
-                Assert.Equal(6, collector.Lines.Count);
+                Assert.Equal(7, collector.Lines.Count);
             }
         }
 
@@ -200,6 +204,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ALineLongerThanOneRead_AndAFileWithoutALineEnding_AreSentWhole()
+        {
+            string root = TestPaths.NewFolder();
+            string longLine = string.Concat(Enumerable.Repeat("x\u00e9", 1500));
+            using (var collector = new Collector())
+            using (var run = StartOn(root, collector))
+            {
+                File.WriteAllText(Path.Combine(root, "in", "long.log"), "ab\n" + longLine + "\n");
+                File.WriteAllText(Path.Combine(root, "in", "unended.log"), "no line ending");
+                Assert.True(collector.WaitFor(l => l.EndsWith(" tag: no line ending")), run.Output);
+                Assert.True(collector.WaitFor(l => l.Contains("x\u00e9")), run.Output);
+                Thread.Sleep(1500);
+                Assert.Equal(new[] { "ab", "no line ending", longLine }, Messages(collector).OrderBy(m => m, StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
         public void AConnectionCutInTheMiddleOfAFile_LosesNoLine()
         {
             string root = TestPaths.NewFolder();
@@ -288,18 +309,20 @@ namespace Tests
             {
                 File.Copy(Path.Combine(TestPaths.Bin, "MagicLog.exe"), Path.Combine(sandbox.Folder, "MagicLog.exe"));
                 File.WriteAllText(Path.Combine(sandbox.Folder, "MagicLog.exe.config"), Config(null, Folder("one", root, 1, "") + Folder("two", root, 2, ""), true,
-                    new Dictionary<string, string> { { "CertiticateSubjectDistinguishedName", "CN=x" } }));
+                    new Dictionary<string, string> { { "CertiticateSubjectDistinguishedName", "CN=x" }, { "MaxDegreeOfParallelism", "many" } }));
                 sandbox.Run(() =>
                 {
                     var settings = MagicLogFrx.Config.Settings.Instance;
                     string defaults = string.Join("|", settings.StartOptions, settings.EnableFolders, settings.PollingInterval, settings.MaxDegreeOfParallelism);
+                    settings.Save();
                     settings.LoadSettings(Path.Combine(Path.GetDirectoryName(MagicLogFrx.Config.Settings.Path), "MagicLog.exe"));
                     settings.PollingInterval = 30;
                     settings.Save();
                     settings.LoadSettings(Path.Combine(Path.GetDirectoryName(MagicLogFrx.Config.Settings.Path), "MagicLog.exe"));
-                    AppDomain.CurrentDomain.SetData("result", defaults + "/" + string.Join("|", settings.StartOptions, settings.PollingInterval, settings.CertiticateSubjectDistinguishedName, settings.FolderSection.Elements.Count));
+                    AppDomain.CurrentDomain.SetData("result", defaults + "/" + string.Join("|", settings.StartOptions, settings.PollingInterval, settings.CertiticateSubjectDistinguishedName, settings.FolderSection.Elements.Count, settings.MaxDegreeOfParallelism));
                 });
-                Assert.Equal("B|True|100|1/N|30|CN=x|2", sandbox["result"]);
+                Assert.Equal("B|True|100|1/N|30|CN=x|2|1", sandbox["result"]);
+                Assert.Contains("key=\"PollingInterval\" value=\"100\"", File.ReadAllText(sandbox.ConfigPath));
             }
         }
     }

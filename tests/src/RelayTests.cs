@@ -340,6 +340,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ProxyServer_KeepsTheDefaultAddressAndPortsForValuesThatDoNotParse()
+        {
+            var relay = new Relay(1514);
+            relay.Settings["ListeningIPInterface"] = "not an address";
+            relay.Settings["ListeningPort"] = "x";
+            relay.Settings["UdpListeningPort"] = "y";
+            using (var sandbox = new Sandbox(relay.Config()))
+            {
+                sandbox.Run(() => AppDomain.CurrentDomain.SetData("result", string.Join(";", ProxyServer.Server.ListeningIPInterface, ProxyServer.Server.ListeningPort, ProxyServer.Server.UdpListeningPort)));
+                Assert.Equal("127.0.0.1;10000;10000", sandbox["result"]);
+            }
+        }
+
+        [Fact]
         public void ProxySettings_LoadEachKeyOrItsDefault_AndSaveChangesBack()
         {
             var relay = new Relay(1514);
@@ -348,7 +362,7 @@ namespace Tests
             using (var sandbox = new Sandbox(relay.Config()))
             {
                 File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe"), "");
-                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe.config"), ConfigFile.Xml(new Dictionary<string, string> { { "StoreName", "" }, { "StoreLocation", "" } }, null));
+                File.WriteAllText(Path.Combine(sandbox.Folder, "empty.exe.config"), ConfigFile.Xml(new Dictionary<string, string> { { "ListeningPort", "not a port" } }, null));
                 sandbox.Run(() =>
                 {
                     var settings = ProxyServerCommon.Config.Settings.Instance;
@@ -362,9 +376,12 @@ namespace Tests
                     string defaults = string.Join(";", settings.StartOptions, settings.ListeningPort, settings.UdpEncoding, settings.AddTag, settings.MaxConnections, settings.MaxThreads,
                         settings.BufferLimit, settings.DelayLimit, settings.MyStoreName, settings.MyStoreLocation, settings.EnableCache, settings.PrivateFolder, settings.DaysRemain,
                         settings.HeartBeatTag, settings.TokenSeparator);
-                    AppDomain.CurrentDomain.SetData("result", loaded + "/" + reloaded + "/" + defaults);
+                    settings.UdpEncoding = "utf-8";
+                    settings.Save();
+                    settings.LoadSettings(Path.Combine(Path.GetDirectoryName(ProxyServerCommon.Config.Settings.Path), "empty.exe"));
+                    AppDomain.CurrentDomain.SetData("result", loaded + "/" + reloaded + "/" + defaults + "/" + settings.UdpEncoding);
                 });
-                Assert.Equal("1514;Root;LocalMachine;relay,test;True/2514;CertificateAuthority/B;0;WINDOWS-1252;False;5;1;100000;5000;My;CurrentUser;False;.\\;7;box.stat.win.heartbeat;|", sandbox["result"]);
+                Assert.Equal("1514;Root;LocalMachine;relay,test;True/2514;CertificateAuthority/B;0;WINDOWS-1252;False;5;1;100000;5000;My;CurrentUser;False;.\\;7;box.stat.win.heartbeat;|/utf-8", sandbox["result"]);
                 Assert.Contains("value=\"2514\"", File.ReadAllText(sandbox.ConfigPath));
             }
         }

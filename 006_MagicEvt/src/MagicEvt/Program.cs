@@ -45,9 +45,13 @@ namespace MagicEvt
                         if (File.Exists(options.encrypt))
                         {
                             MachinesFileManager m = new MachinesFileManager(options.encrypt, false);
-                            m.EncryptMachines();
-                            Console.WriteLine("MagicEvents\r\n");
-                            Console.WriteLine("File {0}.enc created ok\r\n", options.encrypt);
+                            if (m.EncryptMachines())
+                            {
+                                Console.WriteLine("MagicEvents\r\n");
+                                Console.WriteLine("File {0}.enc created ok\r\n", options.encrypt);
+                            }
+                            else
+                                Console.WriteLine("File {0} could not be read", options.encrypt);
                         }
                         else
                             Console.WriteLine("File {0} doesn't exist", options.encrypt);

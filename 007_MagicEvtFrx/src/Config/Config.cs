@@ -214,8 +214,7 @@ namespace MagicEvtFrx.Config
         /// </summary>
         public void Save()
         {
-            // Each key must already exist in appSettings, because the indexer returns null for a
-            // missing key and .Value would then throw.
+            // Every key exists in appSettings, since loading adds each missing one.
             if (_config != null)
             {
                 _appSettings.Settings["StartOptions"].Value = StartOptions.ToString();
@@ -254,7 +253,7 @@ namespace MagicEvtFrx.Config
                     // "True" or "true" becomes Boolean true.
                     value = (T)Convert.ChangeType(valueString, typeof(T));
                 }
-                catch (InvalidCastException ioex)
+                catch (Exception ioex)
                 {
                     ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, valueString), System.Diagnostics.EventLogEntryType.Error);
                     ExtendedLogger.Write(string.Format("Error: {0}", ioex.Message), System.Diagnostics.EventLogEntryType.Error);
@@ -265,7 +264,9 @@ namespace MagicEvtFrx.Config
             }
             else
             {
+                // The missing key is added with its default, so Save can write it.
                 value = defaultValue;
+                _appSettings.Settings.Add(key, Convert.ToString(defaultValue));
             }
 
             return value;

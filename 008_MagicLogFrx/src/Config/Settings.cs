@@ -54,8 +54,7 @@ namespace MagicLogFrx.Config
             }
         }
         /// <summary>
-        /// Each key must already exist in appSettings, since the indexer is dereferenced without a
-        /// null check.
+        /// Each key exists in appSettings, since loading adds every missing one.
         /// </summary>
         public void Save()
         {
@@ -111,8 +110,7 @@ namespace MagicLogFrx.Config
         }
 
         /// <summary>
-        /// Only InvalidCastException is caught; a FormatException, such as "abc" for an int, is not
-        /// handled here.
+        /// A value that cannot be converted, such as "abc" for an int, gives the default.
         /// </summary>
         private T TryConvertTo<T>(string key, T defaultValue)
         {
@@ -127,7 +125,7 @@ namespace MagicLogFrx.Config
                     // parse differently on other machines.
                     ret = (T)System.Convert.ChangeType(value, typeof(T));
                 }
-                catch (System.InvalidCastException exc)
+                catch (System.Exception exc)
                 {
                     ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, value), System.Diagnostics.EventLogEntryType.Error);
                     ExtendedLogger.Write(string.Format("Error: {0}",  exc.Message), System.Diagnostics.EventLogEntryType.Error);
@@ -138,8 +136,9 @@ namespace MagicLogFrx.Config
             }
             else
             {
-                // using default value
+                // using default value; the key is added so Save can write it
                 ret = defaultValue;
+                _appSettings.Settings.Add(key, System.Convert.ToString(defaultValue));
             }
 
             return ret;

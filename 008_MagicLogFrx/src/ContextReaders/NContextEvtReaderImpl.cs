@@ -51,9 +51,6 @@ namespace MagicLogFrx.ContextReaders
                     // the first record read is skipped.
                     if (bookmark != null && !sw) { sw = true; continue; }
 
-                    // The position is advanced before the line is yielded, so a later UpdateDb may
-                    // save a record whose line was never handled.
-                    _fileContextLine.Position = (long)eventInstance.RecordId;
                     yield return new FileLineItem()
                     {
                         FileName = _file,
@@ -62,6 +59,9 @@ namespace MagicLogFrx.ContextReaders
                         LocalContext = _fileContextLine,
                         BytesReaded = 0
                     };
+                    // The position is advanced only after the consumer resumes the iterator, so a
+                    // record whose line was not handled is read again next time.
+                    _fileContextLine.Position = (long)eventInstance.RecordId;
                 }
             }
         }

@@ -12,6 +12,7 @@ namespace MagicLogFrx.ContextReaders
         const long BUFFER_SIZE = 2048;
 
         private Encoding _fileEncoding;
+        private Decoder _decoder;
         private int _currentEoLPatternSize;
         private List<byte[]> _eolPatterns = new List<byte[]>();
 
@@ -22,6 +23,7 @@ namespace MagicLogFrx.ContextReaders
         public override void Initialize()
         {
             _fileEncoding = GetEncoding(_file);
+            _decoder = _fileEncoding.GetDecoder();
             _eolPatterns.Add(_fileEncoding.GetBytes("\r\n"));
             _eolPatterns.Add(_fileEncoding.GetBytes("\n"));
         }
@@ -40,11 +42,11 @@ namespace MagicLogFrx.ContextReaders
 
             if (bom[0] == 0x2b && bom[1] == 0x2f && bom[2] == 0x76) return Encoding.UTF7;
             if (bom[0] == 0xef && bom[1] == 0xbb && bom[2] == 0xbf) return Encoding.UTF8;
+            // The little-endian UTF-32 mark starts like the UTF-16 one, so it is checked first.
+            if (bom[0] == 0xff && bom[1] == 0xfe && bom[2] == 0 && bom[3] == 0) return Encoding.UTF32;
             if (bom[0] == 0xff && bom[1] == 0xfe) return Encoding.Unicode;
             if (bom[0] == 0xfe && bom[1] == 0xff) return Encoding.BigEndianUnicode;
-            // This check runs after the 0xFF 0xFE test, so a little-endian UTF-32 mark is taken as
-            // UTF-16.
-            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return Encoding.UTF32;
+            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return new UTF32Encoding(true, true);
             return Encoding.Default;
         }
 
@@ -83,14 +85,18 @@ namespace MagicLogFrx.ContextReaders
                     {
                         Array.Clear(buffer, 0, buffer.Length);
                         bytesRead = reader.Read(buffer, 0, buffer.Length);
-                        // The position is saved as the end of the raw chunk read, not the end of
-                        // the last record emitted.
-                        _fileContextLine.Position = reader.BaseStream.Position;
 
                         // Only bytes up to and including the last line ending in this chunk are
-                        // decoded now, so a line split across reads is not cut in half.
+                        // decoded now, so a line split across reads is not cut in half. A chunk
+                        // with no line ending is all kept for the next one.
                         eolIndex = LastIndexOfEOL(buffer);
-                        converted = Encoding.Convert(_fileEncoding, Encoding.UTF8, buffer, 0, eolIndex + _currentEoLPatternSize);
+                        if (eolIndex < 0)
+                        {
+                            converted = ToUtf8(buffer, 0, bytesRead);
+                            memoryStream.Write(converted, 0, converted.Length);
+                            continue;
+                        }
+                        converted = ToUtf8(buffer, 0, eolIndex + _currentEoLPatternSize);
                         memoryStream.Write(converted, 0, converted.Length);
                         memoryStream.Seek(0, SeekOrigin.Begin);
 
@@ -115,17 +121,22 @@ namespace MagicLogFrx.ContextReaders
                             };
                         }
 
+                        // Every line of this chunk has been handed on, so the position moves to the
+                        // end of its last line ending.
+                        _fileContextLine.Position = reader.BaseStream.Position - bytesRead + eolIndex + _currentEoLPatternSize;
+
                         // Guarda o resto do buffer depois do ultimo fim de linha
                         memoryStream.SetLength(0);
                         memoryStream.Seek(0, SeekOrigin.Begin);
                         // The bytes after the last line ending in this chunk are kept as the start
                         // of the next chunk's text.
-                        converted = Encoding.Convert(_fileEncoding, Encoding.UTF8, buffer, eolIndex + _currentEoLPatternSize, bytesRead - (eolIndex + _currentEoLPatternSize));
+                        converted = ToUtf8(buffer, eolIndex + _currentEoLPatternSize, bytesRead - (eolIndex + _currentEoLPatternSize));
                         memoryStream.Write(converted, 0, converted.Length);
                     }
 
                     // After the last chunk, any text still left in the stream is split into lines
-                    // with the same rule.
+                    // with the same rule, and the position moves to the end of the file.
+                    _fileContextLine.Position = reader.BaseStream.Position;
                     if (memoryStream.Position > 0)
                     {
                         memoryStream.Seek(0, SeekOrigin.Begin);
@@ -165,6 +176,17 @@ namespace MagicLogFrx.ContextReaders
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Decodes with one decoder for the whole file, so a character split between two chunks
+        /// stays whole.
+        /// </summary>
+        private byte[] ToUtf8(byte[] bytes, int index, int count)
+        {
+            char[] chars = new char[_decoder.GetCharCount(bytes, index, count)];
+            _decoder.GetChars(bytes, index, count, chars, 0);
+            return Encoding.UTF8.GetBytes(chars);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace MagicLogFrx.Data
         public bool Continue;
         public DateTime LastTimeProcessed = DateTime.MinValue;
 
-        public string ToString()
+        public override string ToString()
         {
             return string.Format("FileId: {0} | FileName: {1} | Position: {2} | Continue: {3} | LastTimeProcessed: {4}", FileId, FileName, Position, Continue, LastTimeProcessed);
         }

@@ -12,6 +12,7 @@ namespace LogProxyServer.DAL
         /// Cache folder under the executable's directory unless PrivateFolder overrides it.
         /// </summary>
         static string _basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\data\";
+        [ThreadStatic]
         static string _dataFileName;
 
         private FileStore()
@@ -39,8 +40,8 @@ namespace LogProxyServer.DAL
 
             string hostName = System.Environment.MachineName;
             // One file per host, thread and day, for example HOST_12_20240101.log, so concurrent
-            // workers append to different files. _dataFileName is static and shared by all
-            // threads.
+            // workers append to different files. _dataFileName is static with one value per
+            // thread.
             _dataFileName = string.Format(@"{0}\{1}_{2}_{3}.log", privateFolderPath, hostName, Thread.CurrentThread.ManagedThreadId, DateTime.Now.ToString("yyyyMMdd"));
 
             // FileShare.ReadWrite lets other readers and writers open the file while this append

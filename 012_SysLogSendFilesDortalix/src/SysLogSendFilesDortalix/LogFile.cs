@@ -66,10 +66,25 @@ namespace SysLogSendFilesDortalix
                             // deleting the file while it is read.
                             FileStream fileStream = new FileStream(_filePathName, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
                             using (StreamReader streamReader = new StreamReader(fileStream))
+                            using (FileStream peek = new FileStream(_filePathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                             {
+                                // A saved place past the end means the file was truncated or
+                                // replaced, so it is read from its start; a UTF-8 mark there is
+                                // counted in the place.
+                                if (_filePosition > fileStream.Length)
+                                    _filePosition = 0;
+                                if (_filePosition == 0 && peek.ReadByte() == 0xEF && peek.ReadByte() == 0xBB && peek.ReadByte() == 0xBF)
+                                    _filePosition = 3;
                                 streamReader.BaseStream.Seek(_filePosition, SeekOrigin.Begin);
                                 while ((sLine = streamReader.ReadLine()) != null)
                                 {
+                                    // The line's bytes in the file, with the CR LF or LF that ends
+                                    // it (none on a last line without one).
+                                    long lineBytes = streamReader.CurrentEncoding.GetByteCount(sLine);
+                                    peek.Position = _filePosition + lineBytes;
+                                    int lineBreak = peek.ReadByte();
+                                    lineBytes += lineBreak == '\r' ? 2 : lineBreak == '\n' ? 1 : 0;
+
                                     // Empty lines get no line break and are sent as empty text.
                                     if (sLine.Length > 0)
                                         sLine += Environment.NewLine;
@@ -91,7 +106,7 @@ namespace SysLogSendFilesDortalix
                                     }
                                     // The position moves only after a successful send, so the line
                                     // whose send failed is sent again on the next run.
-                                    _filePosition += sLine.Length;
+                                    _filePosition += lineBytes;
                                     _fileContinue = true;
                                 }
                                 // Remembers whether unread data is left, so the next run reads

@@ -33,11 +33,11 @@ namespace MagicLogFrx.Utils.Disk
                 {
                     int infoSize = Marshal.SizeOf(info);
                     infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(info));
-                    NativeMethods.NtQueryInformationFile(fs.SafeFileHandle.DangerousGetHandle(),
-                                                         ref statusBlock, infoPtr, (uint)infoSize,
-                                                         NativeMethods.FILE_INFORMATION_CLASS.FileInternalInformation);
                     // Copy the native buffer into the managed struct here, because finally frees
-                    // it.
+                    // it; a failed query (a status other than 0) leaves the default id 0.
+                    if (NativeMethods.NtQueryInformationFile(fs.SafeFileHandle.DangerousGetHandle(),
+                                                         ref statusBlock, infoPtr, (uint)infoSize,
+                                                         NativeMethods.FILE_INFORMATION_CLASS.FileInternalInformation) == 0)
                     info =
                         (NativeMethods._FILE_INTERNAL_INFORMATION)
                         Marshal.PtrToStructure(infoPtr, typeof(NativeMethods._FILE_INTERNAL_INFORMATION));
@@ -58,8 +58,8 @@ namespace MagicLogFrx.Utils.Disk
                     Marshal.FreeHGlobal(infoPtr);
                 }
             }
-            // After a failure, info is still the default-constructed struct, so its IndexNumber
-            // default comes back rather than an error.
+            // After a failure, info is still the default-constructed struct, so 0 comes back, as
+            // for a missing file.
             return info.IndexNumber;
         }
         #endregion public Methods

@@ -14,12 +14,12 @@ namespace SysLogSendFilesDortalix.Utils
             {
                 ExtendedLogger.Write("Debug", "Purge old files.", System.Diagnostics.EventLogEntryType.Information);
                 // Files older than this many days are deleted; a DaysRemain that fails to parse
-                // sets this to 0, which purges everything.
+                // keeps 30.
                 int daysRemain = 30;
 
                 if (System.Configuration.ConfigurationManager.AppSettings["DaysRemain"] != null)
                 {
-                    int.TryParse(System.Configuration.ConfigurationManager.AppSettings["DaysRemain"], out daysRemain);
+                    daysRemain = int.TryParse(System.Configuration.ConfigurationManager.AppSettings["DaysRemain"], out int days) ? days : daysRemain;
                 }
 
                 string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\data\\";
