@@ -62,6 +62,7 @@ namespace MagicLogFrx.ContextReaders
                     // The position is advanced only after the consumer resumes the iterator, so a
                     // record whose line was not handled is read again next time.
                     _fileContextLine.Position = (long)eventInstance.RecordId;
+                    eventInstance.Dispose();
                 }
             }
         }
