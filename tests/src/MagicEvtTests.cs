@@ -205,16 +205,14 @@ namespace Tests
                 Assert.True(collector.WaitFor(l => l.Contains(" " + db + " MSWinEventLog#0#System#1#")), run.Output);
             }
 
-            using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, "missing.xml")))
-            {
-                Assert.True(run.WaitForExit(30));
-                Assert.Contains("missing.xml doesn't exist", run.Output);
-            }
             File.WriteAllText(Path.Combine(folder, "broken.xml"), "<ArrayOfMachineItem>");
-            using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, "broken.xml")))
+            foreach (var expected in new Dictionary<string, string> { { "missing.xml", "missing.xml doesn't exist" }, { "broken.xml", "broken.xml could not be read" } })
             {
-                Assert.True(run.WaitForExit(30));
-                Assert.Contains("broken.xml could not be read", run.Output);
+                using (var run = new ProgramRun("MagicEvt.exe", null, "-e " + Path.Combine(folder, expected.Key)))
+                {
+                    Assert.True(run.WaitForExit(30), expected.Key);
+                    Assert.Contains(expected.Value, run.Output);
+                }
             }
         }
 
