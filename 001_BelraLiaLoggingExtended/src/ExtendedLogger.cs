@@ -152,9 +152,9 @@ namespace BelraLia.Logging.Extended
 			{
 				// One file per hour of the 24-hour clock, e.g. Emergency_<yyyyMMdd>14.log.
 				string filename = string.Format(CultureInfo.CurrentCulture, @"{0}\{1}_{2}.log", logPath, prefix, DateTime.Now.ToString("yyyyMMddHH"));
-				using (var SW = new StreamWriter(filename, true))
+				using (var writer = new StreamWriter(filename, true))
 				{
-					SW.WriteLine(DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToString("HH:mm:ss.fff") + @" : " + LogString);
+					writer.WriteLine(DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToString("HH:mm:ss.fff") + @" : " + LogString);
 				}
 			}
 			catch (Exception)
@@ -190,9 +190,9 @@ namespace BelraLia.Logging.Extended
 		/// </summary>
 		/// <param name="CallerNestingIndex">1 - caller of this method, 2 -caller of this method caller, etc.</param>
 		/// <returns>Caller method base</returns>
-		internal static System.Reflection.MethodBase GetCallingMethodBase(int CallerNestingIndex)
+		internal static MethodBase GetCallingMethodBase(int CallerNestingIndex)
 		{
-			System.Reflection.MethodBase retVal = null;
+			MethodBase retVal = null;
 
 			StackTrace stackTrace = null;
 
@@ -239,12 +239,10 @@ namespace BelraLia.Logging.Extended
 		/// <summary>
 		/// Writes Event Log Message of certain type
 		/// </summary>
-		public static void Write(string Message, System.Diagnostics.EventLogEntryType MessageEventLogEntryType)
+		public static void Write(string Message, EventLogEntryType MessageEventLogEntryType)
 		{
 			// Frame 0 is GetCallingMethodBase, frame 1 is this overload, frame 2 is its caller.
-			MethodBase methodBase = GetCallingMethodBase(2);
-
-			Write(Message, MessageEventLogEntryType, methodBase);
+			Write(Message, MessageEventLogEntryType, GetCallingMethodBase(2));
 		}
 
         /// <summary>
@@ -264,7 +262,7 @@ namespace BelraLia.Logging.Extended
 		/// <summary>
 		/// Writes Event Log Message of certain type
 		/// </summary>
-		internal static void Write(string Message, System.Diagnostics.EventLogEntryType MessageEventLogEntryType, System.Reflection.MethodBase methodBase)
+		internal static void Write(string Message, EventLogEntryType MessageEventLogEntryType, MethodBase methodBase)
 		{
 		    var logEntry = new LogEntry { Message = string.Format(CultureInfo.CurrentCulture, @"[{0}] : [{1}]", MessageEventLogEntryType, Message) };
             // Only Error and Warning map to their own severities. Every other EventLogEntryType,
@@ -287,12 +285,10 @@ namespace BelraLia.Logging.Extended
 		public static void Write(LogEntry LoggedLogEntry)
 		{
 			// Frame 0 is GetCallingMethodBase, frame 1 is this overload, frame 2 is its caller.
-			System.Reflection.MethodBase methodBase = GetCallingMethodBase(2);
-
-			Write(LoggedLogEntry, methodBase);
+			Write(LoggedLogEntry, GetCallingMethodBase(2));
 		}
 
-		internal static void Write(LogEntry LoggedLogEntry, System.Reflection.MethodBase methodBase)
+		internal static void Write(LogEntry LoggedLogEntry, MethodBase methodBase)
 		{
 			var methodName = string.Empty;
 			var className = string.Empty;
