@@ -62,11 +62,11 @@ namespace BelraLia.Looging.Extended
 			// configuration...
 			try
 			{
-				IConfigurationSource pieceOfConfig = new FileConfigurationSource(LoadedConfigurationFileNameWithPath);
+				IConfigurationSource configurationSource = new FileConfigurationSource(LoadedConfigurationFileNameWithPath);
 
 				// ...build factories needed to create a LogWriterImpl instance (how to sink the writes to, how to format the entries...)
 				// create the LogWriter from the configuration...
-				ActiveLogWriter = new LogWriterFactory(new FileConfigurationSource(LoadedConfigurationFileNameWithPath)).Create();
+				ActiveLogWriter = new LogWriterFactory(configurationSource).Create();
 				
 				// lets write to the log about having successfully loaded the file configuration...
 				Write(string.Format("Configuration for logger loaded from the file: [{0}]", LoadedConfigurationFileNameWithPath));
@@ -89,19 +89,19 @@ namespace BelraLia.Looging.Extended
             string LogString = string.Empty;
 
             // log the extended logger version
-            Assembly entryAssembly = Assembly.GetExecutingAssembly();
-            if (entryAssembly != null)
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            if (assembly != null)
             {
-                AssemblyName assemblyName = entryAssembly.GetName();
+                AssemblyName assemblyName = assembly.GetName();
                 if(assemblyName != null)
                     LogString += string.Format("ExtendedLogger:[{0}], Version:[{1}]", assemblyName.FullName, assemblyName.Version);
             }
 
             // log the user (end target...) version
-            entryAssembly = Assembly.GetEntryAssembly();
-            if (entryAssembly != null)
+            assembly = Assembly.GetEntryAssembly();
+            if (assembly != null)
             {
-                AssemblyName assemblyName = entryAssembly.GetName();
+                AssemblyName assemblyName = assembly.GetName();
                 if (assemblyName != null)
                     LogString += string.Format("User-EntryAssembly:[{0}], Version:[{1}]", assemblyName.FullName, assemblyName.Version);
             }
@@ -121,9 +121,7 @@ namespace BelraLia.Looging.Extended
 				{
 					// The line carries its own timestamp, since the hour-based file name does not
 					// give minutes or seconds.
-					String FinalLogString = string.Concat((object)System.DateTime.Now.ToShortDateString(), " ", (object)System.DateTime.Now.ToString("HH:mm:ss.fff"), " : ", LogString);
-
-					LogStreamWriter.WriteLine(FinalLogString);
+					LogStreamWriter.WriteLine(string.Concat(System.DateTime.Now.ToShortDateString(), " ", System.DateTime.Now.ToString("HH:mm:ss.fff"), " : ", LogString));
 				}
 			}
 			catch (Exception)
@@ -183,8 +181,7 @@ namespace BelraLia.Looging.Extended
 		public static void Write(string Message, EventLogEntryType MessageEventLogEntryType)
 		{
 			// get the calling method name...
-			MethodBase callingMethodBase = GetCallingMethodBase(2);
-			Write(Message, MessageEventLogEntryType, callingMethodBase);
+			Write(Message, MessageEventLogEntryType, GetCallingMethodBase(2));
         }
 
 		public static void Write(String category, string Message, EventLogEntryType MessageEventLogEntryType)
@@ -216,8 +213,7 @@ namespace BelraLia.Looging.Extended
 		public static void Write(LogEntry LoggedLogEntry)
 		{
 			// get the calling method name...
-			MethodBase callingMethodBase = GetCallingMethodBase(2);
-			Write(LoggedLogEntry, callingMethodBase);
+			Write(LoggedLogEntry, GetCallingMethodBase(2));
         }
 
 		internal static void Write(LogEntry LoggedLogEntry, MethodBase methodBase)
