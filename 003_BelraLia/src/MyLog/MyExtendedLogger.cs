@@ -32,10 +32,9 @@ namespace MyLog
                 // Append creates the file if it is absent, and ReadWrite sharing lets concurrent
                 // writers reach the same hourly file.
                 using (System.IO.FileStream fs = new System.IO.FileStream(logOutput, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite))
-                using (System.IO.StreamWriter w = new System.IO.StreamWriter(fs))
+                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(fs))
                 {
-                    String FullLine = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToString("HH:mm:ss.fff") + " : " + LogString;
-                    w.WriteLine(FullLine);
+                    writer.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToString("HH:mm:ss.fff") + " : " + LogString);
                 }
             }
             catch (Exception)
