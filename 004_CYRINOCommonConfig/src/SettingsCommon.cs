@@ -51,13 +51,13 @@ namespace CYRINO.Common.Config
                         returnValue = (T)Convert.ChangeType(value, typeof(T));
                     }
                 }
-                catch (Exception ice)
+                catch (Exception ex)
                 {
                     ExtendedLogger.Write(String.Format("Error: Parameter: {0} Value: {1}", key, value),
                         System.Diagnostics.EventLogEntryType.Error);
-                    ExtendedLogger.Write(String.Format("Error: {0}", ice.Message),
+                    ExtendedLogger.Write(String.Format("Error: {0}", ex.Message),
                         System.Diagnostics.EventLogEntryType.Error);
-                    ExtendedLogger.Write(String.Format("StackTrace: {0}", ice.StackTrace),
+                    ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace),
                         System.Diagnostics.EventLogEntryType.Error);
                     returnValue = defaultValue;
                 }
