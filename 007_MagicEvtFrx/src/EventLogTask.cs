@@ -338,7 +338,7 @@ namespace MagicEvtFrx
                         unique = unique.Replace("\n", "&0xA;");
 
                         //Same message structure, change header to syslog
-                        byteMessage = BelraLiaLogMessageFormater.PrepareSyslogMessage2(10, unique.ToString(), DateTime.Now, _tag, _hostName);
+                        byteMessage = BelraLiaLogMessageFormater.PrepareSyslogMessage(10, unique.ToString(), DateTime.Now, _tag, _hostName);
                     }
                     catch (EventLogException ex)
                     {

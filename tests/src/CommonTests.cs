@@ -32,7 +32,7 @@ namespace Tests
                 Assert.True(server.IsOk);
 
                 server.SendMessage(BelraLiaLogMessageFormater.PrepareSyslogMessage(10, "hello", new DateTime(2026, 3, 5, 14, 7, 9), "app.tag"));
-                server.SendMessage(BelraLiaLogMessageFormater.PrepareSyslogMessage2(1, "from web01", new DateTime(2026, 11, 25, 1, 2, 3), "tag", "web01"));
+                server.SendMessage(BelraLiaLogMessageFormater.PrepareSyslogMessage(1, "from web01", new DateTime(2026, 11, 25, 1, 2, 3), "tag", "web01"));
                 server.SendMessage("ends with its own line feed\n");
                 server.Close();
 
@@ -66,7 +66,7 @@ namespace Tests
         {
             using (var collector = new Collector(gzip: true))
             {
-                var server = new MyTcpServer("127.0.0.1", collector.Port) { ComppressType = (COMPRESS_TYPE)1 };
+                var server = new MyTcpServer("127.0.0.1", collector.Port) { CompressType = (COMPRESS_TYPE)1 };
                 server.Connect(false);
                 server.SendMessage("first compressed");
                 server.SendMessage("second compressed");

@@ -83,7 +83,7 @@ namespace LogProxyServer.Connections
                     try
                     {
                         server = new MyTcpServer(ipAddress, port);
-                        server.ComppressType = _compressType;
+                        server.CompressType = _compressType;
                         if (server != null)
                         {
                             server.Proxy = proxySettings;

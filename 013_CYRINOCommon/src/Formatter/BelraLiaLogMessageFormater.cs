@@ -28,14 +28,14 @@ namespace CYRINO.Common.Formatter
 
         public static byte[] PrepareSyslogMessage(int facility, string message, DateTime time, string tag)
         {
-            return PrepareSyslogMessage2(facility, message, time, tag, Environment.MachineName);
+            return PrepareSyslogMessage(facility, message, time, tag, Environment.MachineName);
         }
 
         /// <summary>
         /// An empty host name (the local machine) is sent as this machine's name. An empty message
         /// gives an empty array: there is nothing to send.
         /// </summary>
-        public static byte[] PrepareSyslogMessage2(int facility, string message, DateTime time, string tag, string hostName)
+        public static byte[] PrepareSyslogMessage(int facility, string message, DateTime time, string tag, string hostName)
         {
             if (string.IsNullOrEmpty(message))
             {

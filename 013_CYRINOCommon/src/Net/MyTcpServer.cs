@@ -34,7 +34,7 @@ namespace CYRINO.Common.Net
 
         public ProxySettings Proxy { get; set; }
 
-        public COMPRESS_TYPE ComppressType { get; set; }
+        public COMPRESS_TYPE CompressType { get; set; }
 
         /// <summary>
         /// Opens the connection, through the proxy when one is set and over TLS when secure.
@@ -108,7 +108,7 @@ namespace CYRINO.Common.Net
 
         /// <summary>
         /// Writes the message as one line (a line feed is added when it does not end with one),
-        /// each message compressed on its own when ComppressType asks for it. A failed write
+        /// each message compressed on its own when CompressType asks for it. A failed write
         /// clears IsOk and throws IOException.
         /// </summary>
         public void SendMessage(byte[] message)
@@ -122,7 +122,7 @@ namespace CYRINO.Common.Net
                     Buffer.BlockCopy(message, 0, line, 0, message.Length);
                     line[message.Length] = (byte)'\n';
                 }
-                if (ComppressType != COMPRESS_TYPE.NONE)
+                if (CompressType != COMPRESS_TYPE.NONE)
                 {
                     line = Compress(line);
                 }
@@ -140,7 +140,7 @@ namespace CYRINO.Common.Net
         {
             using (var output = new MemoryStream())
             {
-                using (Stream compressor = ComppressType == COMPRESS_TYPE.GZIP
+                using (Stream compressor = CompressType == COMPRESS_TYPE.GZIP
                     ? (Stream)new GZipStream(output, CompressionMode.Compress, true)
                     : new DeflateStream(output, CompressionMode.Compress, true))
                 {
