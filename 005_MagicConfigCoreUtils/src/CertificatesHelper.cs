@@ -25,9 +25,9 @@ namespace MagicConfigCore.Utils
 
             if (!string.IsNullOrEmpty(storeName) && !string.IsNullOrEmpty(storeLocation))
             {
-                StoreName storeName2 = (StoreName)Enum.Parse(typeof(StoreName), storeName, true);
-                StoreLocation storeLocation2 = (StoreLocation)Enum.Parse(typeof(StoreLocation), storeLocation, true);
-                X509Store store = new X509Store(storeName2, storeLocation2);
+                StoreName parsedStoreName = (StoreName)Enum.Parse(typeof(StoreName), storeName, true);
+                StoreLocation parsedStoreLocation = (StoreLocation)Enum.Parse(typeof(StoreLocation), storeLocation, true);
+                X509Store store = new X509Store(parsedStoreName, parsedStoreLocation);
 
                 store.Open(OpenFlags.ReadOnly);
 
@@ -90,7 +90,7 @@ namespace MagicConfigCore.Utils
 
                 // Lowercase hex, two characters per byte: 32 hash bytes become a 64-character
                 // signature.
-                signature = string.Join("", hash.ToList().Select(b => b.ToString("x2")).ToArray());
+                signature = string.Join("", hash.Select(b => b.ToString("x2")).ToArray());
 
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
 
@@ -101,7 +101,7 @@ namespace MagicConfigCore.Utils
                 // in the signed string too.
                 string data = String.Format("{0}={1}", "apiKey", Uri.EscapeDataString(apiKey ?? string.Empty));
                 data += String.Format("&{0}={1}", "pwd", Uri.EscapeDataString(password ?? string.Empty));
-                data += String.Format("&{0}={1}", "type", type.ToString());
+                data += String.Format("&{0}={1}", "type", type);
                 data += String.Format("&{0}={1}", "timestamp", timestamp.ToString());
                 data += String.Format("&{0}={1}", "sign", signature);
 
@@ -135,9 +135,6 @@ namespace MagicConfigCore.Utils
                         {
                             ms.Write(chunk, 0, byteCount);
                         }
-
-                        ms.Seek(0, SeekOrigin.Begin);
-                        ms.Seek(0, SeekOrigin.Begin);
 
                         buffer = ms.ToArray();
                     }

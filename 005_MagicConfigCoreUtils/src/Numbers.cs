@@ -8,8 +8,8 @@ namespace MagicConfigCore.Utils
         /// </summary>
         public static bool IsNumericInt(string number)
         {
-            int o = 0;
-            return int.TryParse(number, out o);
+            int value = 0;
+            return int.TryParse(number, out value);
         }
     }
 }

@@ -16,14 +16,10 @@ namespace MagicConfigCore.Utils
             using (ServiceController service = new ServiceController(serviceName))
             try
             {
-                #region V1.4.4
-
                 var timeout = System.TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-
-                #endregion
             }
             catch
             {
@@ -36,16 +32,12 @@ namespace MagicConfigCore.Utils
             using (ServiceController service = new ServiceController(serviceName))
             try
             {
-                #region V1.4.4
-
                 var timeout = System.TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 // Throws if the service is already stopped or cannot stop; that case is swallowed
                 // too.
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-
-                #endregion
             }
             catch
             {
@@ -61,21 +53,14 @@ namespace MagicConfigCore.Utils
             // against one shared budget.
             int startTicks = System.Environment.TickCount;
 
-            #region V1.4.4
-
             var timeout = System.TimeSpan.FromMilliseconds(timeoutMilliseconds);
-
-            #endregion
 
             try
             {
                 ExtendedLogger.Write(string.Format("Service: {0} Stopping...", serviceName), EventLogEntryType.Information);
 
-                #region V1.4.4
-
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                #endregion
 
                 ExtendedLogger.Write(string.Format("Service: {0} Stopped", serviceName), EventLogEntryType.Information);
             }
@@ -85,26 +70,18 @@ namespace MagicConfigCore.Utils
 
             int endTicks = System.Environment.TickCount;
 
-            #region V1.4.4
-
             // The start phase gets whatever the stop phase left: with 30000 ms and a 12000 ms
             // stop, 18000 ms remain. If the stop used more than the budget, the span is negative
             // and WaitForStatus throws, which is swallowed after Start was already issued.
             timeout = System.TimeSpan.FromMilliseconds(timeoutMilliseconds - (endTicks - startTicks));
-
-            #endregion
 
             // Start is attempted even when stopping failed.
             try
             {
                 ExtendedLogger.Write(string.Format("Service: {0} Starting...", serviceName), EventLogEntryType.Information);
 
-                #region V1.4.4
-
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-
-                #endregion
 
                 ExtendedLogger.Write(string.Format("Service: {0} Started", serviceName), EventLogEntryType.Information);
             }
