@@ -63,8 +63,8 @@ namespace MagicEvt
         {
             StringBuilder sb = new StringBuilder();
             // The version shown is the file version of the running executable.
-            FileVersionInfo f = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            sb.AppendLine(string.Format("MagicEvent. {0}\r\n", f.FileVersion));
+            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
+            sb.AppendLine(string.Format("MagicEvent. {0}\r\n", versionInfo.FileVersion));
             sb.AppendLine("-i --install          -> Install as a service");
             sb.AppendLine("-u --uninstall        -> Uninstall as a service");
             sb.AppendLine("-m --max              -> Max Degree Of Parallelism");

@@ -44,8 +44,8 @@ namespace MagicEvt
                     {
                         if (File.Exists(options.encrypt))
                         {
-                            MachinesFileManager m = new MachinesFileManager(options.encrypt, false);
-                            if (m.EncryptMachines())
+                            MachinesFileManager machinesFile = new MachinesFileManager(options.encrypt, false);
+                            if (machinesFile.EncryptMachines())
                             {
                                 Console.WriteLine("MagicEvents\r\n");
                                 Console.WriteLine("File {0}.enc created ok\r\n", options.encrypt);
@@ -62,9 +62,9 @@ namespace MagicEvt
                         // then the console run starts.
                         if (!string.IsNullOrEmpty(options.encryptString))
                         {
-                            string encrypt = ProtectData.EncryptString(options.encryptString);
+                            string encrypted = ProtectData.EncryptString(options.encryptString);
                             Console.WriteLine("This string can be used to configure password field in machine list file.\r\n");
-                            Console.WriteLine("String result: \r\n{0}", encrypt);
+                            Console.WriteLine("String result: \r\n{0}", encrypted);
                             Console.WriteLine("\r\n\r\n");
                         }
                         if (options.console)
