@@ -18,7 +18,7 @@ namespace MagicEvtFrx
 /// </summary>
 public class ControllerX
 {
-    #region Instacne
+    #region Instance
     private static readonly ControllerX _controller = new ControllerX();
     public static ControllerX Instance
     {
@@ -30,7 +30,7 @@ public class ControllerX
     private static int _maxDegreeOfParallelism = 20;
     private static int _pollingInterval = 10;
     private static string _file = string.Empty;
-    private static string _ipadress = "127.0.0.1";
+    private static string _ipAddress = "127.0.0.1";
     private static int _port = 10010;
     private static string _senderTag = "";
     private static Boolean _machinesListFileEncrypted = true;
@@ -41,7 +41,7 @@ public class ControllerX
     /// current record and the loop exits.
     /// </summary>
     private static ManualResetEvent _waitEvent = new ManualResetEvent(false);
-    private Thread _t;
+    private Thread _thread;
 
     private ControllerX()
     {
@@ -54,13 +54,13 @@ public class ControllerX
         _waitEvent.Reset();
 
         // Polling runs on its own thread so Start returns at once.
-        _t = new Thread(DoWork1);
-        _t.Start();
+        _thread = new Thread(PollMachines);
+        _thread.Start();
 
         return true;
     }
 
-    static private void DoWork1()
+    static private void PollMachines()
     {
         // Configuration is read once per thread start, so settings changed afterwards take effect
         // only on a restart.
@@ -72,13 +72,13 @@ public class ControllerX
             bResult = false;
         }
 
-        MachinesFileManager mfm;
+        MachinesFileManager machinesFile;
         try
         {
-            mfm = new MachinesFileManager(_file, _machinesListFileEncrypted);
+            machinesFile = new MachinesFileManager(_file, _machinesListFileEncrypted);
             // If loading fails, the machine list stays as it was (empty on first start) and the
             // loop below polls nothing.
-            _machines = mfm.GetMachines() ?? _machines;
+            _machines = machinesFile.GetMachines() ?? _machines;
             Console.WriteLine("file {0} loaded ok", _file);
         }
         catch (Exception ex)
@@ -89,19 +89,19 @@ public class ControllerX
             ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
             Console.WriteLine(ex.Message);
         }
-        ParallelOptions po;
+        ParallelOptions options;
 
         while (!_exit)
         {
             var generation = 0;
             
-            po = new ParallelOptions();
+            options = new ParallelOptions();
             // Comes from MaxDegreeOfParallelism; a value of 0 makes ParallelOptions throw, while
             // -1 removes the limit.
-            po.MaxDegreeOfParallelism = _maxDegreeOfParallelism;
-            System.Threading.Tasks.Parallel.ForEach(_machines, po, currentItem =>
+            options.MaxDegreeOfParallelism = _maxDegreeOfParallelism;
+            Parallel.ForEach(_machines, options, currentItem =>
             {
-                DoWork(currentItem, generation, _ipadress, _port, _senderTag, _waitEvent);
+                DoWork(currentItem, generation, _ipAddress, _port, _senderTag, _waitEvent);
             });
 
             Console.WriteLine("Waiting...");
@@ -120,31 +120,27 @@ public class ControllerX
 
     public Boolean Stop()
     {
-        Boolean result = true;
         // Only signals; it does not wait for the worker thread or the running reads to finish.
         _exit = true;
         _waitEvent.Set();
-        return result;
+        return true;
     }
 
     void StartSettings()
     {
-        String startMode;
-
-        startMode = Settings.Instance.StartOptions;
-        ProcessStartHelper.SetPriority(startMode);
+        ProcessStartHelper.SetPriority(Settings.Instance.StartOptions);
     }
 
-    static void DoWork(MachineItem m, int i, string ipAddress, int port, string tag, ManualResetEvent waitEvent)
+    static void DoWork(MachineItem machine, int generation, string ipAddress, int port, string tag, ManualResetEvent waitEvent)
     {
-        Console.WriteLine("Generation: {1} Machine: {0}", m.ServerName, i);
+        Console.WriteLine("Generation: {1} Machine: {0}", machine.ServerName, generation);
         // Each machine pass starts with a fixed one-second pause that takes up a parallel slot.
-        System.Threading.Thread.Sleep(1000);
+        Thread.Sleep(1000);
 
         EventLogTask eventLogTask;
         try
         {
-            eventLogTask = new EventLogTask(m.IsLocalMachine, m.ServerName, m.Domain, m.UserName, m.Password, m.EventPaths, ipAddress, port, tag, waitEvent);
+            eventLogTask = new EventLogTask(machine.IsLocalMachine, machine.ServerName, machine.Domain, machine.UserName, machine.Password, machine.EventPaths, ipAddress, port, tag, waitEvent);
             eventLogTask.QueryRemoteComputer();
         }
         catch (EventLogException ex)
@@ -178,7 +174,7 @@ public class ControllerX
 
         if (ConfigurationManager.AppSettings["BelraLiaServer"] != null)
         {
-            _ipadress = ConfigurationManager.AppSettings["BelraLiaServer"];
+            _ipAddress = ConfigurationManager.AppSettings["BelraLiaServer"];
         }
 
         _file = "";

@@ -224,7 +224,7 @@ namespace MagicEvtFrx.Config
                 _appSettings.Settings["Port"].Value = Port.ToString();
                 _appSettings.Settings["BelraLiaServer"].Value = BelraLiaServer;
                 _appSettings.Settings["SenderTag"].Value = SenderTag;
-                _appSettings.Settings["MachinesListFileEncrypted"].Value = Convert.ChangeType(MachinesListFileEncrypted, typeof(string)).ToString();
+                _appSettings.Settings["MachinesListFileEncrypted"].Value = MachinesListFileEncrypted.ToString();
 
                 // Modified mode writes only the changed settings back to the executable's config
                 // file.
@@ -253,11 +253,11 @@ namespace MagicEvtFrx.Config
                     // "True" or "true" becomes Boolean true.
                     value = (T)Convert.ChangeType(valueString, typeof(T));
                 }
-                catch (Exception ioex)
+                catch (Exception ex)
                 {
                     ExtendedLogger.Write(string.Format("Error: Parameter: {0} Value: {1}", key, valueString), System.Diagnostics.EventLogEntryType.Error);
-                    ExtendedLogger.Write(string.Format("Error: {0}", ioex.Message), System.Diagnostics.EventLogEntryType.Error);
-                    ExtendedLogger.Write(string.Format("StackTrace: {0}", ioex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
+                    ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+                    ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), System.Diagnostics.EventLogEntryType.Error);
 
                     value = defaultValue;
                 }
