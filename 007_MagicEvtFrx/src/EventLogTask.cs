@@ -332,13 +332,11 @@ namespace MagicEvtFrx
                         message.Append(sep);
                         //EventData not supported anymore
                         message.Append("");
-                        // StringBuilder.Replace works in place, so "unique" and "message" are the
-                        // same builder; CR and LF become text so each event fits on one line.
-                        StringBuilder unique = message.Replace("\r", "&0xD;");
-                        unique = unique.Replace("\n", "&0xA;");
+                        // CR and LF become text so each event fits on one line.
+                        message.Replace("\r", "&0xD;").Replace("\n", "&0xA;");
 
                         //Same message structure, change header to syslog
-                        byteMessage = BelraLiaLogMessageFormater.PrepareSyslogMessage(10, unique.ToString(), DateTime.Now, _tag, _hostName);
+                        byteMessage = BelraLiaLogMessageFormater.PrepareSyslogMessage(10, message.ToString(), DateTime.Now, _tag, _hostName);
                     }
                     catch (EventLogException ex)
                     {

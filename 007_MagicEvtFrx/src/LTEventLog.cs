@@ -11,7 +11,7 @@ namespace MagicEvtFrx
     public class LTEventLogQueryContext
     {
         public string path;
-        public Int64 EventRecorId;
+        public Int64 EventRecordId;
 
         public LTEventLogQueryContext()
         {
@@ -82,7 +82,7 @@ namespace MagicEvtFrx
             {
                 LTEventLogQueryContext context = new LTEventLogQueryContext();
                 context.path = s;
-                context.EventRecorId = 0;
+                context.EventRecordId = 0;
                 _contexts.Add(context);
             }
         }
@@ -97,8 +97,7 @@ namespace MagicEvtFrx
         }
         private void QueryRemoteComputerPath()
         {
-            string queryStringX = "*[System/EventRecordID>{0}]";
-            string queryString = string.Format(queryStringX, currentContext.EventRecorId);
+            string queryString = string.Format("*[System/EventRecordID>{0}]", currentContext.EventRecordId);
             EventLogQuery query = new EventLogQuery(currentContext.path, PathType.LogName, queryString);
             // The session is only set by OpenSession; without that call it is null, so the local
             // machine is queried.
@@ -123,7 +122,7 @@ namespace MagicEvtFrx
             {
                 Console.WriteLine("-----------------------------------------------------");
                 Console.WriteLine("EventRecordID: {0}", eventdetail.RecordId);
-                currentContext.EventRecorId = eventdetail.RecordId.Value;
+                currentContext.EventRecordId = eventdetail.RecordId.Value;
                 Console.WriteLine("Event ID: {0}", eventdetail.Id);
                 Console.WriteLine("Publisher: {0}", eventdetail.ProviderName);
                 try { Console.WriteLine("Description: {0}", eventdetail.FormatDescription()); }

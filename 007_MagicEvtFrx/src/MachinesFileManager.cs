@@ -101,37 +101,37 @@ namespace MagicEvtFrx
             {
                 string line;
                 string[] values=null;
-                string[] taks=null;
-                string pass =null;
+                string[] parts=null;
+                string password =null;
                 while ((line = sr.ReadLine()) != null)
                 {
                     if (!line.StartsWith("#"))
                     {
-                        taks = line.Split(new char[] { '#' });
+                        parts = line.Split(new char[] { '#' });
                         // A line with no '#' or fewer than four comma fields throws
                         // IndexOutOfRangeException, which ends the whole read.
-                        values = taks[0].Split(new char[] { ',' });
+                        values = parts[0].Split(new char[] { ',' });
                         // encrypt=true turns plain passwords into hex ciphertext. Otherwise
                         // _isEncrypted decides whether the field is decrypted or kept as read.
                         if (encrypt)
                         {
-                            pass = ProtectData.EncryptString(values[3]);
+                            password = ProtectData.EncryptString(values[3]);
                         }
                         else
                         {
                             if (_isEncrypted)
                             {
-                                pass = ProtectData.DecryptString(values[3]);
+                                password = ProtectData.DecryptString(values[3]);
                             }
                             else
                             {
-                                pass = values[3];
+                                password = values[3];
                             }
                             
                         }
                         
-                        Config.MachineItem m = new Config.MachineItem() { ServerName = values[0], Domain = values[1], UserName = values[2], Password =pass, EventPaths = taks[1] };
-                        machines.Add(m);
+                        Config.MachineItem machine = new Config.MachineItem() { ServerName = values[0], Domain = values[1], UserName = values[2], Password =password, EventPaths = parts[1] };
+                        machines.Add(machine);
                     }
                 }
             }

@@ -15,13 +15,13 @@ namespace MagicEvtFrx
             {
                 // ASCII encoding turns non-ASCII characters into '?', so such passwords do not
                 // survive the round trip.
-                byte[] encryptBytes = System.Text.Encoding.ASCII.GetBytes(source);
+                byte[] plainBytes = Encoding.ASCII.GetBytes(source);
                 // LocalMachine scope lets any account on this machine unprotect the data, but
                 // another machine cannot. Null or empty input yields "".
-                byte[] encrypt = ProtectedData.Protect(encryptBytes, null, DataProtectionScope.LocalMachine);
+                byte[] encrypted = ProtectedData.Protect(plainBytes, null, DataProtectionScope.LocalMachine);
                 // Each byte becomes two uppercase hex digits, so the text is twice the ciphertext
                 // length.
-                result = string.Concat(encrypt.Select(b => b.ToString("X2")));
+                result = string.Concat(encrypted.Select(b => b.ToString("X2")));
             }
             return result;
         }
@@ -33,13 +33,13 @@ namespace MagicEvtFrx
             {
                 // Reads a hex pair at every even offset. Odd-length input makes the last
                 // Substring(x, 2) throw ArgumentOutOfRangeException.
-                byte[] decryptBytes = Enumerable.Range(0, encryptedSource.Length).
+                byte[] encryptedBytes = Enumerable.Range(0, encryptedSource.Length).
                                         Where(x => x % 2 == 0).
                                         Select(x => Convert.ToByte(encryptedSource.Substring(x, 2), 16)).
                                         ToArray();
 
-                byte[] decrypt = ProtectedData.Unprotect(decryptBytes, null, DataProtectionScope.LocalMachine);
-                result = System.Text.Encoding.ASCII.GetString(decrypt);
+                byte[] decrypted = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine);
+                result = Encoding.ASCII.GetString(decrypted);
             }
             return result;
         }
