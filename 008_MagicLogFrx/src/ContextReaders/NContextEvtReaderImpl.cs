@@ -33,12 +33,12 @@ namespace MagicLogFrx.ContextReaders
         {
             long position = this._fileContextLine.Position;
             var bookmark = GetEventBookmark(position);
-            var elq = new EventLogQuery(base._file, PathType.FilePath, _xpathquery);
+            var query = new EventLogQuery(base._file, PathType.FilePath, _xpathquery);
 
-            using (var reader = new EventLogReader(elq))
+            using (var reader = new EventLogReader(query))
             {
 
-                bool sw = false;
+                bool bookmarkSkipped = false;
                 if (bookmark != null)
                 { reader.Seek(bookmark); }
                 while (true)
@@ -49,7 +49,7 @@ namespace MagicLogFrx.ContextReaders
 
                     // The seek lands on the bookmarked record itself, which was already sent, so
                     // the first record read is skipped.
-                    if (bookmark != null && !sw) { sw = true; continue; }
+                    if (bookmark != null && !bookmarkSkipped) { bookmarkSkipped = true; continue; }
 
                     yield return new FileLineItem()
                     {
@@ -74,23 +74,23 @@ namespace MagicLogFrx.ContextReaders
         {
             if (eventID < 0) { return null; }
 
-            var list = from l2 in LogRecordCollection(_file, "*")
-                       where l2.RecordId == eventID
-                       select l2;
+            var records = from record in LogRecordCollection(_file, "*")
+                          where record.RecordId == eventID
+                          select record;
 
-            var l = list.FirstOrDefault();
-            if (l != null) { return l.Bookmark; }
+            var match = records.FirstOrDefault();
+            if (match != null) { return match.Bookmark; }
 
             return null;
         }
 
         private IEnumerable<EventLogRecord> LogRecordCollection(string filename, string xpathquery = "*", EventBookmark bookmark = null)
         {
-            var elq = new EventLogQuery(filename, PathType.FilePath, xpathquery);
+            var query = new EventLogQuery(filename, PathType.FilePath, xpathquery);
 
-            using (var reader = new EventLogReader(elq))
+            using (var reader = new EventLogReader(query))
             {
-                bool sw = false;
+                bool bookmarkSkipped = false;
                 if (bookmark != null)
                 { reader.Seek(bookmark); }
                 while (true)
@@ -99,7 +99,7 @@ namespace MagicLogFrx.ContextReaders
 
                     if (eventInstance == null) { yield break; }
 
-                    if (bookmark != null && !sw) { sw = true; continue; }
+                    if (bookmark != null && !bookmarkSkipped) { bookmarkSkipped = true; continue; }
                     yield return eventInstance;
 
                 }
@@ -110,7 +110,7 @@ namespace MagicLogFrx.ContextReaders
         {
             StringBuilder line = new StringBuilder();
             string sep = "#";
-            string MGAccount = string.Empty;
+            string account = string.Empty;
 
             EventLogRecord ev = (EventLogRecord)eventInstance;
 
@@ -148,18 +148,18 @@ namespace MagicLogFrx.ContextReaders
 
             try
             {
-                MGAccount = "";
+                account = "";
                 if (ev.UserId != null)
                 {
-                    MGAccount = ((SecurityIdentifier)ev.UserId)
+                    account = ((SecurityIdentifier)ev.UserId)
                         .Translate(typeof(NTAccount)).ToString();
                 }
             }
             catch (System.Exception)
             {
-                MGAccount = ev.UserId.ToString();
+                account = ev.UserId.ToString();
             }
-            line.Append(MGAccount); //13
+            line.Append(account); //13
             line.Append(sep);
 
             line.Append("N/A"); //14
@@ -223,11 +223,8 @@ namespace MagicLogFrx.ContextReaders
             
             // Line breaks are escaped so that each record takes up exactly one output line ending
             // in CRLF.
-            StringBuilder line2 = line.Replace("\r", "&0xD;");
-            line2 = line2.Replace("\n", "&0xA;");
-            line2.Append("\r\n");
-            string result = line2.ToString();
-            return result;
+            line.Replace("\r", "&0xD;").Replace("\n", "&0xA;").Append("\r\n");
+            return line.ToString();
         }
 
         public override void UpdatePosition()

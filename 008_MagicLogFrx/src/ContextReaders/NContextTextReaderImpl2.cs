@@ -66,9 +66,8 @@ namespace MagicLogFrx.ContextReaders
             using (var fileStream = new FileStream(_file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (var reader = new BinaryReader(fileStream, _fileEncoding))
             {
-                byte[] buffer = null;
+                byte[] buffer = new byte[BUFFER_SIZE];
                 int bytesRead = 0;
-                buffer = new byte[BUFFER_SIZE];
                 int eolIndex = 0;
 
                 // If the saved position is past the end, the file is treated as truncated or

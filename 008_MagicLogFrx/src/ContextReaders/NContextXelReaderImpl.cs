@@ -25,7 +25,6 @@ namespace MagicLogFrx.ContextReaders
             // events strictly newer than the last forwarded one are emitted.
             var xelFile = new QueryableXEventData(_file);
             StringBuilder line = new StringBuilder();
-            StringBuilder paste = new StringBuilder();
 
             foreach (var evt in xelFile)
             {
@@ -52,13 +51,12 @@ namespace MagicLogFrx.ContextReaders
 
                 // Carriage returns and line feeds inside values are escaped so that each event
                 // stays on a single line downstream.
-                paste = line.Replace("\r", "&0xD;");
-                paste = paste.Replace("\n", "&0xA;");
+                line.Replace("\r", "&0xD;").Replace("\n", "&0xA;");
 
                 yield return new FileLineItem()
                 {
                     FileName = _file,
-                    Line = paste.ToString(),
+                    Line = line.ToString(),
                     IsEnd = false,
                     LocalContext = _fileContextLine,
                     BytesReaded = 0
@@ -67,9 +65,8 @@ namespace MagicLogFrx.ContextReaders
                 // The position is advanced only after the consumer resumes the iterator, so an
                 // event whose record was not taken is read again next time.
                 _fileContextLine.Position = evt.Timestamp.Ticks;
-                // This clears the shared builder that line and paste both point to, so the next
-                // event starts empty.
-                paste.Clear();
+                // The next event starts with an empty line.
+                line.Clear();
             }
         }
 

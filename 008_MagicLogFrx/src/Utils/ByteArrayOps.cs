@@ -12,8 +12,7 @@ namespace MagicLogFrx.Utils
         /// </summary>
         public static int LastIndexOf(this byte[] self, byte[] candidate)
         {
-            int returnValue = ReverseLocate(self, candidate);
-            return returnValue;
+            return ReverseLocate(self, candidate);
         }
 
         #region LocateHelper

@@ -32,7 +32,7 @@ namespace MagicLogFrx.Utils.Disk
                                         FileShare.ReadWrite))
                 {
                     int infoSize = Marshal.SizeOf(info);
-                    infoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(info));
+                    infoPtr = Marshal.AllocHGlobal(infoSize);
                     // Copy the native buffer into the managed struct here, because finally frees
                     // it; a failed query (a status other than 0) leaves the default id 0.
                     if (NativeMethods.NtQueryInformationFile(fs.SafeFileHandle.DangerousGetHandle(),
