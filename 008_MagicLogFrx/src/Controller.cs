@@ -19,7 +19,7 @@ namespace MagicLogFrx
 
         private System.Threading.Thread _eventLogsWorkerThread = null;
         private System.Threading.Thread _fileWorkerThread = null;
-        private EventLogs _ev = null;
+        private EventLogs _eventLogs = null;
 
         private readonly bool _enableFolders = true;
         private readonly bool _enableEventLogs = false;
@@ -57,17 +57,17 @@ namespace MagicLogFrx
             {
                 ExtendedLogger.Write("EnableFolders: " + (_enableFolders ? "True" : "False"), EventLogEntryType.Information);
                 _folders = new Folders();
-                // DoFolders2 runs on its own thread and receives a null argument, since Start
+                // DoFolders runs on its own thread and receives a null argument, since Start
                 // passes none.
-                _fileWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_folders.DoFolders2));
+                _fileWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_folders.DoFolders));
                 _fileWorkerThread.Start();
             }
 
             if (_enableEventLogs)
             {
                 ExtendedLogger.Write("EnableEventLogs: True", EventLogEntryType.Information);
-                _ev = new EventLogs();
-                _eventLogsWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_ev.DoEventLogs));
+                _eventLogs = new EventLogs();
+                _eventLogsWorkerThread = new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(_eventLogs.DoEventLogs));
                 _eventLogsWorkerThread.Start();
             }
 
@@ -76,8 +76,7 @@ namespace MagicLogFrx
 
         private void StartSettings()
         {
-            var startOptions = Settings.Instance.StartOptions;
-            ProcessStartHelper.SetPriority(startOptions);
+            ProcessStartHelper.SetPriority(Settings.Instance.StartOptions);
         }
 
         public bool Stop()
@@ -103,9 +102,9 @@ namespace MagicLogFrx
                     _fileWorkerThread.Abort();
                 }
             }
-            if (_ev != null)
+            if (_eventLogs != null)
             {
-                _ev.Stop();
+                _eventLogs.Stop();
             }
             if (_eventLogsWorkerThread != null)
             {

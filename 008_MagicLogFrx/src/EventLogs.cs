@@ -114,17 +114,17 @@ namespace MagicLogFrx
                 // Keeps the EventLog objects referenced for as long as this method waits, so their
                 // EntryWritten subscriptions stay alive.
                 List<EventLog> events = new List<EventLog>();
-                EntryWrittenEventHandler eventWText  = new EntryWrittenEventHandler(ev_EntryWritten);
+                EntryWrittenEventHandler entryWrittenHandler  = new EntryWrittenEventHandler(ev_EntryWritten);
 
                 EventLog eLog;
                 // Log names come from splitting on ',' with no trimming, so " System" with a
                 // leading space is a different name.
-                foreach (string reglogs in _eventLogs ?? new string[0])
+                foreach (string logName in _eventLogs ?? new string[0])
                 {
                     eLog = new EventLog();
-                    eLog.Log = reglogs;
+                    eLog.Log = logName;
                     eLog.EnableRaisingEvents = true;
-                    eLog.EntryWritten += eventWText;
+                    eLog.EntryWritten += entryWrittenHandler;
 
                     events.Add(eLog);
                     
@@ -180,12 +180,12 @@ namespace MagicLogFrx
             try
             {
                 string syslogMessage = "";
-                byte[] messsage = null;
+                byte[] message = null;
 
                 #region CreateMessage
                 EventLogEntry logEntry = e.Entry;
                 syslogMessage = CreateSysLogMessage(logEntry);
-                messsage = BelraLiaLogMessageFormater.PrepareSyslogMessage(_facility, syslogMessage, DateTime.UtcNow, _senderTag);
+                message = BelraLiaLogMessageFormater.PrepareSyslogMessage(_facility, syslogMessage, DateTime.UtcNow, _senderTag);
                 #endregion CreateMessage
 
                 #region SendMessage
@@ -197,7 +197,7 @@ namespace MagicLogFrx
                 // If the connection still cannot be made, this entry is skipped rather than
                 // queued.
                 if(_client.IsOk && syslogMessage != null)
-                    _client.SendMessage(messsage);
+                    _client.SendMessage(message);
                 #endregion SendMessage
 
             }

@@ -83,11 +83,11 @@ namespace MagicLogFrx
             // Wakes the polling loop out of its wait. Workers already reading a file see bExit
             // before their next line.
             waitEvent.Set();
-            BelraLia.Logging.Extended.ExtendedLogger.Write("Folders: Exit method run", System.Diagnostics.EventLogEntryType.Information);
+            ExtendedLogger.Write("Folders: Exit method run", System.Diagnostics.EventLogEntryType.Information);
             return true;
         }
 
-        public void DoFolders2(object param)
+        public void DoFolders(object param)
         {
             LoadSettings();
 
@@ -96,7 +96,7 @@ namespace MagicLogFrx
             {
                 try
                 {
-                    DoFolders3(null);
+                    ProcessFolders(null);
 
                     PurgeDb();
                     
@@ -120,7 +120,7 @@ namespace MagicLogFrx
             ExitEvent.Exit();
         }
 
-        public void DoFolders3(object param)
+        public void ProcessFolders(object param)
         {
             IEnumerable<FileLogConfig> files;
             try
@@ -239,11 +239,9 @@ namespace MagicLogFrx
         /// </summary>
         private byte [] ProcessSysLog(string input,MagicLogFrx.Configuration.FolderElement config,string processedSenderTag)
         {
-            byte[] output = null;
-            int severity = 0;
-            int.TryParse(config.Facility,out severity);
-            output = BelraLiaLogMessageFormater.PrepareSyslogMessage(severity, input, DateTime.Now, processedSenderTag);
-            return output;
+            int facility = 0;
+            int.TryParse(config.Facility,out facility);
+            return BelraLiaLogMessageFormater.PrepareSyslogMessage(facility, input, DateTime.Now, processedSenderTag);
         }
         
         /// <summary>
@@ -295,13 +293,13 @@ namespace MagicLogFrx
                 }
                 
                 string formattedLine = string.Empty;
-                string vv = string.Empty;
-                byte [] array = null;
+                string preprocessedLine = string.Empty;
+                byte [] message = null;
                 foreach (var line in log)
                 {
                     if (bExit)
                     {
-                        BelraLia.Logging.Extended.ExtendedLogger.Write("Folders: ProcessGeneralFile: Exit", System.Diagnostics.EventLogEntryType.Information);
+                        ExtendedLogger.Write("Folders: ProcessGeneralFile: Exit", System.Diagnostics.EventLogEntryType.Information);
                         break;
                     }   
                     
@@ -311,15 +309,15 @@ namespace MagicLogFrx
                         {
                             int parserGroup = 0;
                             int.TryParse(workingFile.ConfigFolderLog.SelectParserGroup0, out parserGroup);
-                            vv = PreProcessLine(line.Line, workingFile.ConfigFolderLog.Parser0, parserGroup);
+                            preprocessedLine = PreProcessLine(line.Line, workingFile.ConfigFolderLog.Parser0, parserGroup);
                         }
                         else
                         {
-                            vv = line.Line;
+                            preprocessedLine = line.Line;
                         }
 
-                        string eventPrefix = this.ProccessEventPrefix(workingFile.FileName, workingFile.ConfigFolderLog.Separator, workingFile.ConfigFolderLog.EventPrefix);
-                        formattedLine = ProcessLine(vv, 
+                        string eventPrefix = ProcessEventPrefix(workingFile.FileName, workingFile.ConfigFolderLog.Separator, workingFile.ConfigFolderLog.EventPrefix);
+                        formattedLine = ProcessLine(preprocessedLine, 
                                                             workingFile.ConfigFolderLog.Parser, 
                                                             workingFile.ConfigFolderLog.Separator, 
                                                             workingFile.ConfigFolderLog.SelectParserGroups,
@@ -332,13 +330,13 @@ namespace MagicLogFrx
                             formattedLine = formattedLine + '\n';
                         }
 
-                        string processedSenderTag = ProccessSenderTag(workingFile.FileName, 
+                        string processedSenderTag = ProcessSenderTag(workingFile.FileName, 
                                                                                       workingFile.ConfigFolderLog.SenderTag,
                                                                                       workingFile.ConfigFolderLog.SenderTagPathPosList);
 
-                        array = ProcessSysLog(formattedLine, workingFile.ConfigFolderLog,processedSenderTag);
+                        message = ProcessSysLog(formattedLine, workingFile.ConfigFolderLog,processedSenderTag);
 
-                        if (array.Length > 0)
+                        if (message.Length > 0)
                         {
                             // Reconnects when the connection is not usable. If that also fails,
                             // or the send fails, reading of this file stops and its stored place
@@ -355,7 +353,7 @@ namespace MagicLogFrx
 
                             try
                             {
-                                mytcpClient.SendMessage(array);
+                                mytcpClient.SendMessage(message);
                             }
                             catch (IOException ex)
                             {
@@ -492,7 +490,7 @@ namespace MagicLogFrx
             try
             {
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, 
+                X509Certificate2Collection collection = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, 
                                                                                                                             _certiticateSubjectDistinguishedName, 
                                                                                                                             false);
                 if (collection.Count > 0)
@@ -508,7 +506,7 @@ namespace MagicLogFrx
             return certificate;
         }
 
-        private string ProccessSenderTag(string fullFilePath,string senderTag,int pos)
+        private string ProcessSenderTag(string fullFilePath,string senderTag,int pos)
         {
             string info = senderTag;
 
@@ -530,7 +528,7 @@ namespace MagicLogFrx
         /// "C:\logs\web\app.log" with posList "2,3" and senderTag "{0}.{1}" gives "web.app.log". An
         /// empty posList returns senderTag without formatting.
         /// </summary>
-        private string ProccessSenderTag(string fullFilePath, string senderTag, string posList)
+        private string ProcessSenderTag(string fullFilePath, string senderTag, string posList)
         {
             string info = senderTag;
 
@@ -574,26 +572,26 @@ namespace MagicLogFrx
             return info;
         }
 
-        private string ProccessEventPrefix(string fullFilePath, string separator, string evenPrefix)
+        private string ProcessEventPrefix(string fullFilePath, string separator, string eventPrefix)
         {
             string info = null;
 
-            if (!string.IsNullOrEmpty(evenPrefix))
+            if (!string.IsNullOrEmpty(eventPrefix))
             {
                 string[] tmp = fullFilePath.Split('\\', '/');
                 List<string> aux = new List<string>();
                 if (tmp.Length > 0)
                 {
-                    if (evenPrefix.StartsWith("@"))
+                    if (eventPrefix.StartsWith("@"))
                     {
-                        if (evenPrefix.Equals("@file"))
+                        if (eventPrefix.Equals("@file"))
                         {
                             aux.Add(tmp.Last<string>());
                         }
                     }
                     else
                     {
-                        aux.Add(evenPrefix);
+                        aux.Add(eventPrefix);
                     }
                     info = string.Join(separator, aux);
                 }

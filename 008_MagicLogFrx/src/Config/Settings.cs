@@ -26,13 +26,13 @@ namespace MagicLogFrx.Config
         /// Lazily created and not locked, so two threads calling this at the same moment may each
         /// build an instance.
         /// </summary>
-        public static MagicLogFrx.Config.Settings Instance
+        public static Settings Instance
         {
             get
             {
                 if (_instance == null)
                 {
-                    _instance = new MagicLogFrx.Config.Settings(Path);
+                    _instance = new Settings(Path);
                 }
                 return _instance;
             }
@@ -65,7 +65,7 @@ namespace MagicLogFrx.Config
                 _appSettings.Settings["MaxDegreeOfParallelism"].Value = MaxDegreeOfParallelism.ToString();
                 // Writes the boolean as "True" or "False", which Convert.ChangeType reads back in
                 // TryConvertTo.
-                _appSettings.Settings["EnableFolders"].Value = (string)System.Convert.ChangeType(EnableFolders, typeof(string));
+                _appSettings.Settings["EnableFolders"].Value = EnableFolders.ToString();
                 _appSettings.Settings["CertiticateSubjectDistinguishedName"].Value = CertiticateSubjectDistinguishedName;
 
 

@@ -8,16 +8,15 @@ namespace MagicLogFrx.Configuration
         /// Returns null when the "folderSection" section or its collection is absent, and an empty
         /// list when every entry lacks a name, so callers must handle both.
         /// </summary>
-        public static List<MagicLogFrx.Configuration.FolderElement> GetFolderList()
+        public static List<FolderElement> GetFolderList()
         {
-            List<MagicLogFrx.Configuration.FolderElement> list = null;
-            MagicLogFrx.Configuration.FolderSection folderSection = null;
-            folderSection = (MagicLogFrx.Configuration.FolderSection)ConfigurationManager.GetSection("folderSection");
+            List<FolderElement> list = null;
+            FolderSection folderSection = (FolderSection)ConfigurationManager.GetSection("folderSection");
             if (folderSection != null && folderSection.Elements != null)
             {
-                list = new List<MagicLogFrx.Configuration.FolderElement>();
+                list = new List<FolderElement>();
                  
-                foreach (MagicLogFrx.Configuration.FolderElement elem in folderSection.Elements)
+                foreach (FolderElement elem in folderSection.Elements)
                 {
                     // Entries with a null or empty Name are skipped rather than rejected.
                     if (elem.Name != null && elem.Name != "")

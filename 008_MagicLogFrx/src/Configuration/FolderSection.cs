@@ -7,19 +7,19 @@ namespace MagicLogFrx.Configuration
     /// </summary>
     public class FolderSection : ConfigurationSection
     {
-        private MagicLogFrx.Configuration.FolderElement element;
+        private FolderElement element;
         public FolderSection()
             : base()
         {
-            this.element = new MagicLogFrx.Configuration.FolderElement();
+            this.element = new FolderElement();
         }
-        [ConfigurationPropertyAttribute("elements", IsDefaultCollection = false), ConfigurationCollection(typeof(MagicLogFrx.Configuration.FolderElementCollection), AddItemName="add", ClearItemsName="clear", RemoveItemName="remove")]
-        public MagicLogFrx.Configuration.FolderElementCollection Elements
+        [ConfigurationPropertyAttribute("elements", IsDefaultCollection = false), ConfigurationCollection(typeof(FolderElementCollection), AddItemName="add", ClearItemsName="clear", RemoveItemName="remove")]
+        public FolderElementCollection Elements
         {
             get
             {
                 // The configuration system builds and fills this collection from the file.
-                return (MagicLogFrx.Configuration.FolderElementCollection)base["elements"];
+                return (FolderElementCollection)base["elements"];
             }
         }
     }

@@ -14,53 +14,42 @@ namespace MagicLogFrx.Data
 
         public static void Insert(string fileId, string fileName, long position, bool fileContinue)
         {
-            var dbo = new DataOperationsDb();
-
-            dbo.Insert(fileId, fileName, position, fileContinue);
+            new DataOperationsDb().Insert(fileId, fileName, position, fileContinue);
         }
 
         public static void UpdateByFileId(string fileId, string fileName, long position, bool fileContinue)
         {
-            var dbo = new DataOperationsDb();
-
-            dbo.UpdateByFileId(fileId, fileName, position, fileContinue);
+            new DataOperationsDb().UpdateByFileId(fileId, fileName, position, fileContinue);
         }
 
         public static void UpdateByFileId(LogFileStateItem logFileStateItem)
         {
-            var dbo = new DataOperationsDb();
-
-            dbo.UpdateByFileId(logFileStateItem.FileId, logFileStateItem.FileName, logFileStateItem.Position, logFileStateItem.Continue);
+            new DataOperationsDb().UpdateByFileId(logFileStateItem.FileId, logFileStateItem.FileName, logFileStateItem.Position, logFileStateItem.Continue);
         }
 
         public static int DeleteAll()
         {
-            var dbo = new DataOperationsDb();
-            return dbo.DeleteAll();
+            return new DataOperationsDb().DeleteAll();
         }
 
         public static int DeleteByFileId(string fileId)
         {
-            var dbo = new DataOperationsDb();
-            return dbo.DeleteByFileId(fileId);
+            return new DataOperationsDb().DeleteByFileId(fileId);
         }
 
         public static int DeleteByFileName(string fileName)
         {
-            var dbo = new DataOperationsDb();
-            return dbo.DeleteByFileName(fileName);
+            return new DataOperationsDb().DeleteByFileName(fileName);
         }
 
         public static LogFileStateItem GetDataByFileId(string fileId)
         {
-            var dbo = new DataOperationsDb();
-            return dbo.GetDataByFileId(fileId);
+            return new DataOperationsDb().GetDataByFileId(fileId);
         }
 
         public static LogFileStateItem GetDataByFileName(string fileName)
         {
-            var dbo = new DataOperationsDb();
-            return dbo.GetDataByFileName(fileName);
+            return new DataOperationsDb().GetDataByFileName(fileName);
         }
     }
 

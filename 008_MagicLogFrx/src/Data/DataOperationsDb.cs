@@ -239,8 +239,8 @@ namespace MagicLogFrx.Data
             {
                 if (ins != null)
                 {
-                    byte[] datab = new byte[ins.Length];
-                    ins.Read(datab, 0, datab.Length);
+                    byte[] data = new byte[ins.Length];
+                    ins.Read(data, 0, data.Length);
 
                     // File.Open does not create missing folders, so the directory tree is created
                     // first.
@@ -251,7 +251,7 @@ namespace MagicLogFrx.Data
 
                     using (BinaryWriter bw = new BinaryWriter(File.Open(dataBasePath, FileMode.Create)))
                     {
-                        bw.Write(datab);
+                        bw.Write(data);
                         BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("DataOperationsDB: Database restored to {0}", dataBasePath), System.Diagnostics.EventLogEntryType.Information);
                     }
 
@@ -280,12 +280,8 @@ namespace MagicLogFrx.Data
         /// </summary>
         private string GetDatabasePath()
         {
-            string databasePath = null;
-            var co = "fabrikam";
-            var ap = "MagicLog";
             var commonAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            databasePath = string.Format("{0}\\{1}\\{2}\\{3}", commonAppDataPath, co, ap, "data.db");
-            return databasePath;
+            return string.Format("{0}\\{1}\\{2}\\{3}", commonAppDataPath, "fabrikam", "MagicLog", "data.db");
         }
         #endregion
     }
