@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace ProxyServerCommon.Config
 {
     /// <summary>
-    /// Descreve as propriedades contidas no arquivo de configurao
+    /// Descreve as propriedades contidas no arquivo de configuração
     /// </summary>
     public class Settings
     {
@@ -47,7 +47,7 @@ namespace ProxyServerCommon.Config
         // Opções de inicialização
         private string _StartOptions;
 
-        // Configurao da porta de escuta
+        // Configuração da porta de escuta
         private int _ListeningPort;
 
         // Configuração da porta de escuta UDP
@@ -56,10 +56,10 @@ namespace ProxyServerCommon.Config
         // Configuração do encoding UDP
         private string _UdpEncoding;
 
-        // Configurao para adio de tag
+        // Configuração para adição de tag
         private bool _AddTag;
 
-        // Configurao para tag do Proxy-Sender
+        // Configuração para tag do Proxy-Sender
         private string _SenderTag;
 
         // IP do IIS
@@ -239,7 +239,7 @@ namespace ProxyServerCommon.Config
 
                 // Converting a bool to a string gives "True" or "False", which TryConvertTo<bool>
                 // reads back unchanged on the next load.
-                _appSettings.Settings["AddTag"].Value = Convert.ChangeType(AddTag, typeof(string)) as string;
+                _appSettings.Settings["AddTag"].Value = AddTag.ToString();
 
                 _appSettings.Settings["SenderTag"].Value = SenderTag;
 
@@ -247,7 +247,7 @@ namespace ProxyServerCommon.Config
 
                 _appSettings.Settings["SendingPort"].Value = SendingPort.ToString();
 
-                _appSettings.Settings["SendingSecure"].Value = Convert.ChangeType(SendingSecure, typeof(string)) as string;
+                _appSettings.Settings["SendingSecure"].Value = SendingSecure.ToString();
 
                 _appSettings.Settings["MaxConnections"].Value = MaxConnections.ToString();
 
@@ -268,7 +268,7 @@ namespace ProxyServerCommon.Config
                 _appSettings.Settings["StoreLocation"].Value = MyStoreLocation.ToString();
 
                 // EnableCache has no setter, so this always writes back the value that was loaded.
-                _appSettings.Settings["EnableCache"].Value = Convert.ChangeType(EnableCache, typeof(string)) as string;
+                _appSettings.Settings["EnableCache"].Value = EnableCache.ToString();
 
                 _appSettings.Settings["PrivateFolder"].Value = PrivateFolder;
 
