@@ -18,7 +18,7 @@ namespace ProxyServerContainer
             // Named, manual-reset event shared across processes: a --quit run sets it and an
             // --apps run waits on it. Manual reset keeps it signalled, so every waiting instance
             // wakes.
-            EventWaitHandle ExitApp = new EventWaitHandle(false, EventResetMode.ManualReset, "ProxyServerContainerAppExit", out createNew);
+            EventWaitHandle exitApp = new EventWaitHandle(false, EventResetMode.ManualReset, "ProxyServerContainerAppExit", out createNew);
             var options = new Options();
             // With no arguments, or when parsing fails, execution falls through to running as a
             // service.
@@ -39,7 +39,7 @@ namespace ProxyServerContainer
                 }
                 if (options.quit)
                 {
-                    ExitApp.Set();    
+                    exitApp.Set();    
                     return;
                 }
                 if (options.apps)
@@ -78,7 +78,7 @@ namespace ProxyServerContainer
                         Server.Start();
                         // Blocks until some process sets the named event; only then is the server
                         // stopped.
-                        ExitApp.WaitOne();
+                        exitApp.WaitOne();
                         Server.Stop();
                     }
 

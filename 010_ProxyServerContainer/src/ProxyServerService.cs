@@ -17,9 +17,9 @@ namespace ProxyServerContainer
         /// </summary>
         protected override void OnStart(string[] args)
         {
-            ExtendedLogger.Write($"Service Starting...");
+            ExtendedLogger.Write("Service Starting...");
             Server.Start();
-            ExtendedLogger.Write($"Service Started...");
+            ExtendedLogger.Write("Service Started...");
         }
 
         /// <summary>
@@ -27,9 +27,9 @@ namespace ProxyServerContainer
         /// </summary>
         protected override void OnStop()
         {
-            ExtendedLogger.Write($"Service Stopping...");
+            ExtendedLogger.Write("Service Stopping...");
             Server.Stop();
-            ExtendedLogger.Write($"Service Stopped...");
+            ExtendedLogger.Write("Service Stopped...");
         }
     }
 }

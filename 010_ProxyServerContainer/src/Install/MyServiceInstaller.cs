@@ -11,10 +11,10 @@ namespace ProxyServerContainer.Install
         {
             // The port in the name allows one service per listening port, e.g.
             // ProxyServerService@5000.
-            var i = Settings.Instance.ListeningPort;
+            var port = Settings.Instance.ListeningPort;
             Description = "Log Proxy Server";
-            DisplayName = "ProxyServerService@" + i;
-            ServiceName = "ProxyServerService@" + i;
+            DisplayName = "ProxyServerService@" + port;
+            ServiceName = "ProxyServerService@" + port;
             StartType = ServiceStartMode.Automatic;
         }
     }

@@ -18,7 +18,7 @@ namespace ProxyServerContainer.Install
         {
             try
             {
-                Console.WriteLine(undo ? $"Uninstalling..." : $"Installing...");
+                Console.WriteLine(undo ? "Uninstalling..." : "Installing...");
 
                 using (AssemblyInstaller inst = new AssemblyInstaller(typeof(Program).Assembly, args))
                 {
@@ -37,12 +37,12 @@ namespace ProxyServerContainer.Install
                                 Directory.CreateDirectory(PathsHelper.GetCommonApplicationDataPath());
                             }
                             var path = PathsHelper.GetCommonApplicationDataPath();
-                            var filename = Settings.Instance.ListeningPort;
+                            var port = Settings.Instance.ListeningPort;
                             // Named by the listening port appended to the data path; an existing
                             // file is overwritten.
-                            using (var streamWriter = new StreamWriter(path+ filename.ToString()))
+                            using (var streamWriter = new StreamWriter(path+ port.ToString()))
                             {
-                                streamWriter.WriteLine(Assembly.GetExecutingAssembly().Location.ToString());
+                                streamWriter.WriteLine(Assembly.GetExecutingAssembly().Location);
 
                             }
                             // Commit runs only after Install succeeds; any failure rolls back with
