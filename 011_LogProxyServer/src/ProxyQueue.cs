@@ -138,7 +138,7 @@ namespace LogProxyServer
         public static void CacheMaintenance()
         {
             MyTcpServer myTcpServerClient = null;
-            System.Security.Cryptography.X509Certificates.X509Certificate certificate = null;
+            X509Certificate certificate = null;
 
             try
             {
@@ -191,13 +191,13 @@ namespace LogProxyServer
                 {
                     // Enum.Parse throws on an unknown store name. That exception reaches the outer
                     // catch and ends the loop before anything is sent.
-                    storeName = (System.Security.Cryptography.X509Certificates.StoreName)Enum.Parse(typeof(System.Security.Cryptography.X509Certificates.StoreName), ConfigurationManager.AppSettings["StoreName"]);
+                    storeName = (StoreName)Enum.Parse(typeof(StoreName), ConfigurationManager.AppSettings["StoreName"]);
                 }
 
                 StoreLocation storeLocation = StoreLocation.CurrentUser;
                 if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["StoreLocation"]))
                 {
-                    storeLocation = (System.Security.Cryptography.X509Certificates.StoreLocation)Enum.Parse(typeof(System.Security.Cryptography.X509Certificates.StoreLocation), ConfigurationManager.AppSettings["StoreLocation"]);
+                    storeLocation = (StoreLocation)Enum.Parse(typeof(StoreLocation), ConfigurationManager.AppSettings["StoreLocation"]);
                 }
 
                 ProxySettings proxySetting = ProxyConfigHelper.LoadProxyConfig();
@@ -260,8 +260,8 @@ namespace LogProxyServer
                             isOk = false;
 
                             // Fatal Error!
-                            BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                            BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                            ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                            ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                         }
 
                         string strData = "";
@@ -284,8 +284,8 @@ namespace LogProxyServer
                                     {
                                         isOk = false;
                                         // Fatal Error!
-                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                        ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                        ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                                     }
                                 }
 
@@ -297,8 +297,8 @@ namespace LogProxyServer
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                         }
@@ -306,7 +306,7 @@ namespace LogProxyServer
 
                     Monitor.Exit(_statsLockObj);
 
-                    BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
+                    ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
 
                 }
             }
@@ -315,8 +315,8 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
         }
 
@@ -353,8 +353,7 @@ namespace LogProxyServer
                 originTagList = ConfigurationManager.AppSettings["OriginTagTagList"];
             }
             
-            string tagList = originTagList;
-            byte[] originTagData = BelraLiaLogMessageFormater.PrepareSyslogMessage((int)SyslogMessageSeverity.Information, tagList, DateTime.Now.ToUniversalTime(), originTag);
+            byte[] originTagData = BelraLiaLogMessageFormater.PrepareSyslogMessage((int)SyslogMessageSeverity.Information, originTagList, DateTime.Now.ToUniversalTime(), originTag);
             strData = EncodingHelper.GetEncoding().GetString(originTagData);
 
             // Goes through AddData, so this message is subject to the same throttle sleep as
@@ -418,11 +417,11 @@ namespace LogProxyServer
         /// Variant that rotates through up to maxConnections clients. Each message goes out on the
         /// next slot in turn.
         /// </summary>
-        public static void CacheMaintenance2()
+        public static void CacheMaintenanceRotatingConnections()
         {
             List<MyTcpServer> myTcpServerClientList = new List<MyTcpServer>();
 
-            System.Security.Cryptography.X509Certificates.X509Certificate certificate = null;
+            X509Certificate certificate = null;
 
             try
             {
@@ -512,8 +511,8 @@ namespace LogProxyServer
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                             data = GetData();
@@ -530,8 +529,8 @@ namespace LogProxyServer
                                     {
                                         isOk = false;
                                         // Fatal Error!
-                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                        BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                        ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                        ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                                     }
                                 }
 
@@ -539,15 +538,15 @@ namespace LogProxyServer
                                 // FileStore.
                                 if (!isOk && data.IsPersistible)
                                 {
-                                    LogProxyServer.DAL.FileStore.WriteData(data.Message);
+                                    FileStore.WriteData(data.Message);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 isOk = false;
                                 // Fatal Error!
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
 
                         }
@@ -555,7 +554,7 @@ namespace LogProxyServer
 
                     Monitor.Exit(_statsLockObj);
 
-                    BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
+                    ExtendedLogger.Write(String.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
 
                 }
             }
@@ -564,8 +563,8 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
             finally
             {
@@ -585,11 +584,11 @@ namespace LogProxyServer
         /// Variant that hands sending to a pool of maxThreads worker threads, which share
         /// _dataAddedEvent. This loop only adds heartbeats and origin tags.
         /// </summary>
-        public static void CacheMaintenance3()
+        public static void CacheMaintenanceWorkerThreads()
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate certificate = null;
+            X509Certificate certificate = null;
 
-            MyWorkerThreadBunch _workerThreadBunch = null;
+            MyWorkerThreadBunch workerThreadBunch = null;
 
             try
             {
@@ -624,12 +623,12 @@ namespace LogProxyServer
                 string sessionId = Guid.NewGuid().ToString();
 
 
-                _workerThreadBunch = new MyWorkerThreadBunch(sendingIpAddress, sendingPort, sendingSecure, certificate, proxySetting, maxConnections, maxThreads, _dataAddedEvent);
+                workerThreadBunch = new MyWorkerThreadBunch(sendingIpAddress, sendingPort, sendingSecure, certificate, proxySetting, maxConnections, maxThreads, _dataAddedEvent);
 
                 int i;
                 for (i=0; i<maxThreads; i++)
                 {
-                    _workerThreadBunch.StartNewThread("Consumer Worker Thread " + i);
+                    workerThreadBunch.StartNewThread("Consumer Worker Thread " + i);
                 }
 
                 while (true)
@@ -655,14 +654,14 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-              BelraLia.Logging.Extended.ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+              ExtendedLogger.Write(String.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
             }
             finally
             {
-                if (_workerThreadBunch != null)
+                if (workerThreadBunch != null)
                 {
-                    _workerThreadBunch.CloseAll();
+                    workerThreadBunch.CloseAll();
                 }
 
                 // Sets the event on exit so any thread still waiting on it is released.

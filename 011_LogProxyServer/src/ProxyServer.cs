@@ -38,7 +38,7 @@ namespace LogProxyServer
         private Thread _fileCacheMaintenanceThread;
 
         private UdpClient _receiver;
-        private Thread _reciverThread;
+        private Thread _receiverThread;
 
         #region Properties
         public IPAddress ListeningIPInterface
@@ -121,9 +121,7 @@ namespace LogProxyServer
 
                 // Throws for an unknown encoding name. This property is read in the constructor of
                 // the static instance, so the failure surfaces as a type initializer exception.
-                Encoding e = Encoding.GetEncoding(encoding);
-
-                return e;
+                return Encoding.GetEncoding(encoding);
             }
         } 
         #endregion
@@ -163,15 +161,15 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(ex.Message, EventLogEntryType.Error);
                 return false;
             }
             _listenerThread = new Thread(Listen);
-            _reciverThread = new Thread(Receive);
-            _cacheMaintenanceThread = new Thread(ProxyQueue.CacheMaintenance3);
+            _receiverThread = new Thread(Receive);
+            _cacheMaintenanceThread = new Thread(ProxyQueue.CacheMaintenanceWorkerThreads);
             _listenerThread.Start(_listener);
             _cacheMaintenanceThread.Start();
-            _reciverThread.Start(_receiver);
+            _receiverThread.Start(_receiver);
             // Only need to start if Cache is Enabled
             if (ProxyServerCommon.Config.Settings.Instance.EnableCache)
             {
@@ -193,22 +191,21 @@ namespace LogProxyServer
             _listener.Stop();
             _receiver.Close();
             _listenerThread.Abort();
-            _reciverThread.Abort();
+            _receiverThread.Abort();
             _cacheMaintenanceThread.Abort();
             if (ProxyServerCommon.Config.Settings.Instance.EnableCache)
             {
                 _fileCacheMaintenanceThread.Abort();
             }
             _listenerThread.Join();
-            _reciverThread.Join();
+            _receiverThread.Join();
             // A new UDP socket, bound as in the constructor, for the next Start.
             _receiver = new UdpClient(UdpListeningPort);
         }
 
         private void StartSettings()
         {
-            string runOptions = ProxyServerCommon.Config.Settings.Instance.StartOptions;
-            ProcessStartHelper.SetPriority(runOptions);
+            ProcessStartHelper.SetPriority(ProxyServerCommon.Config.Settings.Instance.StartOptions);
         }
 
         /// <summary>
@@ -231,11 +228,11 @@ namespace LogProxyServer
             }
             catch (ThreadAbortException tex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(tex.Message, EventLogEntryType.Error);
             }
             catch (SocketException ex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(ex.Message, EventLogEntryType.Error);
             }
             catch (InvalidOperationException)
             {
@@ -260,11 +257,11 @@ namespace LogProxyServer
             }
             catch (ThreadAbortException tex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(tex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(tex.Message, EventLogEntryType.Error);
             }
             catch (SocketException ex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(ex.Message, EventLogEntryType.Error);
             }
             catch (InvalidOperationException)
             {
@@ -281,7 +278,7 @@ namespace LogProxyServer
             }
             catch (Exception ex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(ex.Message, EventLogEntryType.Error);
             }
             finally
             {
@@ -293,34 +290,34 @@ namespace LogProxyServer
         {
             Stream netStream = client.GetStream();
             StreamReader sr = new StreamReader(netStream);
-            string readed = string.Empty;
+            string line = string.Empty;
             try
             {
                 // Reads lines until the peer closes (null), an empty line is read, or the queue
                 // refuses a line. An empty line ends the whole connection, not only that message.
                 while (client.Connected)
                 {
-                    readed = sr.ReadLine();
+                    line = sr.ReadLine();
 
-                    ExtendedLogger.Write("Debug", string.Format("Received: {0}", readed), System.Diagnostics.EventLogEntryType.Information);
+                    ExtendedLogger.Write("Debug", string.Format("Received: {0}", line), EventLogEntryType.Information);
 
-                    if (string.IsNullOrEmpty(readed))
+                    if (string.IsNullOrEmpty(line))
                     {
                         break;
                     }
 
                     // A false result from the queue closes this client's connection.
-                    if (!ProxyQueue.AddData(new QueueMessage() { Message = readed, IsPersistible = true }))
+                    if (!ProxyQueue.AddData(new QueueMessage() { Message = line, IsPersistible = true }))
                     {
-                        ExtendedLogger.Write("DoMessageProcessing. Conection closed by Queue", System.Diagnostics.EventLogEntryType.Information);
+                        ExtendedLogger.Write("DoMessageProcessing. Conection closed by Queue", EventLogEntryType.Information);
                         break;
                     }
-                    readed = null;
+                    line = null;
                 }
             }
             catch (Exception ex)
             {
-                BelraLia.Logging.Extended.ExtendedLogger.Write(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                ExtendedLogger.Write(ex.Message, EventLogEntryType.Error);
             }
             finally
             {
@@ -331,20 +328,20 @@ namespace LogProxyServer
 
         private static void ProcessUdpClient(object obj)
         {
-            byte [] m = (byte[])obj;
+            byte [] datagram = (byte[])obj;
             // Each datagram becomes one message decoded with the configured encoding; it is not
             // split into lines.
-            string readed = _udpEncoding.GetString(m);
+            string text = _udpEncoding.GetString(datagram);
             string newMessage = "";
             if (_addTag)
             {
                 // Wraps the text with the sender tag and the current UTC time.
-                byte [] tmpArr = BelraLiaLogMessageFormater.PrepareSyslogMessage(10, readed, DateTime.UtcNow, _senderTag);
-                newMessage = EncodingHelper.GetEncoding().GetString(tmpArr);
+                byte [] syslogMessage = BelraLiaLogMessageFormater.PrepareSyslogMessage(10, text, DateTime.UtcNow, _senderTag);
+                newMessage = EncodingHelper.GetEncoding().GetString(syslogMessage);
             }
             else
             {
-                newMessage = readed;
+                newMessage = text;
             }
             ProxyQueue.AddData(new QueueMessage() { Message = newMessage, IsPersistible = true });
         }

@@ -35,11 +35,11 @@ namespace LogProxyServer.Threads
         public MyWorkerThreadBunch(string ipAddress, int port, bool isSecure,
                                                X509Certificate cert, ProxySettings proxySettings,
                                                int maxConnections, int maxThreads,
-                                               ManualResetEvent ev)
+                                               ManualResetEvent dataAddedEvent)
         {
             // A new bunch runs again after CloseAll stopped an earlier one.
             _exit = false;
-            _event = ev;
+            _event = dataAddedEvent;
             _maxConnections = maxConnections;
             _maxThreads = maxThreads;
         }
@@ -48,14 +48,14 @@ namespace LogProxyServer.Threads
         {
             if (_myThreads.Count < _maxThreads)
             {
-                Thread t = new Thread(() => Worker());
-                _myThreads.Add(t);
-                t.Name = name;
-                t.Start();
+                Thread thread = new Thread(() => Worker());
+                _myThreads.Add(thread);
+                thread.Name = name;
+                thread.Start();
             }
             else
             {
-                ExtendedLogger.Write(String.Format("Information: Thread Limit reached. Threads: {0}", _myThreads.Count.ToString()), EventLogEntryType.Information);
+                ExtendedLogger.Write(String.Format("Information: Thread Limit reached. Threads: {0}", _myThreads.Count), EventLogEntryType.Information);
             }
         }
 
@@ -74,9 +74,8 @@ namespace LogProxyServer.Threads
                 try
                 {
                     string key = System.Guid.NewGuid().ToString();
-                    QueueMessage qm = null;
+                    QueueMessage queueMessage = null;
                     bool isOK = false;
-                    string message = "";
 
                     while (!_exit)
                     {
@@ -90,9 +89,9 @@ namespace LogProxyServer.Threads
                             continue;
                         }
 
-                        qm = ProxyQueue.GetData();
+                        queueMessage = ProxyQueue.GetData();
 
-                        while (qm != null)
+                        while (queueMessage != null)
                         {
                             // Tops the pool back up by at most one connection per message,
                             // replacing ones that Send removed.
@@ -100,22 +99,21 @@ namespace LogProxyServer.Threads
                             try
                             {
                                 // Send appends the line break.
-                                message = qm.Message;
-                                isOK = connectionPool.Send(message);
+                                isOK = connectionPool.Send(queueMessage.Message);
                                 // Undelivered lines are cached to file only when persistible and
                                 // caching is enabled; otherwise they are lost.
-                                if (!isOK && qm.IsPersistible && _isCacheEnabled)
+                                if (!isOK && queueMessage.IsPersistible && _isCacheEnabled)
                                 {
-                                    DAL.FileStore.WriteData(qm.Message);
+                                    DAL.FileStore.WriteData(queueMessage.Message);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 isOK = false;
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                                BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                                ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                                ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                             }
-                            qm = ProxyQueue.GetData();
+                            queueMessage = ProxyQueue.GetData();
 
                             if (_exit)
                             {
@@ -124,15 +122,15 @@ namespace LogProxyServer.Threads
                         }
                         ExtendedLogger.Write(string.Format("{0} Cache maintenance complete.", DateTime.Now), EventLogEntryType.Information);
                         // Waits for the shared event after the queue is drained, at most a second:
-                        // CacheMaintenance3 resets the same event, so a signal can be missed.
+                        // CacheMaintenanceWorkerThreads resets the same event, so a signal can be missed.
                         _event.WaitOne(1000);
                     }
                 }
                 catch (ThreadAbortException) { }
                 catch (Exception ex)
                 {
-                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
-                    BelraLia.Logging.Extended.ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
+                    ExtendedLogger.Write(string.Format("Error: {0}", ex.Message), EventLogEntryType.Error);
+                    ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                 }
                 finally
                 {
