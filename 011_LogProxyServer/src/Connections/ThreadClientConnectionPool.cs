@@ -43,7 +43,7 @@ namespace LogProxyServer.Connections
         /// </summary>
         private int index = 0;
         private ProxySettings proxySettings;
-        private System.Security.Cryptography.X509Certificates.X509Certificate cert;
+        private X509Certificate cert;
 
         private COMPRESS_TYPE _compressType = (COMPRESS_TYPE)Settings.Instance.CompressType;
 
@@ -187,12 +187,12 @@ namespace LogProxyServer.Connections
                     }
                     catch (IOException ex)
                     {
-                        ExtendedLogger.Write(string.Format("Exception: {0}", ex.Message), System.Diagnostics.EventLogEntryType.Error);
+                        ExtendedLogger.Write(string.Format("Exception: {0}", ex.Message), EventLogEntryType.Error);
                         if (ex.InnerException != null)
                         {
-                            ExtendedLogger.Write(string.Format("Inner exception: {0}", ex.InnerException.Message), System.Diagnostics.EventLogEntryType.Error);
+                            ExtendedLogger.Write(string.Format("Inner exception: {0}", ex.InnerException.Message), EventLogEntryType.Error);
                         }
-                        ExtendedLogger.Write(string.Format("Error Sendind from ThreadClientConnectionPool."), System.Diagnostics.EventLogEntryType.Error);
+                        ExtendedLogger.Write(string.Format("Error Sendind from ThreadClientConnectionPool."), EventLogEntryType.Error);
                         ExtendedLogger.Write(string.Format("StackTrace: {0}", ex.StackTrace), EventLogEntryType.Error);
                     }
                     catch (Exception ex)

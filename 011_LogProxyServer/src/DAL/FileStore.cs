@@ -22,7 +22,7 @@ namespace LogProxyServer.DAL
         {
             // GetDirectoryName drops the trailing separator, leaving ...\data\\private.
             string privateFolderPath = Path.GetDirectoryName(_basePath + @"\private\");
-            if (System.Configuration.ConfigurationManager.AppSettings["PrivateFolder"] != null)
+            if (ConfigurationManager.AppSettings["PrivateFolder"] != null)
             {
                 privateFolderPath = ConfigurationManager.AppSettings["PrivateFolder"];
             }

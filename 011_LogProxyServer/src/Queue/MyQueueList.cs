@@ -15,8 +15,7 @@ namespace LogProxyServer.Queue
 
         public void Create()
         {
-            MyQueue q = new MyQueue();
-            _myQueues.Add(q);
+            _myQueues.Add(new MyQueue());
         }
     }
 }

@@ -33,7 +33,7 @@ namespace LogProxyServer.Settings
         {
             // The context is stored next to the tracked file, under the same name with ".cfx"
             // appended.
-            _fileContext = String.Format("{0}.cfx", @file);
+            _fileContext = String.Format("{0}.cfx", file);
             Context = new FileItem();
         }
 
