@@ -13,7 +13,7 @@ namespace SysLogSendFilesDortalix
 
         private Configuration.CustomElement _element;
 
-        public Folders(SysLogSendFilesDortalix.Configuration.CustomElement element)
+        public Folders(Configuration.CustomElement element)
         {
             _element = element;
         }
@@ -42,15 +42,15 @@ namespace SysLogSendFilesDortalix
                 {
                     foreach (var file in files)
                     {
-                        var logFilesDortalix = new LogFile(file);
+                        var logFile = new LogFile(file);
 
-                        logFilesDortalix.ProcessFile(facility, _element.SenderTag, _element.IsCache, _element.BelraLiaServer, port,_element.SendingSecure);
+                        logFile.ProcessFile(facility, _element.SenderTag, _element.IsCache, _element.BelraLiaServer, port,_element.SendingSecure);
 
                         if (_element.IsCache)
                         {
                             // The file and its ".cfx" companion are deleted together, and only
                             // when FileContinue is false.
-                            if (!logFilesDortalix.FileContinue)
+                            if (!logFile.FileContinue)
                             {
                                 File.Delete(file);
                                 File.Delete(file+".cfx");

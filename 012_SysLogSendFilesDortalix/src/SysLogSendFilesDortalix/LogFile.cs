@@ -55,7 +55,7 @@ namespace SysLogSendFilesDortalix
                         {
                             myTcpClient.Certificate = GetCertificate();
                         }
-                        myTcpClient.Proxy = CYRINO.Common.Utils.ProxyConfigHelper.LoadProxyConfig();
+                        myTcpClient.Proxy = ProxyConfigHelper.LoadProxyConfig();
                         myTcpClient.Connect(sendingSecure);
                         // If the connection fails, nothing is read and the saved context stays as
                         // it was.
@@ -144,9 +144,9 @@ namespace SysLogSendFilesDortalix
         private X509Certificate GetCertificate()
         {
             X509Certificate certificate = null;
-            string subjectDName = "";
+            string subjectDistinguishedName = "";
             if (ConfigurationManager.AppSettings["CertiticateSubjectDistinguishedName"] != null)
-                subjectDName = ConfigurationManager.AppSettings["CertiticateSubjectDistinguishedName"];
+                subjectDistinguishedName = ConfigurationManager.AppSettings["CertiticateSubjectDistinguishedName"];
 
             StoreName storeName = StoreName.My;
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["StoreName"]))
@@ -159,10 +159,10 @@ namespace SysLogSendFilesDortalix
 
             // With no subject name set, the certificate comes from a resource instead of the
             // store.
-            if (string.IsNullOrEmpty(subjectDName))
+            if (string.IsNullOrEmpty(subjectDistinguishedName))
                 certificate = CertificateHelper.GetCertificateFromResource(null, null);
             else
-                certificate = CertificateHelper.GetCertificateFromStore(subjectDName, storeName, storeLocation);
+                certificate = CertificateHelper.GetCertificateFromStore(subjectDistinguishedName, storeName, storeLocation);
             return certificate;
         }
     }

@@ -33,8 +33,7 @@ namespace SysLogSendFilesDortalix
         {
             bool hasData = true;
 
-            FolderSection folderSection = null;
-            folderSection = (FolderSection)ConfigurationManager.GetSection("folderSection");
+            FolderSection folderSection = (FolderSection)ConfigurationManager.GetSection("folderSection");
 
             if (folderSection == null || folderSection.Elements == null)
             {

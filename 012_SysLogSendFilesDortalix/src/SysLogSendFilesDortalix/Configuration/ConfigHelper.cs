@@ -12,10 +12,8 @@ namespace SysLogSendFilesDortalix.Configuration
 		public static List<CustomElement> GetFolderList()
 		{
 			List<CustomElement> flist = null;
-			FolderSection section = null;
-
 			//Reading config section
-			section = (FolderSection)ConfigurationManager.GetSection("folderSection");
+			FolderSection section = (FolderSection)ConfigurationManager.GetSection("folderSection");
 
 			if (section != null && section.Elements != null)
 			{

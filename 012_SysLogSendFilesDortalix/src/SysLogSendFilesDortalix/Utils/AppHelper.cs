@@ -17,19 +17,19 @@ namespace SysLogSendFilesDortalix.Utils
 
         private static void RunSysLogSendFilesApp(string arguments)
         {
-            string fileDir = null;
+            string filePath = null;
 
-            // When SysLogSendFilePath is not set, fileDir stays null and is passed on as the file
+            // When SysLogSendFilePath is not set, filePath stays null and is passed on as the file
             // name.
             if (System.Configuration.ConfigurationManager.AppSettings["SysLogSendFilePath"] != null)
             {
-                fileDir = System.Configuration.ConfigurationManager.AppSettings["SysLogSendFilePath"];
+                filePath = System.Configuration.ConfigurationManager.AppSettings["SysLogSendFilePath"];
             }
 
             // The sender runs from its own folder so relative paths it uses resolve there.
-            ProcessStartInfo processInfo = new ProcessStartInfo(fileDir, arguments)
+            ProcessStartInfo processInfo = new ProcessStartInfo(filePath, arguments)
             {
-                WorkingDirectory = Path.GetDirectoryName(fileDir)
+                WorkingDirectory = Path.GetDirectoryName(filePath)
             };
 
             Process.Start(processInfo);
